@@ -57,7 +57,7 @@ namespace ConsultingPropertyCalculator
         /// </summary>
         public static ICalculation GetCalculationFromCalculatedPropertyConfig(
             CommonCalculationSettings calculationSettings,
-            IEnumerable<ObjectClass> possibleClasses
+            IEnumerable<ObjectClass> possibleClasses = null
             )
         {
             var calculatedProperty = calculationSettings.AutomaticValueProperty;
@@ -102,7 +102,7 @@ namespace ConsultingPropertyCalculator
                 case CalculationMode.GroupingLevel:
                     return new GroupingLevelCalculation(calculationSettings, possibleClasses);
                 case CalculationMode.CreateObject:
-                    return new CreateObjectCalculation(calculationSettings, calculatedProperty.CreateObject, calculatedProperty.KeepPreviousContent);
+                    return new CreateObjectCalculation(calculationSettings, calculatedProperty.CreateObject, calculatedProperty.KeepPreviousContent, null);
                 case CalculationMode.ConvertDate:
                     return new DateConversionCalculation(calculationSettings, calculatedProperty.DateConversion);
                 case CalculationMode.History:

@@ -165,16 +165,16 @@ namespace ConsultingPropertyCalculator
                         // transition again straight away.
                         capped = true;
                         schedule.ClearStall(transition);
-                        logger.Info($"State transition '{transitionName}': result cap ({StateTransitionSearchCap}) reached with {moved} moved; more objects likely remain. " +
-                            "Not advancing the schedule so the next cycle continues.");
+                        logger.Info($"State transition '{transitionName}': result cap ({StateTransitionSearchCap}) reached with {moved} moved; more objects likely remain. ",
+                            $"Not advancing the schedule so the next cycle continues.");
                         break;
                     // Cap hit with a low yield = most matching objects cannot transition:
                     // retry on the normal schedule.
                     case StateTransitionScanOutcome.LowYield:
                         schedule.MarkRan(transition, now, moved);
                         schedule.ClearStall(transition);
-                        logger.Error($"State transition '{transitionName}': low yield ({moved}/{StateTransitionSearchCap} moved). Most matching objects cannot transition (check workflow conditions/permissions). " +
-                            "Not re-triggering; will retry on the normal schedule.");
+                        logger.Error($"State transition '{transitionName}': low yield ({moved}/{StateTransitionSearchCap} moved). Most matching objects cannot transition (check workflow conditions/permissions). ",
+                            $"Not re-triggering; will retry on the normal schedule.");
                         break;
                     // Cap hit, nothing moved = whatever matches cannot transition
                     // (blocked by workflow condition/permission): back off exponentially.
@@ -183,8 +183,8 @@ namespace ConsultingPropertyCalculator
                         // before the stall counter is raised.
                         schedule.MarkRan(transition, now, 0);
                         schedule.RegisterStall(transition, now);
-                        logger.Error($"State transition '{transitionName}': {StateTransitionSearchCap} object(s) match but none could transition (check workflow conditions/permissions). " +
-                            "Backing off before the next scan; use the dashboard Run button to retry sooner.");
+                        logger.Error($"State transition '{transitionName}': {StateTransitionSearchCap} object(s) match but none could transition (check workflow conditions/permissions). ",
+                            $"Backing off before the next scan; use the dashboard Run button to retry sooner.");
                         break;
                 }
                 // Every path through the switch consumes exactly one unit, matching the count used
@@ -973,7 +973,7 @@ namespace ConsultingPropertyCalculator
                 {
                     LoopRegistry.Flag(vault, env.ObjVerEx.ObjID.Type, env.ObjVerEx.ObjID.ID,
                         $"{versionCount} server versions in 24h (threshold {loopConfig.MaxVersionsPerDay}).",
-                        detectedBy: "VersionHistory", versionCount: versionCount);
+                        source: "VersionHistory", serverVersionsIn24h: versionCount);
                 }
             }
 
@@ -1066,7 +1066,7 @@ namespace ConsultingPropertyCalculator
         {
             switch (eventType)
             {
-                case MFEventHandlerType.MFEventHandlerNullTypeBeforeCommand:
+                case MFEventHandlerType.MFEventHandlerBeforeCheckInChanges:
                     return CalculationGroup.EventHandlerForPropertyCalculation == EventHandlerTiming.BeforeCheckInChanges;
                 case MFEventHandlerType.MFEventHandlerAfterCheckInChanges:
                     // After check-in the same groups run as before check-in, but not on a new
@@ -1091,7 +1091,7 @@ namespace ConsultingPropertyCalculator
             switch (eventType)
             {
                 case MFEventHandlerType.MFEventHandlerAfterCheckInChanges:
-                case MFEventHandlerType.MFEventHandlerNullTypeBeforeCommand:
+                case MFEventHandlerType.MFEventHandlerBeforeCheckInChanges:
                 case MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize:
                     return true;
                 default:

@@ -82,7 +82,7 @@ namespace ConsultingPropertyCalculator
         {
             if (obj == null || this.SetValueTo == null || this.countDate == null || this.countDate.BaseDateOrTime == null || this.countDate.DatesAndTimes == null)
             {
-                Logger.Error("Configurations are invalid. Some value is missing.");
+                Logger.Error($"Configurations are invalid. Some value is missing.");
                 return;
             }
 
@@ -91,7 +91,7 @@ namespace ConsultingPropertyCalculator
             MFDataType dataType = this.PropertyDefCache.GetPropertyDef((int) this.countDate.BaseDateOrTime).DataType;
             if(dataType != MFDataType.MFDatatypeDate && dataType != MFDataType.MFDatatypeDateTime && dataType != MFDataType.MFDatatypeTime)
             {
-                Logger.Error("Configurations are invalid. Base time or date have to be either time or date type.");
+                Logger.Error($"Configurations are invalid. Base time or date have to be either time or date type.");
                 return;
             }
             
@@ -99,7 +99,7 @@ namespace ConsultingPropertyCalculator
             MFDataType setValueToType = this.PropertyDefCache.GetPropertyDef((int)this.SetValueTo).DataType;
             if (setValueToType != MFDataType.MFDatatypeDate && setValueToType != MFDataType.MFDatatypeDateTime && setValueToType != MFDataType.MFDatatypeTime)
             {
-                Logger.Error("Configurations are invalid. Base time or date have to be same property type as 'Set value to'.");
+                Logger.Error($"Configurations are invalid. Base time or date have to be same property type as 'Set value to'.");
                 return;
             }
 
@@ -123,7 +123,7 @@ namespace ConsultingPropertyCalculator
             }
             catch (Exception e)
             {
-                Logger.Error(e, "Failed to read base date/time value.");
+                Logger.Error(e, $"Failed to read base date/time value.");
                 obj.SetProperty(this.SetValueTo, setValueToType, null);
                 return;
             }
@@ -146,7 +146,7 @@ namespace ConsultingPropertyCalculator
                     // run with settings that never passed validation.
                     if (dateOrTime.Property == null || this.PropertyDefCache.GetPropertyDef((int)dateOrTime.Property).DataType != MFDataType.MFDatatypeInteger)
                     {
-                        Logger.Error("Configurations are invalid. Only integer valued properties can be used to add time for base property.");
+                        Logger.Error($"Configurations are invalid. Only integer valued properties can be used to add time for base property.");
                         bail = true;
                         break;
                     }
@@ -206,7 +206,7 @@ namespace ConsultingPropertyCalculator
                     }
                     catch (ArgumentOutOfRangeException e)
                     {
-                        Logger.Error(e, "Invalid date/time value: {0} = {1}", dateOrTime.Unit, number);
+                        Logger.Error(e, $"Invalid date/time value: {dateOrTime.Unit} = {number}");
                         bail = true;
                     }
                     // Skips the add/subtract switch below. "Business Days" has no Set case, so

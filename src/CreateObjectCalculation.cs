@@ -8,7 +8,6 @@ using System.Linq;
 
 namespace ConsultingPropertyCalculator
 {
-    using MFAppTaskInfo = MFiles.VAF.AppTasks.MFAppTaskInfo;
     using ITaskProcessingJob = MFiles.VAF.AppTasks.ITaskProcessingJob<CreateObjectTaskDirective>;
 
     /// <summary>
@@ -863,7 +862,7 @@ namespace ConsultingPropertyCalculator
             }
             if (cond.SetValueTo.ID == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass)
             {
-                if (cond.ValueType != PropertyValueType.Static)
+                if (cond.ValueType != PropertyValueType.Constant)
                 {
                     return -2;
                 }
@@ -911,7 +910,7 @@ namespace ConsultingPropertyCalculator
         private static List<int> PropertyDefinedAndNotEmpty(List<PropertyCondition> conditions)
         {
             conditions = conditions.Where(
-                x => x.ValueType != PropertyValueType.Static ||
+                x => x.ValueType != PropertyValueType.Constant ||
                 (x.StaticValue != null && x.StaticValue.Mode == TypedValueSettingMode.IntrinsicValue && x.StaticValue.TypedValue != null &&
                 (x.StaticValue.TypedValue.DisplayValue != "" || x.StaticValue.TypedValue.Value != null))).ToList();
             conditions = conditions.Where(x => x.ValueType != PropertyValueType.Dynamic || (x.Value != null && x.Value != "")).ToList();

@@ -83,13 +83,13 @@ namespace ConsultingPropertyCalculator
                     // Check the data types of the input and output propertyDef's
                     if (targetPropDef.DataType != MFDataType.MFDatatypeDate && targetPropDef.DataType != MFDataType.MFDatatypeTime && targetPropDef.DataType != MFDataType.MFDatatypeTimestamp)
                     {
-                        Logger.Error("String conversion to date cannot be done. Value can only be saved to date, time or timestamp type properties.");
+                        Logger.Error($"String conversion to date cannot be done. Value can only be saved to date, time or timestamp type properties.");
                         return;
                     }
 
                     if (sourcePropDef.DataType != MFDataType.MFDatatypeText && sourcePropDef.DataType != MFDataType.MFDatatypeMultiLineText)
                     {
-                        Logger.Error("String conversion to date cannot be done. Value can only be read from text or multiline text type properties.");
+                        Logger.Error($"String conversion to date cannot be done. Value can only be read from text or multiline text type properties.");
                         return;
                     }
 
@@ -133,13 +133,13 @@ namespace ConsultingPropertyCalculator
                     // Check the data types of the input and output propertyDef's
                     if (targetPropDef.DataType != MFDataType.MFDatatypeText && targetPropDef.DataType != MFDataType.MFDatatypeMultiLineText)
                     {
-                        Logger.Error("Date conversion to string cannot be done. Value can only be saved to text or multiline text type properties.");
+                        Logger.Error($"Date conversion to string cannot be done. Value can only be saved to text or multiline text type properties.");
                         return;
                     }
 
                     if (sourcePropDef.DataType != MFDataType.MFDatatypeDate && sourcePropDef.DataType != MFDataType.MFDatatypeTime && sourcePropDef.DataType != MFDataType.MFDatatypeTimestamp)
                     {
-                        Logger.Error("Date conversion to string cannot be done. Value can only be read from date, time or timestamp type properties.");
+                        Logger.Error($"Date conversion to string cannot be done. Value can only be read from date, time or timestamp type properties.");
                         return;
                     }
 

@@ -23,13 +23,13 @@ namespace ConsultingPropertyCalculator
         {
             if (operationConfig == null)
             {
-                Logger.Error("File operation configuration is not set up.");
+                Logger.Error($"File operation configuration is not set up.");
                 return;
             }
 
             switch (operationConfig.OperationType)
             {
-                case FileOperationConfig.OperationTypeEnum.Rename:
+                case FileOperationType.PrefixPostfix:
                     RenameFiles(obj);
                     break;
             }

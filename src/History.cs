@@ -1,5 +1,3 @@
-using Calculator;
-using ConsultingPropertyCalculator.Configuration;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.JsonAdaptor;

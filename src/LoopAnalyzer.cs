@@ -441,7 +441,7 @@ namespace ConsultingPropertyCalculator
             // edges (conservatively matching rules that may not actually target these exact groups) is capped
             // at medium severity.
             var computedSeverity = anyNonTriggered
-                ? LoopSeverity.Low
+                ? LoopSeverity.Info
                 : anyConditional
                     ? LoopSeverity.Medium
                     : LoopSeverity.High;

@@ -7,7 +7,7 @@ using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFilesAPI;
 
-using PcLog = ConsultingPropertyCalculator.Logger;
+using PcLog = ConsultingPropertyCalculator.PcLog;
 
 namespace ConsultingPropertyCalculator
 {

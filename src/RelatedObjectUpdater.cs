@@ -97,7 +97,7 @@ namespace ConsultingPropertyCalculator
 
             // Get related objects
             List<ObjVerEx> related;
-            if (conf.RelatedObject.ReferenceType == ReferenceTypeEnum.Direct)
+            if (conf.RelatedObject.ReferenceType == ObjectReferenceType.Direct)
             {
                 // Dangling references are skipped instead of throwing, so deleted targets do not
                 // stop the update.

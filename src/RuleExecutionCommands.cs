@@ -403,7 +403,7 @@ namespace ConsultingPropertyCalculator
 
 				// A second start of a Running rule is refused, so Start() is never applied twice
 				// and any progress already in state is kept.
-				if (state.Status == RuleExecutionStatus.Running)
+				if (state.Status == RuleExecutionStatus.InProgress)
 				{
 					clientOps.ShowMessage($"Rule '{input.Key}' is already running.");
 					return;

@@ -158,7 +158,7 @@ namespace ConsultingPropertyCalculator
             }
             catch(Exception e)
             {
-                logger.Error(e, "Saving configuration to vault failed. Please check that configuration object is checked in to vault and that all mandatory properties are filled.");
+                logger.Error(e, $"Saving configuration to vault failed. Please check that configuration object is checked in to vault and that all mandatory properties are filled.");
             }
         }
     }

@@ -94,7 +94,7 @@ namespace ConsultingPropertyCalculator
         {
             if (obj == null || SetValueTo == null)
             {
-                Logger.Error("Search results can only be set to Lookup type property.");
+                Logger.Error($"Search results can only be set to Lookup type property.");
                 return;
             }
 
@@ -102,7 +102,7 @@ namespace ConsultingPropertyCalculator
 
             if (PropertyDef.DataType != MFDataType.MFDatatypeLookup && PropertyDef.DataType != MFDataType.MFDatatypeMultiSelectLookup)
             {
-                Logger.Error("Search results can only be set to Lookup type property.");
+                Logger.Error($"Search results can only be set to Lookup type property.");
                 return;
             }
 

@@ -75,7 +75,7 @@ namespace ConsultingPropertyCalculator
         {
             if (obj == null || email == null)
             {
-                Logger.Error("Email configuration is missing.");
+                Logger.Error($"Email configuration is missing.");
                 return;
             }
 
@@ -94,7 +94,7 @@ namespace ConsultingPropertyCalculator
                 {
                     obj.SetProperty(SetValueTo, MFDataType.MFDatatypeBoolean, false);
                 }
-                Logger.Error("Email cannot be created. To-field cannot be empty.");
+                Logger.Error($"Email cannot be created. To-field cannot be empty.");
                 return;
             }
 
@@ -127,7 +127,7 @@ namespace ConsultingPropertyCalculator
             {
                 // Every exception from expanding placeholders or from the vault call is logged and
                 // turned into false, so the calculation never throws to its caller.
-                Logger.Error(e, "Email cannot be send.");
+                Logger.Error(e, $"Email cannot be send.");
 
                 // Mark the property as attempted-and-failed.
                 if (SetValueTo != null)

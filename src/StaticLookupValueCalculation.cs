@@ -37,7 +37,7 @@ namespace ConsultingPropertyCalculator
         {
             if (obj == null || SetValueTo == null || lookupconfigs == null || lookupconfigs.Value == null)
             {
-                Logger.Error("Configurations are invalid. Some value is missing. Check errors in configuration page.");
+                Logger.Error($"Configurations are invalid. Some value is missing. Check errors in configuration page.");
                 return;
             }
 

@@ -221,7 +221,7 @@ namespace ConsultingPropertyCalculator
 
                     // The interval check applies only to recurring rules. A Cron rule needs a
                     // non-blank expression that CronScheduler accepts.
-                    if (rule.RecurringUpdate && rule.ScheduleType == ScheduleType.Interval && rule.RepeatEveryHours < 1)
+                    if (rule.RecurringUpdate && rule.ScheduleType == ScheduleType.EveryXHours && rule.RepeatEveryHours < 1)
                     {
                         yield return new ValidationFinding(ValidationFindingType.Warning,
                             "BackgroundOperations.AutomaticObjectUpdates",
@@ -257,7 +257,7 @@ namespace ConsultingPropertyCalculator
                         var stName = string.IsNullOrWhiteSpace(transition.Name) ? "(unnamed)" : transition.Name;
 
                         // State transitions are checked regardless of any recurring flag.
-                        if (transition.ScheduleType == ScheduleType.Interval && transition.RepeatEveryHours < 1)
+                        if (transition.ScheduleType == ScheduleType.EveryXHours && transition.RepeatEveryHours < 1)
                         {
                             yield return new ValidationFinding(ValidationFindingType.Warning,
                                 "BackgroundOperations.StateTransitions",
@@ -312,7 +312,7 @@ namespace ConsultingPropertyCalculator
                 foreach (var lf in loopFindings)
                 {
                     // Info findings are dropped; all other loop findings are reported as hints.
-                    if (lf.Severity == LoopFindingSeverity.Info) continue;
+                    if (lf.Severity == LoopSeverity.Info) continue;
                     // The reference joins the group path with arrows, for example "A → B → A".
                     var refPath = string.Join(" → ", lf.GroupPath);
                     yield return new ValidationFinding(ValidationFindingType.Hint, refPath, lf.Explanation);
@@ -938,7 +938,7 @@ namespace ConsultingPropertyCalculator
             overflowMigrateSw.Stop();
             __startSw.Stop();
             logger.Info($"ConsultingPropertyCalculator started. Process ID: {System.Diagnostics.Process.GetCurrentProcess().Id} Vault: {PermanentVault.Name}. "
-                + $"StartApplication timings: base={baseStartSw.ElapsedMilliseconds}ms nlogFilters={nlogFilterSw.ElapsedMilliseconds}ms statusReporter={statusReporterSw.ElapsedMilliseconds}ms overflowMigrate={overflowMigrateSw.ElapsedMilliseconds}ms total={__startSw.ElapsedMilliseconds}ms");
+                , $"StartApplication timings: base={baseStartSw.ElapsedMilliseconds}ms nlogFilters={nlogFilterSw.ElapsedMilliseconds}ms statusReporter={statusReporterSw.ElapsedMilliseconds}ms overflowMigrate={overflowMigrateSw.ElapsedMilliseconds}ms total={__startSw.ElapsedMilliseconds}ms");
         }
 
         private static void ConfigureNLogFilters()
@@ -1052,13 +1052,14 @@ namespace ConsultingPropertyCalculator
             }
         }
 
-        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChangedMetadataCommon)]
-        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChangedMetadataForChildView)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChanges)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerAfterCheckInChanges)]
         [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize)]
-        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCreateNewRelOnlyObjectFinalize)]
-        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeMFilesCheckInChangesFinalize)]
-        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeSaveMetadataCommon)]
-        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeSaveMetadataForChildView)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeCheckOut)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeDeleteObject)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerBeforeDestroyObject)]
+        [EventHandler(MFEventHandlerType.MFEventHandlerAfterDestroyObject)]
         public void EventActions(MFiles.VAF.Common.EventHandlerEnvironment env)
         {
             UpdateInternalClassesCacheIfNeeded();
@@ -1202,7 +1203,7 @@ namespace ConsultingPropertyCalculator
                 var result = deduplicator.DeduplicateWaitingTasks();
 
                 // Without settings, the overflow behaviour defaults to Block.
-                var overflowBehavior = Configuration.Settings?.BackgroundUpdate?.OverflowFullBehavior ?? OverflowFullBehavior.Block;
+                var overflowBehavior = Configuration.Settings?.BackgroundUpdate?.OverflowFullBehavior ?? OverflowFullBehavior.BlockNewUpdates;
                 var spiller = new OverflowSpiller(job.Vault, TaskManager, QueueId, UpdateRelatedObjectNow);
                 var spillResult = spiller.SpillExcess(overflowBehavior);
 
@@ -1310,7 +1311,7 @@ namespace ConsultingPropertyCalculator
         private void ReportOverflowStatusFromDrain(MFiles.VAF.AppTasks.ITaskProcessingJob<MFiles.VAF.AppTasks.TaskDirective> job, OverflowDrainSummary summary)
         {
             if (summary == null) return;
-            var behavior = Configuration.Settings?.BackgroundUpdate?.OverflowFullBehavior ?? OverflowFullBehavior.Block;
+            var behavior = Configuration.Settings?.BackgroundUpdate?.OverflowFullBehavior ?? OverflowFullBehavior.BlockNewUpdates;
             int remaining = 0;
             bool full = false;
             // Stores are counted only when segments remain; otherwise zero and not full are

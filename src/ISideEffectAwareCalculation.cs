@@ -1,0 +1,9 @@
+namespace ConsultingPropertyCalculator.Common
+{
+    public interface ISideEffectAwareCalculation : ICalculation
+    {
+        bool DryRun { get; set; }
+
+        bool SideEffectsPending { get; }
+    }
+}

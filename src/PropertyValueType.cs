@@ -1,0 +1,9 @@
+namespace ConsultingPropertyCalculator
+{
+    public enum PropertyValueType
+    {
+        Constant,
+        Dynamic,
+        PointToCurrentObject
+    }
+}

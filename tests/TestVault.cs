@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ConsultingPropertyCalculator;
+using MFiles.VAF.AdminConfigurations;
+using MFiles.VAF.Common;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.AdminConfigurations;
+using MFilesAPI;
+using Newtonsoft.Json.Linq;
+
+namespace ConsultingPropertyCalculator.Tests
+{
+    /// <summary>The sample vault with the plug-in started in it, as the example starts it.</summary>
+    public class TestVault
+    {
+        public Vault Vault { get; } = Vault.Load(Path.Combine(AppContext.BaseDirectory, "sample-vault.json"));
+        public VaultApplication App { get; } = new VaultApplication();
+
+        public TestVault() => App.StartOperations(Vault);
+
+        public EventHandlerRequestContext Context(params string[] inputs) =>
+            new EventHandlerRequestContext(Vault, 1, SecurityAttribute.UserLevel.SysAdmin, inputs);
+
+        /// <summary>Saves a configuration as an administrator does and returns its findings.</summary>
+        public List<ValidationFinding> Configure(object configuration)
+        {
+            App.SaveConfiguration(Context(), JObject.FromObject(configuration).ToString(), new ClientOperations());
+            return App.Validate(Vault);
+        }
+
+        public ObjVerEx Create(string type, string cls, object properties)
+        {
+            var values = Vault.ParseProperties(JObject.FromObject(properties));
+            var classValue = new PropertyValue { PropertyDef = 100 };
+            classValue.TypedValue.SetValue(MFDataType.MFDatatypeLookup, Resolve(cls, typeof(ObjectClass)));
+            values.Add(-1, classValue);
+            var objVer = Vault.CreateObject(Resolve(type, typeof(ObjType)), values);
+            return new ObjVerEx(Vault, objVer);
+        }
+
+        public ObjVerEx Edit(ObjVerEx obj, object properties)
+        {
+            var working = Vault.CheckOut(obj.ObjID);
+            Vault.SetProperties(working, Vault.ParseProperties(JObject.FromObject(properties)));
+            return new ObjVerEx(Vault, Vault.CheckIn(working));
+        }
+
+        public int Resolve(string text, Type kind)
+        {
+            var identifier = new MFIdentifier(text);
+            identifier.Resolve(Vault, kind);
+            return identifier.ID;
+        }
+    }
+}
