@@ -431,7 +431,7 @@ namespace ConsultingPropertyCalculator
             if (cycleEdges == null || cycleEdges.Count == 0)
                 return null;
 
-            // Severity ranks as follows: any edge with TriggerMode false gives Low; otherwise any
+            // Severity ranks as follows: any edge with TriggerMode false gives Info; otherwise any
             // conditional edge gives Medium; otherwise High. For example, three unconditional
             // triggered edges give High, and making one of them conditional gives Medium.
             bool anyNonTriggered = cycleEdges.Any(e => !e.TriggerMode);
@@ -447,7 +447,7 @@ namespace ConsultingPropertyCalculator
                     : LoopSeverity.High;
             bool anyAssumed = cycleEdges.Any(e => e.IsAssumed);
             // Assumed edges can only lower severity, never raise it. For example, High becomes
-            // Medium while Low stays Low. This depends on LoopSeverity's numeric values rising
+            // Medium while Info stays Info. This depends on LoopSeverity's numeric values rising
             // with severity.
             var severity = anyAssumed
                 ? (LoopSeverity)Math.Min((int)computedSeverity, (int)LoopSeverity.Medium)

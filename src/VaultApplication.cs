@@ -1202,7 +1202,7 @@ namespace ConsultingPropertyCalculator
                 var deduplicator = new TaskQueueDeduplicator(job.Vault, TaskManager, QueueId, UpdateRelatedObjectNow);
                 var result = deduplicator.DeduplicateWaitingTasks();
 
-                // Without settings, the overflow behaviour defaults to Block.
+                // Without settings, the overflow behaviour defaults to BlockNewUpdates.
                 var overflowBehavior = Configuration.Settings?.BackgroundUpdate?.OverflowFullBehavior ?? OverflowFullBehavior.BlockNewUpdates;
                 var spiller = new OverflowSpiller(job.Vault, TaskManager, QueueId, UpdateRelatedObjectNow);
                 var spillResult = spiller.SpillExcess(overflowBehavior);
