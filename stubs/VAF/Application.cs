@@ -122,8 +122,13 @@ namespace MFiles.VAF.Extensions
 
         public TConfig Parse(string text) => string.IsNullOrWhiteSpace(text) ? new TConfig() : JsonConvert.DeserializeObject<TConfig>(text) ?? new TConfig();
 
-        /// <summary>The configuration an administrator submitted (the stand-in holds no secrets to redact).</summary>
-        public TConfig SaveRedactedText(IConfigurationRequestContext context, string text) => Parse(text);
+        /// <summary>The configuration an administrator submitted (the stand-in holds no secrets to redact), its metadata identifiers resolved.</summary>
+        public TConfig SaveRedactedText(IConfigurationRequestContext context, string text)
+        {
+            var config = Parse(text);
+            new MetadataStructureValidator().ValidateItem(context.Vault, ns, config, new ValidationResultForValidation(), null, 32);
+            return config;
+        }
     }
 
     /// <summary>Walks a configuration: resolves each metadata identifier by its member's attribute and reports what is missing.</summary>
