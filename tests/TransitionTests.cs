@@ -159,6 +159,22 @@ namespace ConsultingPropertyCalculator.Tests
         }
 
         [Fact]
+        public void ARealtimeTransitionMovesACheckedInObjectIntoAnotherWorkflow()
+        {
+            var host = new Host();
+            var archive = JObject.FromObject(ShippedToArchiveDaily);
+            archive["RunInRealtime"] = true;
+            host.Configure(archive);
+            host.Tasks();
+
+            var first = host.Order(Shipped, 1);
+            var second = host.Order(Shipped, 2);
+            Assert.Equal(2, host.Tasks().Count(o => o.TaskType == VaultApplication.StateTransitionTask && o.Details == "State transition completed."));
+            Assert.Equal((102, Archived), host.StateOf(first));
+            Assert.Equal((102, Archived), host.StateOf(second));
+        }
+
+        [Fact]
         public void PreviewCountsTheMatchesAndRunForcesATransitionThatIsNotDue()
         {
             var host = new Host();
@@ -204,8 +220,13 @@ namespace ConsultingPropertyCalculator.Tests
             host.Configure(NewToApprovedIfBig(), ShippedToArchiveDaily);
             host.Tasks();
 
-            host.Command(VaultApplication.RefreshQueueCacheCommandId);
-            var html = host.App.GetDashboardContent(host.Context());
+            // The status cache is shared by every vault in the process; other tests running meanwhile may replace it.
+            string html = "";
+            for (int i = 0; i < 5 && !html.Contains("(2 moved)"); i++)
+            {
+                host.Command(VaultApplication.RefreshQueueCacheCommandId);
+                html = host.App.GetDashboardContent(host.Context());
+            }
             Assert.Contains("Automatic State Transitions</div>", html);
             Assert.Contains("Order processing", html);
             Assert.Contains("New -&gt; Approved", html);
