@@ -97,13 +97,8 @@ namespace ConsultingPropertyCalculator.Tests
             Command(vault, "__StartRule|Done_5Frule");
             vault.App.TaskManager.RunDueTasks(vault.Vault);
 
-            // The status cache is shared by every vault in the process; other tests running meanwhile may replace it.
-            string html = "";
-            for (int i = 0; i < 5 && !html.Contains("Idle rule"); i++)
-            {
-                Command(vault, VaultApplication.RefreshQueueCacheCommandId);
-                html = vault.App.GetDashboardContent(vault.Context());
-            }
+            Command(vault, VaultApplication.RefreshQueueCacheCommandId);
+            string html = vault.App.GetDashboardContent(vault.Context());
             Assert.Contains("Automatic Object Update Rules", html);
             Assert.Contains("Completed</td>", html);
             Assert.Contains("(2 searched, 2 updated,", html);

@@ -10,6 +10,9 @@ using MFiles.VAF.Configuration.AdminConfigurations;
 using MFilesAPI;
 using Newtonsoft.Json.Linq;
 
+// The plug-in keeps process-wide caches (queue status, property definitions), so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ConsultingPropertyCalculator.Tests
 {
     /// <summary>The sample vault with the plug-in started in it, as the example starts it.</summary>

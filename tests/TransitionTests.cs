@@ -220,13 +220,8 @@ namespace ConsultingPropertyCalculator.Tests
             host.Configure(NewToApprovedIfBig(), ShippedToArchiveDaily);
             host.Tasks();
 
-            // The status cache is shared by every vault in the process; other tests running meanwhile may replace it.
-            string html = "";
-            for (int i = 0; i < 5 && !html.Contains("(2 moved)"); i++)
-            {
-                host.Command(VaultApplication.RefreshQueueCacheCommandId);
-                html = host.App.GetDashboardContent(host.Context());
-            }
+            host.Command(VaultApplication.RefreshQueueCacheCommandId);
+            string html = host.App.GetDashboardContent(host.Context());
             Assert.Contains("Automatic State Transitions</div>", html);
             Assert.Contains("Order processing", html);
             Assert.Contains("New -&gt; Approved", html);
