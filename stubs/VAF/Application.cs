@@ -123,7 +123,13 @@ namespace MFiles.VAF.Extensions
         public TConfig Parse(string text) => string.IsNullOrWhiteSpace(text) ? new TConfig() : JsonConvert.DeserializeObject<TConfig>(text) ?? new TConfig();
 
         /// <summary>The configuration an administrator submitted (the stand-in holds no secrets to redact).</summary>
-        public TConfig SaveRedactedText(IConfigurationRequestContext context, string text) => Parse(text);
+        public TConfig SaveRedactedText(IConfigurationRequestContext context, string text)
+        {
+            // Its metadata identifiers come back resolved against the vault, as after a load.
+            var configuration = Parse(text);
+            new MetadataStructureValidator().ValidateItem(context.Vault, "", configuration, new ValidationResultForValidation(), null, 32);
+            return configuration;
+        }
     }
 
     /// <summary>Walks a configuration: resolves each metadata identifier by its member's attribute and reports what is missing.</summary>
