@@ -155,7 +155,7 @@ namespace ConsultingPropertyCalculator
                     {
                         // Only these exact strings are recognised; any other OrderBy on a value
                         // list sorts by display value.
-                        case "%OBJID":
+                        case "%OBJID%":
                             this.textValue = this.obj.DisplayID;
                             break;
                         case "%INTERNALID%":

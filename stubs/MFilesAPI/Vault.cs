@@ -157,6 +157,7 @@ namespace MFilesAPI
                     if (list != 0 || lookup.ObjectType == 0) lookup.ObjectType = list;
                     lookup.DisplayValue = DisplayValueOf(lookup);
                     if (Objects.TryGetValue((lookup.ObjectType, lookup.Item), out var o)) lookup.Deleted = o.Deleted;
+                    if (ValueListItems.TryGetValue(lookup.ObjectType, out var listItems) && listItems.FirstOrDefault(i => i.ID == lookup.Item) is ValueListItem listItem) lookup.DisplayID = listItem.DisplayID;
                 }
             }
             return copy;
