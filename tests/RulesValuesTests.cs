@@ -318,5 +318,157 @@ namespace ConsultingPropertyCalculator.Tests
                 """);
             Assert.Equal(expected, Items(vault, Order(vault, "0=A;PD.Regions=1,2,3"), "PD.Regions"));
         }
+        [Theory]
+        [InlineData("""{ "SetValueTo": "PD.Total", "DataType": "Calculate Expression", "Expression": "1", "KeepPreviousContent": true }""", ValidationFindingType.Warning, "only affects with multiselect lookup and multiline text")]
+        [InlineData("""{ "SetValueTo": "PD.Regions", "DataType": "Set Static Values" }""", ValidationFindingType.Error, "Fill values for StaticLookupValue")]
+        [InlineData("""{ "SetValueTo": "PD.Summary", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.Start", "SetTimezone": true, "TextTimezone": "Nowhere Standard Time" } }""", ValidationFindingType.Error, "Invalid timezone 'Nowhere Standard Time'")]
+        [InlineData("""{ "SetValueTo": "PD.End", "DataType": "Count Date Or Time", "CountDate": { "BaseDateOrTime": "PD.Code" } }""", ValidationFindingType.Error, "BaseDateOrTime should be either time or date type property")]
+        [InlineData("""{ "SetValueTo": "PD.End", "DataType": "Count Date Or Time", "CountDate": { "BaseDateOrTime": "PD.Start", "DatesAndTimes": [ { "DataType": "From Metadata", "Property": "PD.UnitPrice" } ] } }""", ValidationFindingType.Error, "Selected Property should be integer type")]
+        [InlineData("""{ "SetValueTo": "PD.Urgent", "DataType": "Period Length", "PeriodLength": { "StartDate": "PD.Start", "EndDate": "PD.End" } }""", ValidationFindingType.Error, "Period Length can be saved only for integer type properties")]
+        [InlineData("""{ "SetValueTo": "PD.Days", "DataType": "Period Length", "PeriodLength": { "StartDate": "PD.Start", "EndDate": "PD.Quantity" } }""", ValidationFindingType.Error, "End Date needs to be date/time type property")]
+        [InlineData("""{ "SetValueTo": "PD.Summary", "DataType": "Filter Lookup Values", "FilteringRules": { } }""", ValidationFindingType.Error, "should be lookup or multiselect lookup")]
+        [InlineData("""{ "SetValueTo": "PD.Notes", "DataType": "Order Lookup Values" }""", ValidationFindingType.Error, "should be lookup or multiselect lookup")]
+        [InlineData("""{ "SetValueTo": "PD.Notes", "DataType": "Values From MSLU", "ValuesFromMSLU": { "MultiselectLookup": "PD.Regions" } }""", ValidationFindingType.Error, "needs to link to objects and not to value list items")]
+        [InlineData("""{ "SetValueTo": "PD.Notes", "DataType": "Values From MSLU", "ValuesFromMSLU": { "MultiselectLookup": "PD.Code" } }""", ValidationFindingType.Error, "is not multiselect lookup type")]
+        [InlineData("""{ "DataType": "Grouping Level", "Properties": [ { "Name": "Inner", "SetValueTo": "PD.Urgent", "DataType": "Period Length", "PeriodLength": { "StartDate": "PD.Start", "EndDate": "PD.End" } } ] }""", ValidationFindingType.Error, "Period Length can be saved only for integer type properties")]
+        public void SavingARuleOfTheWrongDataTypeReportsIt(string rule, ValidationFindingType type, string message)
+        {
+            Start("[" + rule + "]", out var findings);
+            Assert.Contains(findings, f => f.Type == type && f.Description.Contains(message));
+        }
+
+        [Theory]
+        // Basic conditions, plain and negated.
+        [InlineData("""{ "ConditionType": "Basic Conditions", "BasicConditions": [ { "Property": "PD.Quantity", "Condition": "GreaterThan", "Value": 5 } ] }""", "PD.Quantity=9", true, "PD.Quantity=2", false)]
+        [InlineData("""{ "ConditionType": "Basic Conditions", "ReverseConditions": true, "BasicConditions": [ { "Property": "PD.Quantity", "Condition": "GreaterThan", "Value": 5 } ] }""", "PD.Quantity=9", false, "PD.Quantity=2", true)]
+        // Changed values: on a first version every set property counts as changed.
+        [InlineData("""{ "ConditionType": "Changed Propertyvalues", "PropertyValues": [ "PD.Quantity" ] }""", "PD.Quantity=1", true, "PD.Code=x", false)]
+        [InlineData("""{ "ConditionType": "Changed Propertyvalues", "PropertyValues": [ "PD.Quantity" ], "ValueChanged": "Propertyvalue Not Changed" }""", "PD.Quantity=1", false, "PD.Code=x", true)]
+        // The previous version: a first version has none.
+        [InlineData("""{ "ConditionType": "Conditions for Previous Object Version", "BasicConditions": [ { "Property": "PD.Quantity", "Condition": "LessThan", "Value": 5 } ] }""", "PD.Quantity=1", false, "PD.Quantity=9", true)]
+        // Compare properties: lookups as sets, text as text, through a referenced object.
+        [InlineData("""{ "ConditionType": "Compare Properties", "ComparePropertyX": "%PROPERTY_{PD.Customer}%", "ComparePropertyY": "%PROPERTY_{PD.Customers}%", "ComparePropertiesType": "X Included in Y" }""", "PD.Customer=1;PD.Customers=1,2", true, "PD.Customers=2", false)]
+        [InlineData("""{ "ConditionType": "Compare Properties", "ComparePropertyX": "%PROPERTY_{PD.Code}%", "ComparePropertyY": "%PROPERTY_{PD.Customer}.PROPERTY_{PD.Code}%", "ComparePropertiesType": "Equal" }""", "PD.Code=C-1;PD.Customer=1", true, "PD.Customer=2", false)]
+        // Advanced conditions: an expression with placeholders and a LIKE pattern.
+        [InlineData("""{ "ConditionType": "Advanced Conditions", "AdvancedConditions": "%PROPERTY_{PD.Quantity}% * %PROPERTY_{PD.UnitPrice}% >= 100 and %PROPERTY_0% LIKE 'Big*'" }""", "0=Big one;PD.Quantity=10;PD.UnitPrice=12", true, "0=Small one", false)]
+        // Regular expressions, matching and not matching.
+        [InlineData("""{ "ConditionType": "Match with RegExp", "Value": "%PROPERTY_{PD.Code}%", "RegExp": "^[A-Z]-\\d$" }""", "PD.Code=C-1", true, "PD.Code=xx", false)]
+        [InlineData("""{ "ConditionType": "Match with RegExp", "Value": "%PROPERTY_{PD.Code}%", "RegExp": "^[A-Z]-\\d$", "MatchRegExp": "Do not Match with RegExp" }""", "PD.Code=C-1", false, "PD.Code=xx", true)]
+        // A regular expression that does not compile fails the condition.
+        [InlineData("""{ "ConditionType": "Match with RegExp", "Value": "%PROPERTY_{PD.Code}%", "RegExp": "[", "MatchRegExp": "Do not Match with RegExp" }""", "PD.Code=C-1", false, "PD.Code=xx", false)]
+        public void AConditionDecidesWhetherItsRuleRuns(string condition, string created, bool onCreate, string edited, bool onEdit)
+        {
+            var vault = Start($$"""
+                [ { "Name": "Clear", "SetValueTo": "PD.Summary", "DataType": "Calculate Expression" },
+                  { "Name": "Hit", "SetValueTo": "PD.Summary", "DataType": "Calculate Expression", "Expression": "hit", "Condition": [ {{condition}} ] } ]
+                """);
+            var obj = Order(vault, "0=A;" + created);
+            Assert.Equal(onCreate ? "hit" : "", Text(vault, obj, "PD.Summary"));
+            Assert.Equal(onEdit ? "hit" : "", Text(vault, Edit(vault, obj, edited), "PD.Summary"));
+        }
+
+        [Theory]
+        [InlineData("File Added", "Propertyvalue Changed", true, false)]
+        [InlineData("Files Edited", "Propertyvalue Not Changed", false, true)]
+        public void AFileModifiedConditionLooksAtTheFilesOfTheVersion(string change, string changed, bool withFile, bool onEdit)
+        {
+            var vault = Start($$"""
+                [ { "Name": "Clear", "SetValueTo": "PD.Summary", "DataType": "Calculate Expression" },
+                  { "Name": "Hit", "SetValueTo": "PD.Summary", "DataType": "Calculate Expression", "Expression": "hit", "Condition": [ { "ConditionType": "File Modified", "FileChangeType": "{{change}}", "ValueChanged": "{{changed}}" } ] } ]
+                """);
+            var values = vault.Vault.ParseProperties(Props("0=A;PD.Quantity=1"));
+            var classValue = new PropertyValue { PropertyDef = 100 };
+            classValue.TypedValue.SetValue(MFDataType.MFDatatypeLookup, 11);
+            values.Add(-1, classValue);
+            var file = new ObjectFile { Title = "offer", Extension = "txt", FileGUID = Guid.NewGuid().ToString("B") };
+            var withFileObj = new ObjVerEx(vault.Vault, vault.Vault.CreateObject(101, values, new[] { file }));
+            var withoutFileObj = Order(vault, "0=B");
+
+            Assert.Equal(withFile ? "hit" : "", Text(vault, withFileObj, "PD.Summary"));
+            Assert.Equal(withFile ? "" : "hit", Text(vault, withoutFileObj, "PD.Summary"));
+            Assert.Equal(onEdit ? "hit" : "", Text(vault, Edit(vault, withFileObj, "PD.Quantity=2"), "PD.Summary"));
+        }
+        [Theory]
+        // Placeholders by ID and alias become typed parameters; the internal ID is the object's.
+        [InlineData("%PROPERTY_1001% * 2 + %PROPERTY_{PD.UnitPrice}%", "8.5")]
+        [InlineData("%INTERNALID% + 100", "101")]
+        // Through a single lookup to the customer, and through the multi-select to each customer.
+        [InlineData("%PROPERTY_{PD.Customer}.PROPERTY_{PD.Quantity}% + 1", "6")]
+        [InlineData("sum(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%) + listmax(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%)", "19")]
+        [InlineData("%PROPERTY_{PD.Customers}.FOREACH%%PROPERTY_{PD.Code}% + '/' + %NEXT%'end'", "C-1/F-2/end")]
+        // Inside a quoted literal a placeholder is text; an empty one is an empty text.
+        [InlineData("'%PROPERTY_{PD.Customer}.PROPERTY_{PD.Regions}%' + '|' + ifnull('%PROPERTY_{PD.Summary}%', 'none')", "North; East|none")]
+        // The lookup functions.
+        [InlineData("concat(lookupnames(%PROPERTY_{PD.Customers}%), ' ', lookupcount(%PROPERTY_{PD.Customers}%), ' ', lookupcontains(%PROPERTY_{PD.Customers}%, 2))", "Contoso, Fabrikam 2 True")]
+        [InlineData("lookupids(lookupexcept(lookupunion(%PROPERTY_{PD.Customers}%, 3), %PROPERTY_{PD.Customer}%))", "2, 3")]
+        // Text, regular expression and variable functions.
+        [InlineData("concat(toupper(substring(%PROPERTY_0%, 0, 3)), '-', padleft(tostring(%PROPERTY_{PD.Quantity}%), 4, '0'))", "ORD-0003")]
+        [InlineData("regexreplace(%PROPERTY_0%, '[aeiou]', '_') + regexmatchgroup('ab-12', '([a-z]+)-(\\d+)', 2)", "_rd_r _12")]
+        [InlineData("let('q', %PROPERTY_{PD.Quantity}% * 2, get('q') + 1) + switch(%PROPERTY_{PD.Quantity}%, '1', 10, '2', 20, 100)", "107")]
+        // Date functions.
+        [InlineData("concat(formatdate(dateadd(%PROPERTY_{PD.Start}%, 1, 'months'), 'yyyy-MM-dd'), ' ', weekday(%PROPERTY_{PD.Start}%), ' ', datediff(%PROPERTY_{PD.Start}%, %PROPERTY_{PD.End}%, 'day'))", "2026-02-05 1 74")]
+        // LIKE as an operator and as a function, with * and ? or with % and _.
+        [InlineData("iif(%PROPERTY_0% LIKE 'Or?er*', 'y', 'n') + iif(like(%PROPERTY_0%, 'or%a'), 'y', 'n') + iif(LIKE(%PROPERTY_0%, 'Order_'), 'y', 'n')", "yyn")]
+        public void TheExpressionLanguageReadsTheOrderAndTheObjectsItRefersTo(string expression, string expected)
+        {
+            var vault = Start($$"""
+                [ { "Name": "S", "SetValueTo": "PD.Notes", "DataType": "Calculate Expression", "EvaluateAsExpression": true, "Expression": {{JToken.FromObject(expression).ToString(Newtonsoft.Json.Formatting.None)}} } ]
+                """);
+            var order = Order(vault, "0=Order A;PD.Quantity=3;PD.UnitPrice=2.5;PD.Customer=1;PD.Customers=1,2;PD.Start=2026-01-05;PD.End=2026-03-20");
+            Assert.Equal(expected, Text(vault, order, "PD.Notes"));
+        }
+
+        [Theory]
+        [InlineData("PD.Region", "'South'", new[] { 2 })]
+        [InlineData("PD.Region", "lookupbyexternalid('R20')", new[] { 3 })]
+        [InlineData("PD.Region", "lookupbyname('North')", new[] { 1 })]
+        [InlineData("PD.Region", "'Nowhere'", new int[0])]
+        [InlineData("PD.Customers", "%PROPERTY_{PD.Customer}%", new[] { 2, 1 })]
+        [InlineData("PD.Customers", "lookupunion(%PROPERTY_{PD.Customer}%, 3)", new[] { 2, 1, 3 })]
+        public void AnExpressionForALookupNamesTheItemsToSet(string target, string expression, int[] expected)
+        {
+            var vault = Start($$"""
+                [ { "Name": "L", "SetValueTo": "{{target}}", "DataType": "Calculate Expression", "KeepPreviousContent": true, "Expression": {{JToken.FromObject(expression).ToString(Newtonsoft.Json.Formatting.None)}} } ]
+                """);
+            var order = Order(vault, "0=A;PD.Customer=1;PD.Customers=2;PD.Region=1");
+            Assert.Equal(expected, Items(vault, order, target));
+        }
+
+        [Theory]
+        [InlineData("""{ "ConditionType": "Advanced Conditions", "AdvancedConditions": "mainObject(%PROPERTY_{PD.Customer}%) = %INTERNALID% or %PROPERTY_{PD.Code}% LIKE 'A*'" }""", new[] { 1, 3 })]
+        [InlineData("""{ "ConditionType": "Comparing to Main Object", "FromMainObject": "mainObject(%PROPERTY_{PD.Quantity}%)", "ComparingOptions": "<", "FromRelatedObject": "%PROPERTY_{PD.Quantity}%" }""", new[] { 2 })]
+        [InlineData("""{ "ConditionType": "Compare Properties", "ComparePropertyX": "%PROPERTY_{PD.Regions}%", "ComparePropertyY": "%PROPERTY_{PD.Regions}%", "ComparePropertiesUseMainObject": true, "ComparePropertiesType": "Any Match" }""", new[] { 1, 2 })]
+        public void FilterConditionsCompareEachListedObjectWithTheOrder(string condition, int[] expected)
+        {
+            var vault = Start($$"""
+                [ { "Name": "Filter", "SetValueTo": "PD.Customers", "DataType": "Filter Lookup Values", "FilteringRules": { "Condition": [ {{condition}} ] } } ]
+                """);
+            // Contoso orders 5 in North and East, Fabrikam 7 in South, Acme 1 in East.
+            var order = Order(vault, "0=A;PD.Quantity=6;PD.Customer=1;PD.Customers=1,2,3;PD.Regions=1,2");
+            Assert.Equal(expected, Items(vault, order, "PD.Customers"));
+        }
+
+        [Theory]
+        [InlineData("BeforeCheckInChanges", "BeforeCheckInChangesFinalize")]
+        [InlineData("BeforeCheckInChangesFinalize", "BeforeCheckInChangesFinalize")]
+        public void AGroupOnBeforeCheckInChangesRunsAheadOfTheFinalizeGroups(string codeTiming, string summaryTiming)
+        {
+            // The summary group is listed first; it sees the code only when the code group runs ahead of it.
+            var vault = new TestVault(BuildVault());
+            vault.Configure(JObject.Parse($$"""
+                { "Classes": [
+                  { "Name": "Summary", "Class": "CL.SalesOrder", "EventHandlerForPropertyCalculation": "{{summaryTiming}}",
+                    "Properties": [ { "Name": "S", "SetValueTo": "PD.Summary", "DataType": "Calculate Expression", "Expression": "code %PROPERTY_{PD.Code}%" } ] },
+                  { "Name": "Code", "Class": "CL.SalesOrder", "EventHandlerForPropertyCalculation": "{{codeTiming}}",
+                    "Properties": [ { "Name": "C", "SetValueTo": "PD.Code", "DataType": "Calculate Expression", "Expression": "Q%PROPERTY_{PD.Quantity}%" } ] } ] }
+                """));
+            bool ahead = codeTiming == "BeforeCheckInChanges";
+            var order = Order(vault, "0=A;PD.Quantity=3");
+            Assert.Equal("Q3", Text(vault, order, "PD.Code"));
+            Assert.Equal(ahead ? "code Q3" : "code ", Text(vault, order, "PD.Summary"));
+            order = Edit(vault, order, "PD.Quantity=4");
+            Assert.Equal("Q4", Text(vault, order, "PD.Code"));
+            Assert.Equal(ahead ? "code Q4" : "code Q3", Text(vault, order, "PD.Summary"));
+        }
     }
 }
