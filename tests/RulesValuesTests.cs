@@ -470,5 +470,27 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal("Q4", Text(vault, order, "PD.Code"));
             Assert.Equal(ahead ? "code Q4" : "code Q3", Text(vault, order, "PD.Summary"));
         }
+        [Fact]
+        public void AGroupAppliesToItsClassOrToTheObjectsItsGroupConditionsFind()
+        {
+            var vault = new TestVault(BuildVault());
+            vault.Configure(JObject.Parse("""
+                { "Classes": [
+                  { "Name": "Returns", "Class": "CL.ReturnOrder", "Properties": [ { "Name": "T", "SetValueTo": "PD.Total", "DataType": "Calculate Expression", "Expression": "-%PROPERTY_{PD.Quantity}%" } ] },
+                  { "Name": "Bulk", "CustomGroup": true, "GroupConditions": [ { "Property": "PD.Quantity", "Condition": "GreaterThanOrEqual", "Value": 5 } ],
+                    "Properties": [ { "Name": "S", "SetValueTo": "PD.Summary", "DataType": "Calculate Expression", "Expression": "bulk" } ] } ] }
+                """));
+            var bulkReturn = vault.Create("OT.Order", "CL.ReturnOrder", Props("0=R;PD.Quantity=5"));
+            var smallReturn = vault.Create("OT.Order", "CL.ReturnOrder", Props("0=S;PD.Quantity=2"));
+            var bulkOrder = Order(vault, "0=O;PD.Quantity=9");
+
+            Assert.Equal(-5.0, Value(vault, bulkReturn, "PD.Total"));
+            Assert.Equal("bulk", Text(vault, bulkReturn, "PD.Summary"));
+            Assert.Equal(-2.0, Value(vault, smallReturn, "PD.Total"));
+            Assert.Equal("", Text(vault, smallReturn, "PD.Summary"));
+            Assert.Null(Value(vault, bulkOrder, "PD.Total"));
+            Assert.Equal("bulk", Text(vault, bulkOrder, "PD.Summary"));
+            Assert.Equal("", Text(vault, Edit(vault, bulkOrder, "PD.Quantity=4;PD.Summary="), "PD.Summary"));
+        }
     }
 }
