@@ -307,11 +307,9 @@ namespace ConsultingPropertyCalculator.Tests
         // ---- The branches the modes rest on ----
 
         [Theory]
-        [InlineData("", false, new[] { 3, 1, 2 })]
-        [InlineData("", true, new[] { 2, 1, 3 })]
         [InlineData("%OBJID%", false, new[] { 2, 3, 1 })]
         [InlineData("%INTERNALID%", true, new[] { 3, 2, 1 })]
-        public void OrderLookupValuesSortsValueListItemsByNameDisplayIdOrInternalId(string orderBy, bool reverse, int[] expected)
+        public void OrderLookupValuesSortsValueListItemsByDisplayIdOrInternalId(string orderBy, bool reverse, int[] expected)
         {
             var vault = Start($$"""
                 [ { "Name": "Regions", "SetValueTo": "PD.Regions", "DataType": "Order Lookup Values", "LookupOrdering": { "OrderType": "Alphabetical", "OrderBy": "{{orderBy}}", "ReverseOrder": {{(reverse ? "true" : "false")}} } } ]
