@@ -34,19 +34,19 @@ namespace ConsultingPropertyCalculator.Tests
             return Vault.FromJson(json);
         }
 
-        /// <summary>Starts the plug-in with one group of rules for sales orders; returns the findings of the save.</summary>
-        private static TestVault Start(string rules, out List<ValidationFinding> findings, string timing = "BeforeCheckInChangesFinalize")
+        /// <summary>Starts the plug-in with one group of rules for a class of orders; returns the findings of the save.</summary>
+        private static TestVault Start(string rules, out List<ValidationFinding> findings, string cls = "CL.SalesOrder")
         {
             var vault = new TestVault(BuildVault());
             findings = vault.Configure(JObject.Parse($$"""
-                { "Classes": [ { "Name": "Orders", "Class": "CL.SalesOrder", "EventHandlerForPropertyCalculation": "{{timing}}", "Properties": {{rules}} } ] }
+                { "Classes": [ { "Name": "Orders", "Class": "{{cls}}", "Properties": {{rules}} } ] }
                 """));
             return vault;
         }
 
-        private static TestVault Start(string rules)
+        private static TestVault Start(string rules, string cls = "CL.SalesOrder")
         {
-            var vault = Start(rules, out var findings);
+            var vault = Start(rules, out var findings, cls);
             Assert.DoesNotContain(findings, f => f.Type == ValidationFindingType.Error);
             return vault;
         }
@@ -166,17 +166,15 @@ namespace ConsultingPropertyCalculator.Tests
         [Fact]
         public void RemovePropertyTakesAPropertyOffObjectsWhoseClassDoesNotHaveIt()
         {
+            // Return orders do not have the summary in their class.
             var vault = Start("""
-                [ { "Name": "Drop", "SetValueTo": "PD.Regions", "DataType": "Remove Property", "Condition": [ { "ConditionType": "Basic Conditions", "BasicConditions": [ { "Property": "PD.Quantity", "Condition": "GreaterThan", "Value": 5 } ] } ] } ]
-                """, out var findings);
-            // Regions belongs to the sales order class, so the rule is reported.
-            Assert.Contains(findings, f => f.Type == ValidationFindingType.Error && f.Description.Contains("cannot be removed from the class Sales order"));
-
-            var small = Order(vault, "0=A;PD.Quantity=1;PD.Regions=1,2");
-            var big = Order(vault, "0=B;PD.Quantity=9;PD.Regions=1,2");
-            Assert.Equal(new[] { 1, 2 }, Items(vault, small, "PD.Regions"));
-            Assert.Null(Prop(vault, big, "PD.Regions"));
-            Assert.Null(Prop(vault, Edit(vault, small, "PD.Quantity=6"), "PD.Regions"));
+                [ { "Name": "Drop", "SetValueTo": "PD.Summary", "DataType": "Remove Property", "Condition": [ { "ConditionType": "Basic Conditions", "BasicConditions": [ { "Property": "PD.Quantity", "Condition": "GreaterThan", "Value": 5 } ] } ] } ]
+                """, "CL.ReturnOrder");
+            var small = vault.Create("OT.Order", "CL.ReturnOrder", Props("0=A;PD.Quantity=1;PD.Summary=keep"));
+            var big = vault.Create("OT.Order", "CL.ReturnOrder", Props("0=B;PD.Quantity=9;PD.Summary=drop"));
+            Assert.Equal("keep", Text(vault, small, "PD.Summary"));
+            Assert.Null(Prop(vault, big, "PD.Summary"));
+            Assert.Null(Prop(vault, Edit(vault, small, "PD.Quantity=6"), "PD.Summary"));
         }
 
         [Fact]
@@ -319,6 +317,7 @@ namespace ConsultingPropertyCalculator.Tests
         [Theory]
         [InlineData("""{ "SetValueTo": "PD.Total", "DataType": "Calculate Expression", "Expression": "1", "KeepPreviousContent": true }""", ValidationFindingType.Warning, "only affects with multiselect lookup and multiline text")]
         [InlineData("""{ "SetValueTo": "PD.Regions", "DataType": "Set Static Values" }""", ValidationFindingType.Error, "Fill values for StaticLookupValue")]
+        [InlineData("""{ "SetValueTo": "PD.Regions", "DataType": "Remove Property" }""", ValidationFindingType.Error, "cannot be removed from the class Sales order")]
         [InlineData("""{ "SetValueTo": "PD.Summary", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.Start", "SetTimezone": true, "TextTimezone": "Nowhere Standard Time" } }""", ValidationFindingType.Error, "Invalid timezone 'Nowhere Standard Time'")]
         [InlineData("""{ "SetValueTo": "PD.End", "DataType": "Count Date Or Time", "CountDate": { "BaseDateOrTime": "PD.Code" } }""", ValidationFindingType.Error, "BaseDateOrTime should be either time or date type property")]
         [InlineData("""{ "SetValueTo": "PD.End", "DataType": "Count Date Or Time", "CountDate": { "BaseDateOrTime": "PD.Start", "DatesAndTimes": [ { "DataType": "From Metadata", "Property": "PD.UnitPrice" } ] } }""", ValidationFindingType.Error, "Selected Property should be integer type")]
