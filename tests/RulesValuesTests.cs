@@ -328,6 +328,8 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("""{ "SetValueTo": "PD.Notes", "DataType": "Values From MSLU", "ValuesFromMSLU": { "MultiselectLookup": "PD.Regions" } }""", ValidationFindingType.Error, "needs to link to objects and not to value list items")]
         [InlineData("""{ "SetValueTo": "PD.Notes", "DataType": "Values From MSLU", "ValuesFromMSLU": { "MultiselectLookup": "PD.Code" } }""", ValidationFindingType.Error, "is not multiselect lookup type")]
         [InlineData("""{ "DataType": "Grouping Level", "Properties": [ { "Name": "Inner", "SetValueTo": "PD.Urgent", "DataType": "Period Length", "PeriodLength": { "StartDate": "PD.Start", "EndDate": "PD.End" } } ] }""", ValidationFindingType.Error, "Period Length can be saved only for integer type properties")]
+        [InlineData("""{ "SetValueTo": "PD.Code", "DataType": "Calculate Expression", "Condition": [ { "ConditionType": "Changed Propertyvalues" } ] }""", ValidationFindingType.Warning, "Propertyvalues should be selected")]
+        [InlineData("""{ "SetValueTo": "PD.Code", "DataType": "Calculate Expression", "Condition": [ { "ConditionType": "Comparing to Main Object", "FromMainObject": "1", "FromRelatedObject": "1" } ] }""", ValidationFindingType.Warning, "only be used when there is related object")]
         public void SavingARuleOfTheWrongDataTypeReportsIt(string rule, ValidationFindingType type, string message)
         {
             Start("[" + rule + "]", out var findings);
