@@ -838,7 +838,7 @@ namespace ConsultingPropertyCalculator
             if (keysToRemove.Count > 0)
             {
                 vault.NamedValueStorageOperations.RemoveNamedValues(
-                    MFNamedValueType.MFSystemAdminConfiguration,
+                    MFNamedValueType.MFBackOfficeValue,
                     "MFiles.ConsultingPropertyCalculator.DeadLetter",
                     keysToRemove);
             }

@@ -126,6 +126,9 @@ namespace MFiles.VAF.Extensions
         internal readonly Dictionary<(string, string), Func<TimeSpan?>> Recurring = new Dictionary<(string, string), Func<TimeSpan?>>();
         private long nextId;
 
+        /// <summary>The user ID that versions made by the server carry (a negative ID, no real user).</summary>
+        internal const int ServerUserID = -1;
+
         internal TaskManagerEx(object application)
         {
             this.application = application;
@@ -179,6 +182,9 @@ namespace MFiles.VAF.Extensions
                 task.State = MFTaskState.MFTaskStateInProgress;
                 var method = processors[(task.QueueID, task.TaskType)];
                 var directiveType = method.GetParameters()[0].ParameterType.GetGenericArguments()[0];
+                // A task runs in the server's own session: what it saves is made by the server.
+                int actingUser = vault.ActingUserID;
+                vault.ActingUserID = ServerUserID;
                 try
                 {
                     var directive = JsonConvert.DeserializeObject(task.DirectiveJson, directiveType);
@@ -191,6 +197,7 @@ namespace MFiles.VAF.Extensions
                     task.State = MFTaskState.MFTaskStateFailed;
                     task.Details = ex.InnerException?.Message ?? ex.Message;
                 }
+                finally { vault.ActingUserID = actingUser; }
                 outcomes.Add(new TaskOutcome { QueueId = task.QueueID, TaskType = task.TaskType, State = task.State, Details = task.Details });
                 if (Recurring.TryGetValue((task.QueueID, task.TaskType), out var interval) && interval() is TimeSpan every)
                     ScheduleRecurring(vault, task.QueueID, task.TaskType, Now() + every);
