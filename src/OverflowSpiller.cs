@@ -91,9 +91,8 @@ namespace ConsultingPropertyCalculator
             if (budget <= 0)
             {
                 candidates.Sort((a, b) => a.ActivationTime.CompareTo(b.ActivationTime));
-                // The whole sorted candidate list counts as excess, not just the part above the
-                // cap.
-                var excess = candidates.GetRange(0, candidates.Count);
+                // Only the oldest part above the cap counts as excess.
+                var excess = candidates.GetRange(0, candidates.Count - HotQueueCap);
                 if (behavior == OverflowFullBehavior.DropExcessUpdates)
                     return DropExcess(excess, used);
 
@@ -121,7 +120,7 @@ namespace ConsultingPropertyCalculator
             bool cappedByCapacity = hotTotal > overflowCapacity;
 
             candidates.Sort((a, b) => a.ActivationTime.CompareTo(b.ActivationTime));
-            var batch = candidates.GetRange(0, candidates.Count);
+            var batch = candidates.GetRange(0, candidates.Count - HotQueueCap);
 
             var fresh_ents = new List<OverflowEntry>();
             var fresh_ids = new List<string>();

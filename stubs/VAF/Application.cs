@@ -283,7 +283,19 @@ namespace MFiles.VAF.Extensions
             LoadConfiguration(context.Vault, configuration);
         }
 
-        public virtual IEnumerable<CustomDomainCommand> GetCommands(IConfigurationRequestContext context) => Enumerable.Empty<CustomDomainCommand>();
+        public virtual IEnumerable<CustomDomainCommand> GetCommands(IConfigurationRequestContext context) => RunNowCommands();
+
+        /// <summary>A "Run now" command (ID __RunNow_TASKTYPE) for each task processor shown on the dashboard with ShowRunCommand: it queues the task at once.</summary>
+        private IEnumerable<CustomDomainCommand> RunNowCommands() =>
+            GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Where(m => m.GetCustomAttribute<Dashboards.ShowOnDashboardAttribute>()?.ShowRunCommand == true)
+                .SelectMany(m => m.GetCustomAttributes<TaskProcessorAttribute>())
+                .Select(p => new CustomDomainCommand
+                {
+                    ID = "__RunNow_" + p.TaskType,
+                    DisplayName = "Run now",
+                    Execute = (context, clientOps) => TaskManager.AddTask(context.Vault, p.QueueId, p.TaskType, new TaskDirective())
+                }).ToList();
 
         /// <summary>A table of the application's background operations and their queues.</summary>
         public virtual string GetDashboardContent(IConfigurationRequestContext context)
