@@ -20,6 +20,13 @@ namespace ConsultingPropertyCalculator.Tests
 
         public TestVault() => App.StartOperations(Vault);
 
+        /// <summary>Another vault (for example from Vault.FromJson) with the plug-in started in it.</summary>
+        public TestVault(Vault vault)
+        {
+            Vault = vault;
+            App.StartOperations(Vault);
+        }
+
         public EventHandlerRequestContext Context(params string[] inputs) =>
             new EventHandlerRequestContext(Vault, 1, SecurityAttribute.UserLevel.SysAdmin, inputs);
 
