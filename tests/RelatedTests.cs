@@ -412,6 +412,23 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(fresh + retried + 1, Waiting(v).Min(w => w.Directive.ObjectID));
         }
 
+        [Theory]
+        // trigger mode of three tasks for one object, queued one minute apart; the one kept
+        [InlineData(false, true, true, 1)]
+        [InlineData(false, false, false, 0)]
+        [InlineData(true, false, true, 0)]
+        public void TheCleanupKeepsOneTaskPerObjectPreferringTriggerModeThenTheEarliest(bool first, bool second, bool third, int kept)
+        {
+            var v = NewVault();
+            var modes = new[] { first, second, third };
+            for (int i = 0; i < modes.Length; i++)
+                v.App.TaskManager.AddTask(v.Vault, Queue, VaultApplication.UpdateRelatedObjectNow,
+                    new UpdateObjectTaskDirective(new ObjID { Type = 102, ID = 1 }, null, modes[i]), DateTime.UtcNow.AddMinutes(10 + i));
+            var survivor = Waiting(v)[kept].Task.TaskID;
+            Assert.EndsWith("Cancelled 2 duplicate update task(s).", RunTasks(v, max: 3).Last());
+            Assert.Equal(survivor, Waiting(v).Single().Task.TaskID);
+        }
+
         [Fact]
         public void ADrainPassStopsAtItsBoundAndReschedulesACheckedOutObject()
         {
