@@ -7,7 +7,7 @@
 //   "propertyDefs": [{ "id", "name", "alias", "guid", "dataType": "Text|MultiLineText|Integer|Integer64|Floating|Date|Time|Timestamp|Boolean|Lookup|MultiSelectLookup", "valueList" }],
 //   "workflows": [{ "id", "name", "alias", "states": [{ "id", "name", "alias" }] }],
 //   "classes": [{ "id", "name", "alias", "objectType", "workflow", "properties": [ID, or { "id", "required" }] }],
-//   "objects": [{ "type", "id", "class", "properties": { "ID or alias": value }, "files": [{ "title", "extension", "content" }] }]
+//   "objects": [{ "type", "id", "guid", "class", "properties": { "ID or alias": value }, "files": [{ "title", "extension", "content" }] }]
 // }
 // Built-in property definitions, the class, user, workflow and state lists are added by the loader.
 using System;
@@ -96,6 +96,7 @@ namespace MFilesAPI
                 }).ToList();
                 var stored = vault.AddObject(type, (int?)o["id"] ?? vault.NextObjectID(type), properties, files, DateTime.UtcNow);
                 stored.Latest.CheckedOut = false;
+                if (o["guid"] != null) stored.Guid = (string)o["guid"];
             }
             int fileId = 0;
             foreach (var file in vault.Objects.Values.SelectMany(x => x.Versions).SelectMany(v => v.Files)) file.ID = ++fileId;

@@ -122,8 +122,14 @@ namespace MFiles.VAF.Extensions
 
         public TConfig Parse(string text) => string.IsNullOrWhiteSpace(text) ? new TConfig() : JsonConvert.DeserializeObject<TConfig>(text) ?? new TConfig();
 
-        /// <summary>The configuration an administrator submitted (the stand-in holds no secrets to redact).</summary>
-        public TConfig SaveRedactedText(IConfigurationRequestContext context, string text) => Parse(text);
+        /// <summary>The configuration an administrator submitted, its identifiers resolved (the stand-in holds no secrets to redact).</summary>
+        public TConfig SaveRedactedText(IConfigurationRequestContext context, string text) => Resolved(context.Vault, Parse(text));
+
+        private static TConfig Resolved(Vault vault, TConfig config)
+        {
+            new MetadataStructureValidator().ValidateItem(vault, "", config, new ValidationResultForValidation(), null, 32);
+            return config;
+        }
     }
 
     /// <summary>Walks a configuration: resolves each metadata identifier by its member's attribute and reports what is missing.</summary>
