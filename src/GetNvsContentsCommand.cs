@@ -60,9 +60,10 @@ namespace ConsultingPropertyCalculator
                     // is listed.
                     result.Namespace = request?.Namespace ?? "MFiles.ConsultingPropertyCalculator.RuleExecution";
 
-                    // Map the requested type string onto the SDK enum. Unknown / missing values fall
-                    // back to the default scope so behaviour stays deterministic.
-                    MFNamedValueType type = ParseNvsType(request?.Type);
+                    // Map the requested type string onto the SDK enum. With neither namespace nor type,
+                    // the rule execution namespace is read with the type RuleExecutionManager writes it
+                    // with; otherwise unknown / missing values fall back to the default scope.
+                    MFNamedValueType type = request?.Namespace == null && string.IsNullOrWhiteSpace(request?.Type) ? MFNamedValueType.MFConfigurationValues : ParseNvsType(request?.Type);
 
                     // The type chooses the storage scope, so the same namespace name can hold
                     // different contents under each type.
