@@ -246,6 +246,26 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Contains("STATUS: OK", vault.Doc(2).VersionComment);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheDashboardWarnsWhenNoLoggingTargetIsActive(bool active)
+        {
+            var previous = NLog.LogManager.Configuration;
+            try
+            {
+                var logging = new NLog.Config.LoggingConfiguration();
+                logging.AddTarget(active ? new NLog.Targets.MemoryTarget("memory") : new NLog.Targets.NullTarget("BlackHole"));
+                NLog.LogManager.Configuration = logging;
+                var vault = new AdminVault();
+                Assert.Equal(!active, vault.App.GetDashboardContent(vault.Context()).Contains("Logging is not enabled"));
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = previous;
+            }
+        }
+
         [Fact]
         public void TheDashboardRendersEverySectionFromLiveDataAndRefreshes()
         {
