@@ -25,6 +25,7 @@ namespace ConsultingPropertyCalculator.Tests
     {
         private const string HistoryGuid = "{11111111-1111-1111-1111-111111111111}";
         private const string StatusGuid = "{22222222-2222-2222-2222-222222222222}";
+        private const string OtherHistoryGuid = "{33333333-3333-3333-3333-333333333333}";
 
         /// <summary>The sample vault with a configuration-history document and a status object.</summary>
         private sealed class AdminVault
@@ -39,6 +40,7 @@ namespace ConsultingPropertyCalculator.Tests
                 ((JArray)json["propertyDefs"]).Add(JObject.FromObject(new { id = 1102, name = "Has errors", alias = "PD.HasErrors", dataType = "Boolean" }));
                 ((JArray)json["classes"]).Add(JObject.FromObject(new { id = 1, name = "Admin document", alias = "CL.AdminDoc", objectType = 0, properties = new[] { 1101, 1102 } }));
                 ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 1, guid = HistoryGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Config history" }, files = new[] { new { title = "conf", extension = "txt", content = "-" } } }));
+                ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 3, guid = OtherHistoryGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Other history" }, files = new[] { new { title = "conf", extension = "txt", content = "-" } } }));
                 ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 2, guid = StatusGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Status" } }));
                 Vault = Vault.FromJson(json);
                 App.StartOperations(Vault);
@@ -183,16 +185,27 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(vault.Saved, content);
         }
 
-        [Theory]
-        [InlineData("{6B1A4C11-0D3E-4F4B-9C36-2E7C1A9B8D01}", 2)]
-        [InlineData("{00000000-0000-0000-0000-000000000001}", 1)]
-        public void VaultSpecificHistoryWritesOnlyTheEntriesOfThisVault(string vaultGuid, int expectedVersion)
+        [Fact]
+        public void VaultSpecificHistoryWritesOnlyTheEntriesOfThisVault()
         {
             var vault = new AdminVault();
-            vault.Configure(new { Settings = new { ConfHistory = new { Activated = true, UseVaultSpesificSettings = true, ObjGUIDsbyVault = new[] { new { VaultGuid = vaultGuid, ObjGUID = HistoryGuid } } } } });
-            vault.WaitForVersion(1, expectedVersion);
-            Thread.Sleep(100);
-            Assert.Equal(expectedVersion, vault.Doc(1).Version);
+            vault.Configure(new
+            {
+                Settings = new
+                {
+                    ConfHistory = new
+                    {
+                        Activated = true, UseVaultSpesificSettings = true,
+                        ObjGUIDsbyVault = new[]
+                        {
+                            new { VaultGuid = "{00000000-0000-0000-0000-000000000001}", ObjGUID = HistoryGuid },
+                            new { VaultGuid = "{6B1A4C11-0D3E-4F4B-9C36-2E7C1A9B8D01}", ObjGUID = OtherHistoryGuid }
+                        }
+                    }
+                }
+            });
+            Assert.Equal(2, vault.WaitForVersion(3, 2).Version);
+            Assert.Equal(1, vault.Doc(1).Version);
         }
 
         [Fact]
