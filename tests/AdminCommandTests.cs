@@ -190,10 +190,14 @@ namespace ConsultingPropertyCalculator.Tests
                         },
                         ObjectsToUpdate = new[] { new { Name = "r", RelatedObject = new { ReferenceType = "Direct", ReferenceProperty = "PD.Customer" }, Condition = new[] { new { ConditionType = "ComparingToMainObject", FromMainObject = "[Total]", ComparingOptions = "<>", FromRelatedObject = "[Total]" } } } }
                     }
-                }
+                },
+                Logging = new { Enabled = true, MinimumLogLevel = "Warn" }
             });
 
-            Assert.StartsWith("Upgrade complete! Converted 2 expression(s) to NCalc 5.x syntax. Migrated 1 related object rule(s) to update delay.", Run(vault, "__ConvertLikeSyntax").Messages.Single());
+            var ops = Run(vault, "__ConvertLikeSyntax");
+            Assert.StartsWith("Upgrade complete! Converted 2 expression(s) to NCalc 5.x syntax. Migrated 1 related object rule(s) to update delay.", ops.Messages.Single());
+            Assert.Equal("Warn", (string)JObject.Parse(vault.App.ConfManager.LoadText(vault.Vault))["Logging"]["MinimumLogLevel"]);
+            Assert.Equal("Warn", (string)JObject.Parse(ops.LoadedConfiguration)["Logging"]["MinimumLogLevel"]);
             var group = vault.App.CurrentConfiguration.Classes.Single();
             Assert.Equal("if(1 != 2 and true, 1, 0)", group.Properties[0].Expression);
             Assert.Equal("'x' AND 'y'", group.Properties[1].Expression);
