@@ -53,17 +53,16 @@ namespace ConsultingPropertyCalculator
         private string GetUpdatedName(ObjVerEx obj, string oldName)
         {
             string r = oldName;
-            // The check is done against the raw configured text, but the added text has
-            // placeholders expanded. A prefix with placeholders never matches a title that is
-            // already prefixed, so it gets added again on every run.
+            // The check is done against the expanded text, so a prefix with placeholders is added
+            // again only when its value has changed.
             if (!string.IsNullOrEmpty(operationConfig.Prefix))
             {
-                if (!r.StartsWith(operationConfig.Prefix) || operationConfig.AlwaysAddPrefixAndPostfix)
+                if (!r.StartsWith(obj.ExpandPlaceholderText(operationConfig.Prefix, true)) || operationConfig.AlwaysAddPrefixAndPostfix)
                     r = obj.ExpandPlaceholderText(operationConfig.Prefix, true) + r;
             }
             if (!string.IsNullOrEmpty(operationConfig.Postfix))
             {
-                if (!r.EndsWith(operationConfig.Postfix) || operationConfig.AlwaysAddPrefixAndPostfix)
+                if (!r.EndsWith(obj.ExpandPlaceholderText(operationConfig.Postfix, true)) || operationConfig.AlwaysAddPrefixAndPostfix)
                     r = r + obj.ExpandPlaceholderText(operationConfig.Postfix, true);
             }
 

@@ -75,6 +75,10 @@ namespace MFilesAPI
         /// <summary>The user on whose behalf actions are taken.</summary>
         public int ActingUserID { get; set; }
 
+        /// <summary>The user ID events carry while the application itself acts (in an event handler or a task): the server's, below zero.</summary>
+        public const int ServerUserID = -1;
+        internal int ApplicationActing;
+
         public string Name { get; }
         public SessionInfo SessionInfo { get; }
         public VaultObjectOperations ObjectOperations { get; }
@@ -237,11 +241,13 @@ namespace MFilesAPI
             if (!handlers.TryGetValue(type, out var list)) return;
             var args = new VaultEventArgs
             {
-                EventType = type, ObjVer = objVer?.Clone(), ValueListItem = item, CurrentUserID = ActingUserID,
+                EventType = type, ObjVer = objVer?.Clone(), ValueListItem = item, CurrentUserID = ApplicationActing > 0 ? ServerUserID : ActingUserID,
                 TransactionID = transactions.Count > 0 ? transactions.Peek() : ++transactionCounter,
                 MasterTransactionID = transactions.Count > 0 ? transactions.Last() : transactionCounter
             };
-            foreach (var handler in list.ToList()) handler(args);
+            ApplicationActing++;
+            try { foreach (var handler in list.ToList()) handler(args); }
+            finally { ApplicationActing--; }
         }
 
         /// <summary>Runs an action in a transaction of its own; when it throws, the undo runs and the exception goes on to the caller.</summary>

@@ -183,7 +183,9 @@ namespace MFiles.VAF.Extensions
                 {
                     var directive = JsonConvert.DeserializeObject(task.DirectiveJson, directiveType);
                     var job = Activator.CreateInstance(typeof(TaskProcessingJob<>).MakeGenericType(directiveType), vault, task, directive);
-                    method.Invoke(application, new[] { job });
+                    vault.ApplicationActing++;
+                    try { method.Invoke(application, new[] { job }); }
+                    finally { vault.ApplicationActing--; }
                     task.State = MFTaskState.MFTaskStateCompleted;
                 }
                 catch (TargetInvocationException ex)

@@ -78,7 +78,7 @@ namespace MFiles.VAF.Placeholders
         private static List<(object Value, string Text)> Resolve(ObjVerEx obj, string path)
         {
             var current = new List<ObjVerEx> { obj };
-            var segments = path.Split('.');
+            var segments = Regex.Split(path, @"\.(?![^{}]*\})"); // a dot inside {alias} is part of the alias
             for (int i = 0; i < segments.Length; i++)
             {
                 bool last = i == segments.Length - 1;
