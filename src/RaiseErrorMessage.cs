@@ -126,7 +126,8 @@ namespace ConsultingPropertyCalculator
                 
             else if ((env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize
                 || env.EventType == MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize
-                || env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckInChanges)
+                || env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckInChanges
+                || env.EventType == MFEventHandlerType.MFEventHandlerAfterCheckInChanges)
                 && !error.BlockModification)
             {
                 return "";
