@@ -20,6 +20,13 @@ namespace ConsultingPropertyCalculator.Tests
 
         public TestVault() => App.StartOperations(Vault);
 
+        /// <summary>The plug-in started in a vault of the test's own.</summary>
+        public TestVault(Vault vault)
+        {
+            Vault = vault;
+            App.StartOperations(Vault);
+        }
+
         public EventHandlerRequestContext Context(params string[] inputs) =>
             new EventHandlerRequestContext(Vault, 1, SecurityAttribute.UserLevel.SysAdmin, inputs);
 
