@@ -76,6 +76,19 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(new[] { 1, 2 }, Items(order, RelatedCustomers));
         }
 
+        [Theory]
+        [InlineData(false, new[] { 3 })]
+        [InlineData(true, new[] { 2, 3 })]
+        public void SearchObjectsFindsDeletedObjectsOnlyWhenAskedAndPinsTheVersion(bool includeDeleted, int[] expected)
+        {
+            var vault = Start(Group($@"[{{Name:'Find',SetValueTo:'PD.RelatedCustomers',DataType:'Search Objects',SearchObjects:{{IncludeDeletedObjects:{includeDeleted.ToString().ToLowerInvariant()},
+                AddVersionSpecificReference:true,AdditionalConditions:[{{Property:'PD.Regions',Condition:'Equal',Value:[2]}}]}}}}]"));
+            vault.Vault.DeleteObject(new ObjID { Type = Customer, ID = 2 });
+            var order = vault.Create("OT.Order", "CL.SalesOrder", new Dictionary<string, object> { ["0"] = "O1" });
+            Assert.Equal(expected, Items(order, RelatedCustomers));
+            Assert.All(order.GetLookups(RelatedCustomers), l => Assert.Equal(1, l.Version));
+        }
+
         [Fact]
         public void SearchValuelistItemsFindsItemsByNameAndCreatesTheMissingOnes()
         {

@@ -10,13 +10,12 @@ namespace MFilesAPI
     internal static class Search
     {
         /// <summary>The latest versions of the objects that meet every condition, by type and ID.
-        /// Deleted objects are left out unless a condition asks about deletion.</summary>
+        /// Deleted objects are found too unless a condition on deletion leaves them out.</summary>
         public static List<(StoredObject Object, StoredVersion Version)> Find(Vault vault, IEnumerable<SearchCondition> conditions, int maxResults)
         {
             var list = conditions.ToList();
-            bool deletedAsked = list.Any(c => c.Expression.Type == MFExpressionType.MFExpressionTypeDataStatusValue && c.Expression.DataStatusValueType == MFStatusType.MFStatusTypeDeleted);
             var hits = vault.Objects.Values
-                .Where(o => (deletedAsked || !o.Deleted) && list.All(c => Matches(c, o, o.Latest.Properties)))
+                .Where(o => list.All(c => Matches(c, o, o.Latest.Properties)))
                 .OrderBy(o => o.Type).ThenBy(o => o.ID)
                 .Select(o => (o, o.Latest));
             return (maxResults > 0 ? hits.Take(maxResults) : hits).ToList();
