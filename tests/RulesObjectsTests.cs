@@ -14,7 +14,7 @@ namespace ConsultingPropertyCalculator.Tests
     public class RulesObjectsTests
     {
         private const int Order = 101, Customer = 102, Task = 103;
-        private const int Quantity = 1001, Total = 1003, Urgent = 1005, CustomerProp = 1006, Regions = 1007, Notes = 1008;
+        private const int Total = 1003, Regions = 1007, Notes = 1008;
         private const int RelatedCustomers = 1010, EmailSent = 1011, Tasks = 1012, OrderProp = 1013;
 
         /// <summary>The sample vault with e-mail addresses, files, one more customer and order, and one more value list.</summary>
