@@ -32,19 +32,25 @@ namespace MFilesAPI
         /// <summary>The object's versions, newest first.</summary>
         public ObjectVersions GetHistory(ObjID objID)
         {
-            var o = Vault.Find(objID.Type, objID.ID);
-            var history = new ObjectVersions();
-            foreach (var v in Enumerable.Reverse(o.Versions)) history.Add(-1, Vault.InfoOf(o, v));
-            return history;
+            lock (Vault.Sync)
+            {
+                var o = Vault.Find(objID.Type, objID.ID);
+                var history = new ObjectVersions();
+                foreach (var v in Enumerable.Reverse(o.Versions)) history.Add(-1, Vault.InfoOf(o, v));
+                return history;
+            }
         }
 
         public string GetObjectGUID(ObjID objID) => Vault.Find(objID.Type, objID.ID).Guid;
 
         public ObjID GetObjIDByGUID(string guid)
         {
-            var o = Vault.Objects.Values.FirstOrDefault(x => string.Equals(x.Guid.Trim('{', '}'), (guid ?? "").Trim().Trim('{', '}'), StringComparison.OrdinalIgnoreCase))
-                ?? throw Vault.NotFound($"object {guid}");
-            return new ObjID { Type = o.Type, ID = o.ID };
+            lock (Vault.Sync)
+            {
+                var o = Vault.Objects.Values.FirstOrDefault(x => string.Equals(x.Guid.Trim('{', '}'), (guid ?? "").Trim().Trim('{', '}'), StringComparison.OrdinalIgnoreCase))
+                    ?? throw Vault.NotFound($"object {guid}");
+                return new ObjID { Type = o.Type, ID = o.ID };
+            }
         }
 
         /// <summary>Creates and checks in an object; the creation and check-in events run.</summary>
@@ -80,48 +86,65 @@ namespace MFilesAPI
 
         public ObjectFiles GetFiles(ObjVer objVer)
         {
-            var files = new ObjectFiles();
-            foreach (var f in Vault.FindVersion(objVer).Files) files.Add(-1, f.Clone());
-            return files;
+            lock (Vault.Sync)
+            {
+                var files = new ObjectFiles();
+                foreach (var f in Vault.FindVersion(objVer).Files) files.Add(-1, f.Clone());
+                return files;
+            }
         }
 
         public ObjectFiles GetFilesForModificationInEventHandler(ObjVer objVer) => GetFiles(objVer);
 
         public void RenameFile(ObjVer objVer, FileVer fileVer, string title, string extension, bool changeOriginalName)
         {
-            var file = Writable(objVer).Files.FirstOrDefault(f => f.ID == fileVer.ID) ?? throw Vault.NotFound($"file {fileVer.ID}");
-            file.Title = title;
-            file.Extension = extension;
-            file.Version++;
-            file.ChangeTimeUtc = DateTime.UtcNow;
+            lock (Vault.Sync)
+            {
+                var file = Writable(objVer).Files.FirstOrDefault(f => f.ID == fileVer.ID) ?? throw Vault.NotFound($"file {fileVer.ID}");
+                file.Title = title;
+                file.Extension = extension;
+                file.Version++;
+                file.ChangeTimeUtc = DateTime.UtcNow;
+            }
         }
 
-        public void RemoveFile(ObjVer objVer, FileVer fileVer) => Writable(objVer).Files.RemoveAll(f => f.ID == fileVer.ID);
+        public void RemoveFile(ObjVer objVer, FileVer fileVer)
+        {
+            lock (Vault.Sync) Writable(objVer).Files.RemoveAll(f => f.ID == fileVer.ID);
+        }
 
         public ObjectFile AddFile(ObjVer objVer, string title, string extension, Stream content)
         {
-            var v = Writable(objVer);
-            var bytes = new MemoryStream();
-            content.CopyTo(bytes);
-            int id = Vault.Objects.Values.SelectMany(o => o.Versions).SelectMany(x => x.Files).Select(f => f.ID).DefaultIfEmpty(0).Max() + 1;
-            var file = new ObjectFile { ID = id, Version = 1, Title = title, Extension = extension, Content = bytes.ToArray(), FileGUID = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ChangeTimeUtc = DateTime.UtcNow };
-            v.Files.Add(file);
-            return file;
+            lock (Vault.Sync)
+            {
+                var v = Writable(objVer);
+                var bytes = new MemoryStream();
+                content.CopyTo(bytes);
+                int id = Vault.Objects.Values.SelectMany(o => o.Versions).SelectMany(x => x.Files).Select(f => f.ID).DefaultIfEmpty(0).Max() + 1;
+                var file = new ObjectFile { ID = id, Version = 1, Title = title, Extension = extension, Content = bytes.ToArray(), FileGUID = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ChangeTimeUtc = DateTime.UtcNow };
+                v.Files.Add(file);
+                return file;
+            }
         }
 
         public void UploadFileContent(ObjVer objVer, FileVer fileVer, Stream content)
         {
-            var file = Writable(objVer).Files.FirstOrDefault(f => f.ID == fileVer.ID) ?? throw Vault.NotFound($"file {fileVer.ID}");
-            var bytes = new MemoryStream();
-            content.CopyTo(bytes);
-            file.Content = bytes.ToArray();
-            file.Version++;
-            file.ChangeTimeUtc = DateTime.UtcNow;
+            lock (Vault.Sync)
+            {
+                var file = Writable(objVer).Files.FirstOrDefault(f => f.ID == fileVer.ID) ?? throw Vault.NotFound($"file {fileVer.ID}");
+                var bytes = new MemoryStream();
+                content.CopyTo(bytes);
+                file.Content = bytes.ToArray();
+                file.Version++;
+                file.ChangeTimeUtc = DateTime.UtcNow;
+            }
         }
 
-        public byte[] GetFileContent(FileVer fileVer) =>
-            Vault.Objects.Values.SelectMany(o => o.Versions).SelectMany(v => v.Files).LastOrDefault(f => f.ID == fileVer.ID)?.Content
+        public byte[] GetFileContent(FileVer fileVer)
+        {
+            lock (Vault.Sync) return Vault.Objects.Values.SelectMany(o => o.Versions).SelectMany(v => v.Files).LastOrDefault(f => f.ID == fileVer.ID)?.Content
             ?? throw Vault.NotFound($"file {fileVer.ID}");
+        }
     }
 
     public class VaultClassOperations : VaultPart
@@ -182,10 +205,13 @@ namespace MFilesAPI
 
         public ValueListItemSearchResults SearchForValueListItemsEx(int valueList, SearchConditions conditions)
         {
-            var results = new ValueListItemSearchResults();
-            foreach (var item in Vault.ItemsOf(valueList).Where(i => !i.Deleted && conditions.All(c => Search.MatchesItem(c, i))))
-                results.Add(-1, item);
-            return results;
+            lock (Vault.Sync)
+            {
+                var results = new ValueListItemSearchResults();
+                foreach (var item in Vault.ItemsOf(valueList).Where(i => !i.Deleted && conditions.All(c => Search.MatchesItem(c, i))))
+                    results.Add(-1, item);
+                return results;
+            }
         }
     }
 
@@ -234,34 +260,46 @@ namespace MFilesAPI
 
         public NamedValues GetNamedValues(MFNamedValueType type, string ns)
         {
-            var values = new NamedValues();
-            foreach (var kv in Space(type, ns)) values[kv.Key] = kv.Value;
-            return values;
+            lock (Vault.Sync)
+            {
+                var values = new NamedValues();
+                foreach (var kv in Space(type, ns)) values[kv.Key] = kv.Value;
+                return values;
+            }
         }
 
         public void SetNamedValues(MFNamedValueType type, string ns, NamedValues values)
         {
-            var space = Space(type, ns);
-            foreach (var kv in values.Values) space[kv.Key] = kv.Value?.ToString();
+            lock (Vault.Sync)
+            {
+                var space = Space(type, ns);
+                foreach (var kv in values.Values) space[kv.Key] = kv.Value?.ToString();
+            }
         }
 
         /// <summary>Sets the values only while every original value is still what is stored; otherwise throws.</summary>
         public void SetNamedValuesIfUnmodified(MFNamedValueType type, string ns, NamedValues values, NamedValues originals)
         {
-            var space = Space(type, ns);
-            foreach (var kv in (originals ?? new NamedValues()).Values)
+            lock (Vault.Sync)
             {
-                space.TryGetValue(kv.Key, out var stored);
-                if (!string.Equals(stored ?? "", kv.Value?.ToString() ?? "", StringComparison.Ordinal))
-                    throw new COMException($"The named value '{kv.Key}' in '{ns}' was modified by someone else.", unchecked((int)0x80040138));
+                var space = Space(type, ns);
+                foreach (var kv in (originals ?? new NamedValues()).Values)
+                {
+                    space.TryGetValue(kv.Key, out var stored);
+                    if (!string.Equals(stored ?? "", kv.Value?.ToString() ?? "", StringComparison.Ordinal))
+                        throw new COMException($"The named value '{kv.Key}' in '{ns}' was modified by someone else.", unchecked((int)0x80040138));
+                }
+                SetNamedValues(type, ns, values);
             }
-            SetNamedValues(type, ns, values);
         }
 
         public void RemoveNamedValues(MFNamedValueType type, string ns, Strings names)
         {
-            var space = Space(type, ns);
-            foreach (var name in names) space.Remove(name);
+            lock (Vault.Sync)
+            {
+                var space = Space(type, ns);
+                foreach (var name in names) space.Remove(name);
+            }
         }
 
         /// <summary>The namespaces that hold values, for a listing.</summary>

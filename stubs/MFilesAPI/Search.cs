@@ -13,19 +13,25 @@ namespace MFilesAPI
         /// Deleted objects are found too unless a condition on deletion leaves them out.</summary>
         public static List<(StoredObject Object, StoredVersion Version)> Find(Vault vault, IEnumerable<SearchCondition> conditions, int maxResults)
         {
-            var list = conditions.ToList();
-            var hits = vault.Objects.Values
-                .Where(o => list.All(c => Matches(c, o, o.Latest.Properties)))
-                .OrderBy(o => o.Type).ThenBy(o => o.ID)
-                .Select(o => (o, o.Latest));
-            return (maxResults > 0 ? hits.Take(maxResults) : hits).ToList();
+            lock (vault.Sync)
+            {
+                var list = conditions.ToList();
+                var hits = vault.Objects.Values
+                    .Where(o => list.All(c => Matches(c, o, o.Latest.Properties)))
+                    .OrderBy(o => o.Type).ThenBy(o => o.ID)
+                    .Select(o => (o, o.Latest));
+                return (maxResults > 0 ? hits.Take(maxResults) : hits).ToList();
+            }
         }
 
         /// <summary>True when one object, with the given properties, meets every condition.</summary>
         public static bool Matches(Vault vault, IEnumerable<SearchCondition> conditions, int type, int id, PropertyValues properties)
         {
-            var o = vault.Find(type, id);
-            return conditions.All(c => Matches(c, o, properties));
+            lock (vault.Sync)
+            {
+                var o = vault.Find(type, id);
+                return conditions.All(c => Matches(c, o, properties));
+            }
         }
 
         private static bool Matches(SearchCondition condition, StoredObject o, PropertyValues properties)

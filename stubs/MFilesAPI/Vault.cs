@@ -63,6 +63,9 @@ namespace MFilesAPI
         internal readonly Dictionary<(int, int), StoredObject> Objects = new Dictionary<(int, int), StoredObject>();
         internal readonly Dictionary<(MFNamedValueType, string), Dictionary<string, string>> NamedValueStore = new Dictionary<(MFNamedValueType, string), Dictionary<string, string>>();
         private readonly Dictionary<MFEventHandlerType, List<Action<VaultEventArgs>>> handlers = new Dictionary<MFEventHandlerType, List<Action<VaultEventArgs>>>();
+        /// <summary>Held while the vault is read or changed: the application may act from threads of its own.</summary>
+        internal readonly object Sync = new object();
+        private const int MaxNesting = 16;
         private long transactionCounter;
         private readonly Stack<long> transactions = new Stack<long>();
         internal readonly List<ApplicationTaskInfo> Tasks = new List<ApplicationTaskInfo>();
@@ -151,81 +154,104 @@ namespace MFilesAPI
         /// <summary>A copy of stored properties with each lookup's list and display value filled in.</summary>
         internal PropertyValues Present(PropertyValues stored)
         {
-            var copy = stored.Clone();
-            foreach (var pv in copy)
+            lock (Sync)
             {
-                if (!TypedValue.IsLookupType(pv.TypedValue.DataType)) continue;
-                int list = PropertyDefs.TryGetValue(pv.PropertyDef, out var def) ? def.ValueList : 0;
-                foreach (var lookup in pv.TypedValue.GetValueAsLookups())
+                var copy = stored.Clone();
+                foreach (var pv in copy)
                 {
-                    if (list != 0 || lookup.ObjectType == 0) lookup.ObjectType = list;
-                    lookup.DisplayValue = DisplayValueOf(lookup);
-                    if (Objects.TryGetValue((lookup.ObjectType, lookup.Item), out var o)) lookup.Deleted = o.Deleted;
-                    if (ValueListItems.TryGetValue(lookup.ObjectType, out var listItems) && listItems.FirstOrDefault(i => i.ID == lookup.Item) is ValueListItem listItem) lookup.DisplayID = listItem.DisplayID;
+                    if (!TypedValue.IsLookupType(pv.TypedValue.DataType)) continue;
+                    int list = PropertyDefs.TryGetValue(pv.PropertyDef, out var def) ? def.ValueList : 0;
+                    foreach (var lookup in pv.TypedValue.GetValueAsLookups())
+                    {
+                        if (list != 0 || lookup.ObjectType == 0) lookup.ObjectType = list;
+                        lookup.DisplayValue = DisplayValueOf(lookup);
+                        if (Objects.TryGetValue((lookup.ObjectType, lookup.Item), out var o)) lookup.Deleted = o.Deleted;
+                        if (ValueListItems.TryGetValue(lookup.ObjectType, out var listItems) && listItems.FirstOrDefault(i => i.ID == lookup.Item) is ValueListItem listItem) lookup.DisplayID = listItem.DisplayID;
+                    }
                 }
+                return copy;
             }
-            return copy;
         }
 
         // ---- objects --------------------------------------------------------------------------
 
-        internal StoredObject Find(int type, int id) =>
-            Objects.TryGetValue((type, id), out var o) ? o : throw NotFound($"object ({type}, {id})");
+        internal StoredObject Find(int type, int id)
+        {
+            lock (Sync) return Objects.TryGetValue((type, id), out var o) ? o : throw NotFound($"object ({type}, {id})");
+        }
 
         internal StoredVersion FindVersion(ObjVer objVer)
         {
-            var o = Find(objVer.Type, objVer.ID);
-            if (objVer.Version < 0) return o.Latest;
-            return o.Versions.FirstOrDefault(v => v.Version == objVer.Version) ?? throw NotFound($"version {objVer.Version} of ({objVer.Type}, {objVer.ID})");
+            lock (Sync)
+            {
+                var o = Find(objVer.Type, objVer.ID);
+                if (objVer.Version < 0) return o.Latest;
+                return o.Versions.FirstOrDefault(v => v.Version == objVer.Version) ?? throw NotFound($"version {objVer.Version} of ({objVer.Type}, {objVer.ID})");
+            }
         }
 
         internal ObjectVersion InfoOf(StoredObject o, StoredVersion v)
         {
-            var props = Present(v.Properties);
-            var cls = props.FirstOrDefault(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass);
-            var single = props.FirstOrDefault(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFile);
-            var files = new ObjectFiles();
-            foreach (var f in v.Files) files.Add(-1, f.Clone());
-            return new ObjectVersion
+            lock (Sync)
             {
-                ObjVer = new ObjVer { Type = o.Type, ID = o.ID, Version = v.Version },
-                Title = TitleOf(v),
-                LastModifiedUtc = v.LastModifiedUtc,
-                ObjectCheckedOut = v.CheckedOut,
-                Deleted = o.Deleted,
-                Files = files,
-                SingleFile = single?.TypedValue.Value is bool b && b,
-                Class = cls?.TypedValue.GetLookupID() ?? -1,
-                BaseProperties = props
-            };
+                var props = Present(v.Properties);
+                var cls = props.FirstOrDefault(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass);
+                var single = props.FirstOrDefault(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFile);
+                var files = new ObjectFiles();
+                foreach (var f in v.Files) files.Add(-1, f.Clone());
+                return new ObjectVersion
+                {
+                    ObjVer = new ObjVer { Type = o.Type, ID = o.ID, Version = v.Version },
+                    Title = TitleOf(v),
+                    LastModifiedUtc = v.LastModifiedUtc,
+                    ObjectCheckedOut = v.CheckedOut,
+                    Deleted = o.Deleted,
+                    Files = files,
+                    SingleFile = single?.TypedValue.Value is bool b && b,
+                    Class = cls?.TypedValue.GetLookupID() ?? -1,
+                    BaseProperties = props
+                };
+            }
         }
 
-        internal int NextObjectID(int type) => Objects.Keys.Where(k => k.Item1 == type).Select(k => k.Item2).DefaultIfEmpty(0).Max() + 1;
+        internal int NextObjectID(int type)
+        {
+            lock (Sync) return Objects.Keys.Where(k => k.Item1 == type).Select(k => k.Item2).DefaultIfEmpty(0).Max() + 1;
+        }
 
         internal StoredObject AddObject(int type, int id, PropertyValues properties, IEnumerable<ObjectFile> files, DateTime modifiedUtc)
         {
-            var o = new StoredObject { Type = type, ID = id, Guid = "{" + System.Guid.NewGuid().ToString().ToUpperInvariant() + "}" };
-            var v = new StoredVersion { Version = 1, LastModifiedUtc = modifiedUtc, CheckedOut = true };
-            foreach (var pv in properties) SetStored(v, pv);
-            v.Files.AddRange(files ?? Enumerable.Empty<ObjectFile>());
-            o.Versions.Add(v);
-            Objects[(type, id)] = o;
-            return o;
+            lock (Sync)
+            {
+                var o = new StoredObject { Type = type, ID = id, Guid = "{" + System.Guid.NewGuid().ToString().ToUpperInvariant() + "}" };
+                var v = new StoredVersion { Version = 1, LastModifiedUtc = modifiedUtc, CheckedOut = true };
+                foreach (var pv in properties) SetStored(v, pv);
+                v.Files.AddRange(files ?? Enumerable.Empty<ObjectFile>());
+                o.Versions.Add(v);
+                Objects[(type, id)] = o;
+                return o;
+            }
         }
 
         internal void SetStored(StoredVersion v, PropertyValue pv)
         {
-            var copy = pv.Clone();
-            if (PropertyDefs.TryGetValue(copy.PropertyDef, out var def) && copy.TypedValue.DataType != def.DataType)
-                copy.TypedValue.SetValue(def.DataType, copy.TypedValue.Value);
-            int i = v.Properties.IndexOf(copy.PropertyDef);
-            if (i > 0) v.Properties[i] = copy; else v.Properties.Add(-1, copy);
+            lock (Sync)
+            {
+                var copy = pv.Clone();
+                if (PropertyDefs.TryGetValue(copy.PropertyDef, out var def) && copy.TypedValue.DataType != def.DataType)
+                    copy.TypedValue.SetValue(def.DataType, copy.TypedValue.Value);
+                int i = v.Properties.IndexOf(copy.PropertyDef);
+                if (i > 0) v.Properties[i] = copy; else v.Properties.Add(-1, copy);
+            }
         }
 
         internal void SetAll(StoredVersion v, PropertyValues properties)
         {
-            v.Properties = new PropertyValues();
-            foreach (var pv in properties) SetStored(v, pv);
+            lock (Sync)
+            {
+                v.Properties = new PropertyValues();
+                foreach (var pv in properties) SetStored(v, pv);
+            }
         }
 
         // ---- events ---------------------------------------------------------------------------
@@ -254,6 +280,8 @@ namespace MFilesAPI
         /// <summary>Runs an action in a transaction of its own; when it throws, the undo runs and the exception goes on to the caller.</summary>
         private T Guarded<T>(Func<T> action, Action undo)
         {
+            // Like a server, the stand-in refuses an action that nests without end (handlers that keep saving).
+            if (transactions.Count >= MaxNesting) throw new COMException($"Too many nested operations ({MaxNesting}).", unchecked((int)0x8004000F));
             transactions.Push(++transactionCounter);
             try { return action(); }
             catch { undo(); throw; }
@@ -265,51 +293,63 @@ namespace MFilesAPI
         /// <summary>Creates an object and checks it in, raising the creation and check-in events.</summary>
         public ObjVer CreateObject(int objectType, PropertyValues properties, IEnumerable<ObjectFile> files = null)
         {
-            if (!ObjTypes.TryGetValue(objectType, out var type) || !type.RealObjectType) throw NotFound($"object type {objectType}");
-            var o = AddObject(objectType, NextObjectID(objectType), properties, files, DateTime.UtcNow);
-            return CheckIn(new ObjVer { Type = o.Type, ID = o.ID, Version = 1 });
+            lock (Sync)
+            {
+                if (!ObjTypes.TryGetValue(objectType, out var type) || !type.RealObjectType) throw NotFound($"object type {objectType}");
+                var o = AddObject(objectType, NextObjectID(objectType), properties, files, DateTime.UtcNow);
+                return CheckIn(new ObjVer { Type = o.Type, ID = o.ID, Version = 1 });
+            }
         }
 
         /// <summary>Checks an object out, raising BeforeCheckOut; the new version is a working copy.</summary>
         public ObjVer CheckOut(ObjID objID)
         {
-            var o = Find(objID.Type, objID.ID);
-            if (o.Latest.CheckedOut) throw new COMException($"The object ({o.Type}, {o.ID}) is already checked out.", unchecked((int)0x80040029));
-            if (o.Deleted) throw NotFound($"object ({o.Type}, {o.ID}) (deleted)");
-            Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckOut, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); return 0; }, () => { });
-            var copy = new StoredVersion
+            lock (Sync)
             {
-                Version = o.Latest.Version + 1,
-                Properties = o.Latest.Properties.Clone(),
-                Files = o.Latest.Files.Select(f => f.Clone()).ToList(),
-                LastModifiedUtc = o.Latest.LastModifiedUtc,
-                CheckedOut = true
-            };
-            o.Versions.Add(copy);
-            return new ObjVer { Type = o.Type, ID = o.ID, Version = copy.Version };
+                var o = Find(objID.Type, objID.ID);
+                if (o.Latest.CheckedOut) throw new COMException($"The object ({o.Type}, {o.ID}) is already checked out.", unchecked((int)0x80040029));
+                if (o.Deleted) throw NotFound($"object ({o.Type}, {o.ID}) (deleted)");
+                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckOut, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); return 0; }, () => { });
+                var copy = new StoredVersion
+                {
+                    Version = o.Latest.Version + 1,
+                    Properties = o.Latest.Properties.Clone(),
+                    Files = o.Latest.Files.Select(f => f.Clone()).ToList(),
+                    LastModifiedUtc = o.Latest.LastModifiedUtc,
+                    CheckedOut = true
+                };
+                o.Versions.Add(copy);
+                return new ObjVer { Type = o.Type, ID = o.ID, Version = copy.Version };
+            }
         }
 
         /// <summary>Writes properties into a checked-out version without events.</summary>
         public void SetProperties(ObjVer objVer, PropertyValues properties)
         {
-            var v = FindVersion(objVer);
-            if (!v.CheckedOut) throw new COMException($"The object ({objVer.Type}, {objVer.ID}) is not checked out.", unchecked((int)0x8004002A));
-            foreach (var pv in properties) SetStored(v, pv);
+            lock (Sync)
+            {
+                var v = FindVersion(objVer);
+                if (!v.CheckedOut) throw new COMException($"The object ({objVer.Type}, {objVer.ID}) is not checked out.", unchecked((int)0x8004002A));
+                foreach (var pv in properties) SetStored(v, pv);
+            }
         }
 
         /// <summary>Checks in a checked-out object, raising the check-in events; a refusal undoes the check-out.</summary>
         public ObjVer CheckIn(ObjVer objVer)
         {
-            var o = Find(objVer.Type, objVer.ID);
-            if (!o.Latest.CheckedOut) throw new COMException($"The object ({o.Type}, {o.ID}) is not checked out.", unchecked((int)0x8004002A));
-            bool created = o.Versions.Count == 1;
-            Stamp(o.Latest, created);
-            var working = o.Latest;
-            return Guarded(() =>
+            lock (Sync)
             {
-                if (created) Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, new ObjVer { Type = o.Type, ID = o.ID, Version = 1 });
-                return CheckInCore(o);
-            }, () => { if (created) Objects.Remove((o.Type, o.ID)); else o.Versions.Remove(working); });
+                var o = Find(objVer.Type, objVer.ID);
+                if (!o.Latest.CheckedOut) throw new COMException($"The object ({o.Type}, {o.ID}) is not checked out.", unchecked((int)0x8004002A));
+                bool created = o.Versions.Count == 1;
+                Stamp(o.Latest, created);
+                var working = o.Latest;
+                return Guarded(() =>
+                {
+                    if (created) Raise(MFEventHandlerType.MFEventHandlerBeforeCreateNewObjectFinalize, new ObjVer { Type = o.Type, ID = o.ID, Version = 1 });
+                    return CheckInCore(o);
+                }, () => { if (created) Objects.Remove((o.Type, o.ID)); else o.Versions.Remove(working); });
+            }
         }
 
         private void Stamp(StoredVersion v, bool created)
@@ -349,51 +389,63 @@ namespace MFilesAPI
         /// <summary>Discards a check-out: the working copy is dropped.</summary>
         public void UndoCheckOut(ObjID objID)
         {
-            var o = Find(objID.Type, objID.ID);
-            if (!o.Latest.CheckedOut) return;
-            if (o.Versions.Count > 1) o.Versions.RemoveAt(o.Versions.Count - 1);
-            else o.Latest.CheckedOut = false;
+            lock (Sync)
+            {
+                var o = Find(objID.Type, objID.ID);
+                if (!o.Latest.CheckedOut) return;
+                if (o.Versions.Count > 1) o.Versions.RemoveAt(o.Versions.Count - 1);
+                else o.Latest.CheckedOut = false;
+            }
         }
 
         /// <summary>Marks an object deleted, raising BeforeDeleteObject.</summary>
         public void DeleteObject(ObjID objID)
         {
-            var o = Find(objID.Type, objID.ID);
-            Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeDeleteObject, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); return 0; }, () => { });
-            o.Deleted = true;
+            lock (Sync)
+            {
+                var o = Find(objID.Type, objID.ID);
+                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeDeleteObject, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); return 0; }, () => { });
+                o.Deleted = true;
+            }
         }
 
         /// <summary>Removes an object and all its versions, raising BeforeDestroyObject and AfterDestroyObject.</summary>
         public void DestroyObject(ObjID objID)
         {
-            var o = Find(objID.Type, objID.ID);
-            var objVer = new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version };
-            Guarded(() =>
+            lock (Sync)
             {
-                Raise(MFEventHandlerType.MFEventHandlerBeforeDestroyObject, objVer);
-                Raise(MFEventHandlerType.MFEventHandlerAfterDestroyObject, objVer);
-                Objects.Remove((o.Type, o.ID));
-                return 0;
-            }, () => Objects[(o.Type, o.ID)] = o);
+                var o = Find(objID.Type, objID.ID);
+                var objVer = new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version };
+                Guarded(() =>
+                {
+                    Raise(MFEventHandlerType.MFEventHandlerBeforeDestroyObject, objVer);
+                    Raise(MFEventHandlerType.MFEventHandlerAfterDestroyObject, objVer);
+                    Objects.Remove((o.Type, o.ID));
+                    return 0;
+                }, () => Objects[(o.Type, o.ID)] = o);
+            }
         }
 
         /// <summary>Adds a value-list item, or renames one when the ID exists, raising BeforeCheckInValueListItem.</summary>
         public ValueListItem CheckInValueListItem(int valueList, ValueListItem item)
         {
-            var items = ItemsOf(valueList);
-            var stored = new ValueListItem
+            lock (Sync)
             {
-                ID = item.ID > 0 ? item.ID : items.Select(i => i.ID).DefaultIfEmpty(0).Max() + 1,
-                Name = item.Name,
-                ValueListID = valueList,
-                DisplayID = item.DisplayID,
-                OwnerID = item.OwnerID
-            };
-            stored.DisplayID ??= stored.ID.ToString();
-            Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInValueListItem, null, stored); return 0; }, () => { });
-            items.RemoveAll(i => i.ID == stored.ID);
-            items.Add(stored);
-            return stored;
+                var items = ItemsOf(valueList);
+                var stored = new ValueListItem
+                {
+                    ID = item.ID > 0 ? item.ID : items.Select(i => i.ID).DefaultIfEmpty(0).Max() + 1,
+                    Name = item.Name,
+                    ValueListID = valueList,
+                    DisplayID = item.DisplayID,
+                    OwnerID = item.OwnerID
+                };
+                stored.DisplayID ??= stored.ID.ToString();
+                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInValueListItem, null, stored); return 0; }, () => { });
+                items.RemoveAll(i => i.ID == stored.ID);
+                items.Add(stored);
+                return stored;
+            }
         }
     }
 }

@@ -76,14 +76,19 @@ namespace MFiles.VAF.AppTasks
         /// <summary>The IDs of a queue's tasks in the given states, oldest first.</summary>
         public static Strings GetTaskIDs(Vault vault, string queueId, params MFTaskState[] states)
         {
-            var ids = new Strings();
-            foreach (var t in vault.Tasks.Where(t => t.QueueID == queueId && (states == null || states.Length == 0 || states.Contains(t.State))))
-                ids.Add(-1, t.TaskID);
-            return ids;
+            lock (vault.Sync)
+            {
+                var ids = new Strings();
+                foreach (var t in vault.Tasks.Where(t => t.QueueID == queueId && (states == null || states.Length == 0 || states.Contains(t.State))))
+                    ids.Add(-1, t.TaskID);
+                return ids;
+            }
         }
 
-        public static IEnumerable<ApplicationTaskInfo> GetTasks(Vault vault, List<string> taskIds) =>
-            taskIds.Select(id => vault.Tasks.FirstOrDefault(t => t.TaskID == id)).Where(t => t != null).ToList();
+        public static IEnumerable<ApplicationTaskInfo> GetTasks(Vault vault, List<string> taskIds)
+        {
+            lock (vault.Sync) return taskIds.Select(id => vault.Tasks.FirstOrDefault(t => t.TaskID == id)).Where(t => t != null).ToList();
+        }
     }
 }
 
@@ -126,9 +131,6 @@ namespace MFiles.VAF.Extensions
         internal readonly Dictionary<(string, string), Func<TimeSpan?>> Recurring = new Dictionary<(string, string), Func<TimeSpan?>>();
         private long nextId;
 
-        /// <summary>The user ID that versions made by the server carry (a negative ID, no real user).</summary>
-        internal const int ServerUserID = -1;
-
         internal TaskManagerEx(object application)
         {
             this.application = application;
@@ -139,31 +141,37 @@ namespace MFiles.VAF.Extensions
 
         public void AddTask(Vault vault, string queueId, string taskType, TaskDirective directive = null, DateTime? activationTime = null)
         {
-            if (!processors.ContainsKey((queueId, taskType)))
-                throw new InvalidOperationException($"Task queue '{queueId}' with task type '{taskType}' not found.");
-            vault.Tasks.Add(new ApplicationTaskInfo
+            lock (vault.Sync)
             {
-                TaskID = $"{queueId}-{++nextId}",
-                QueueID = queueId,
-                TaskType = taskType,
-                State = MFTaskState.MFTaskStateWaiting,
-                ActivationTimeUtc = (activationTime ?? DateTime.UtcNow).ToUniversalTime(),
-                DirectiveJson = JsonConvert.SerializeObject(directive ?? new TaskDirective())
-            });
+                if (!processors.ContainsKey((queueId, taskType)))
+                    throw new InvalidOperationException($"Task queue '{queueId}' with task type '{taskType}' not found.");
+                vault.Tasks.Add(new ApplicationTaskInfo
+                {
+                    TaskID = $"{queueId}-{++nextId}",
+                    QueueID = queueId,
+                    TaskType = taskType,
+                    State = MFTaskState.MFTaskStateWaiting,
+                    ActivationTimeUtc = (activationTime ?? DateTime.UtcNow).ToUniversalTime(),
+                    DirectiveJson = JsonConvert.SerializeObject(directive ?? new TaskDirective())
+                });
+            }
         }
 
         /// <summary>Cancels the tasks that still wait; returns the IDs that were cancelled.</summary>
         public string[] CancelWaitingTasks(Vault vault, List<string> taskIds, TaskProcessingJobStatus status = null)
         {
-            var cancelled = new List<string>();
-            foreach (var task in vault.Tasks.Where(t => taskIds.Contains(t.TaskID) && t.State == MFTaskState.MFTaskStateWaiting))
+            lock (vault.Sync)
             {
-                task.State = MFTaskState.MFTaskStateCanceled;
-                task.PercentComplete = status?.PercentComplete ?? 100;
-                task.Details = status?.Details ?? "Cancelled.";
-                cancelled.Add(task.TaskID);
+                var cancelled = new List<string>();
+                foreach (var task in vault.Tasks.Where(t => taskIds.Contains(t.TaskID) && t.State == MFTaskState.MFTaskStateWaiting))
+                {
+                    task.State = MFTaskState.MFTaskStateCanceled;
+                    task.PercentComplete = status?.PercentComplete ?? 100;
+                    task.Details = status?.Details ?? "Cancelled.";
+                    cancelled.Add(task.TaskID);
+                }
+                return cancelled.ToArray();
             }
-            return cancelled.ToArray();
         }
 
         /// <summary>
@@ -176,15 +184,19 @@ namespace MFiles.VAF.Extensions
             DateTime Now() => nowUtc ?? DateTime.UtcNow;
             while (outcomes.Count < maxTasks)
             {
-                var task = vault.Tasks.Where(t => t.State == MFTaskState.MFTaskStateWaiting && t.ActivationTimeUtc <= Now())
-                    .OrderBy(t => t.ActivationTimeUtc).FirstOrDefault();
-                if (task == null) break;
-                task.State = MFTaskState.MFTaskStateInProgress;
+                ApplicationTaskInfo task;
+                lock (vault.Sync)
+                {
+                    task = vault.Tasks.Where(t => t.State == MFTaskState.MFTaskStateWaiting && t.ActivationTimeUtc <= Now())
+                        .OrderBy(t => t.ActivationTimeUtc).FirstOrDefault();
+                    if (task == null) break;
+                    task.State = MFTaskState.MFTaskStateInProgress;
+                }
                 var method = processors[(task.QueueID, task.TaskType)];
                 var directiveType = method.GetParameters()[0].ParameterType.GetGenericArguments()[0];
                 // A task runs in the server's own session: what it saves is made by the server.
                 int actingUser = vault.ActingUserID;
-                vault.ActingUserID = ServerUserID;
+                vault.ActingUserID = Vault.ServerUserID;
                 try
                 {
                     var directive = JsonConvert.DeserializeObject(task.DirectiveJson, directiveType);
@@ -209,8 +221,11 @@ namespace MFiles.VAF.Extensions
 
         internal void ScheduleRecurring(Vault vault, string queueId, string taskType, DateTime atUtc)
         {
-            bool waiting = vault.Tasks.Any(t => t.QueueID == queueId && t.TaskType == taskType && t.State == MFTaskState.MFTaskStateWaiting);
-            if (!waiting) AddTask(vault, queueId, taskType, new TaskDirective(), atUtc);
+            lock (vault.Sync)
+            {
+                bool waiting = vault.Tasks.Any(t => t.QueueID == queueId && t.TaskType == taskType && t.State == MFTaskState.MFTaskStateWaiting);
+                if (!waiting) AddTask(vault, queueId, taskType, new TaskDirective(), atUtc);
+            }
         }
     }
 }

@@ -199,12 +199,15 @@ namespace MFiles.VAF.Common
         /// <summary>The objects (of a type and class, when given) whose property points to this object.</summary>
         public List<ObjVerEx> GetIndirectReferences(MFIdentifier property, MFIdentifier objectType = null, MFIdentifier objectClass = null)
         {
-            return Vault.Objects.Values
-                .Where(o => !o.Deleted && (objectType == null || o.Type == objectType.ID))
-                .OrderBy(o => o.Type).ThenBy(o => o.ID)
-                .Select(o => new ObjVerEx(Vault, o.Type, o.ID))
-                .Where(x => (objectClass == null || x.Class == objectClass.ID) && x.GetLookups(property).Any(l => l.Item == ID && l.ObjectType == Type))
-                .ToList();
+            lock (Vault.Sync)
+            {
+                return Vault.Objects.Values
+                    .Where(o => !o.Deleted && (objectType == null || o.Type == objectType.ID))
+                    .OrderBy(o => o.Type).ThenBy(o => o.ID)
+                    .Select(o => new ObjVerEx(Vault, o.Type, o.ID))
+                    .Where(x => (objectClass == null || x.Class == objectClass.ID) && x.GetLookups(property).Any(l => l.Item == ID && l.ObjectType == Type))
+                    .ToList();
+            }
         }
 
         public string ExpandPlaceholderText(string text, bool hideMissingValues = false, bool useNumericDigitGrouping = false) =>
