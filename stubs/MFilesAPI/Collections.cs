@@ -49,8 +49,6 @@ namespace MFilesAPI
     public class PropertyValues : ApiCollection<PropertyValue>
     {
         public int IndexOf(int propertyDef) => Items.FindIndex(p => p.PropertyDef == propertyDef) + 1 is var i && i > 0 ? i : -1;
-        public PropertyValue SearchForProperty(int propertyDef) => Items.FirstOrDefault(p => p.PropertyDef == propertyDef)
-            ?? throw new System.Runtime.InteropServices.COMException($"Property {propertyDef} not found.", unchecked((int)0x8004000B));
         public PropertyValues Clone()
         {
             var copy = new PropertyValues();
@@ -63,7 +61,6 @@ namespace MFilesAPI
         public bool EqualTo(PropertyValues other) =>
             other != null && Count == other.Count && Items.All(p => other.IndexOf(p.PropertyDef) is var i && i > 0 && p.TypedValue.SameAs(other[i].TypedValue));
     }
-    public class PropertyValuesClass : PropertyValues { }
 
     public class SearchConditions : ApiCollection<SearchCondition> { }
     public class SearchConditionsClass : SearchConditions { }

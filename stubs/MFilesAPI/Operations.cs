@@ -55,12 +55,6 @@ namespace MFilesAPI
 
         /// <summary>Creates and checks in an object; the creation and check-in events run.</summary>
         public int CreateNewObjectExQuick(int objectType, PropertyValues properties) => Vault.CreateObject(objectType, properties).ID;
-
-        public ObjectVersion GetObjectInfo(ObjVer objVer, bool latestVersion, bool updateFromServer)
-        {
-            var o = Vault.Find(objVer.Type, objVer.ID);
-            return Vault.InfoOf(o, latestVersion ? o.Latest : Vault.FindVersion(objVer));
-        }
     }
 
     public class VaultObjectPropertyOperations : VaultPart
@@ -201,7 +195,7 @@ namespace MFilesAPI
             Vault.ItemsOf(valueList).FirstOrDefault(i => i.DisplayID == displayId) ?? throw Vault.NotFound($"value list item '{displayId}' in list {valueList}");
 
         public ValueListItem AddValueListItem(int valueList, ValueListItem item, bool administrative = false) =>
-            Vault.CheckInValueListItem(valueList, new ValueListItem { Name = item.Name, DisplayID = item.DisplayID, OwnerID = item.OwnerID });
+            Vault.CheckInValueListItem(valueList, new ValueListItem { Name = item.Name, DisplayID = item.DisplayID });
 
         public ValueListItemSearchResults SearchForValueListItemsEx(int valueList, SearchConditions conditions)
         {
@@ -301,9 +295,5 @@ namespace MFilesAPI
                 foreach (var name in names) space.Remove(name);
             }
         }
-
-        /// <summary>The namespaces that hold values, for a listing.</summary>
-        public IEnumerable<(MFNamedValueType Type, string Namespace)> GetNamespaces() =>
-            Vault.NamedValueStore.Where(kv => kv.Value.Count > 0).Select(kv => kv.Key).ToList();
     }
 }

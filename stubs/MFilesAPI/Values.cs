@@ -72,7 +72,6 @@ namespace MFilesAPI
             value = Normalize(dataType, newValue is TypedValue tv ? tv.value : newValue);
         }
 
-        public void SetValueToNULL(MFDataType dataType) => SetValue(dataType, null);
         public void SetValueToLookup(Lookup lookup) => SetValue(MFDataType.MFDatatypeLookup, lookup);
         public void SetValueToMultiSelectLookup(Lookups lookups) => SetValue(MFDataType.MFDatatypeMultiSelectLookup, lookups);
         public bool IsNULL() => value == null || (value is Lookups l && l.Count == 0) || (value is string s && s.Length == 0);
@@ -157,7 +156,6 @@ namespace MFilesAPI
             else yield return input;
         }
     }
-    public class TypedValueClass : TypedValue { }
 
     public class PropertyValue
     {
@@ -190,10 +188,8 @@ namespace MFilesAPI
         public int ID { get; set; }
         public int Version { get; set; }
         public ObjID ObjID => new ObjID { Type = Type, ID = ID };
-        public void SetIDs(int objType, int id, int version) { Type = objType; ID = id; Version = version; }
         public ObjVer Clone() => new ObjVer { Type = Type, ID = ID, Version = Version };
     }
-    public class ObjVerClass : ObjVer { }
 
     public class FileVer
     {
@@ -243,7 +239,6 @@ namespace MFilesAPI
         public int ValueListID { get; set; }
         public bool Deleted { get; set; }
         public string DisplayID { get; set; }
-        public int OwnerID { get; set; }
     }
 
     public class ObjType
@@ -253,7 +248,6 @@ namespace MFilesAPI
         public string NamePlural { get; internal set; }
         public bool RealObjectType { get; internal set; }
         public bool HasOwnerType { get; internal set; }
-        public int OwnerType { get; internal set; }
     }
 
     public class AssociatedPropertyDef
@@ -277,7 +271,6 @@ namespace MFilesAPI
         public string Name { get; internal set; }
         public MFDataType DataType { get; internal set; }
         public int ValueList { get; internal set; }
-        public bool BasedOnValueList => TypedValue.IsLookupType(DataType);
         public bool Predefined { get; internal set; }
         public MFAutomaticValueType AutomaticValueType { get; internal set; }
         public string GUID { get; internal set; }

@@ -437,8 +437,7 @@ namespace MFilesAPI
                     ID = item.ID > 0 ? item.ID : items.Select(i => i.ID).DefaultIfEmpty(0).Max() + 1,
                     Name = item.Name,
                     ValueListID = valueList,
-                    DisplayID = item.DisplayID,
-                    OwnerID = item.OwnerID
+                    DisplayID = item.DisplayID
                 };
                 stored.DisplayID ??= stored.ID.ToString();
                 Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInValueListItem, null, stored); return 0; }, () => { });

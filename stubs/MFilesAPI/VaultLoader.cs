@@ -38,7 +38,7 @@ namespace MFilesAPI
             foreach (var t in Each(json, "objectTypes"))
             {
                 int id = (int)t["id"];
-                vault.ObjTypes[id] = new ObjType { ID = id, NameSingular = (string)t["name"], NamePlural = (string)t["plural"] ?? (string)t["name"], RealObjectType = true, OwnerType = (int?)t["ownerType"] ?? 0, HasOwnerType = t["ownerType"] != null };
+                vault.ObjTypes[id] = new ObjType { ID = id, NameSingular = (string)t["name"], NamePlural = (string)t["plural"] ?? (string)t["name"], RealObjectType = true, HasOwnerType = t["ownerType"] != null };
                 vault.AddName(t, "objtype", id, (string)t["name"]);
             }
             foreach (var l in Each(json, "valueLists"))
@@ -67,7 +67,7 @@ namespace MFilesAPI
                 foreach (var s in Each(w, "states"))
                 {
                     int sid = (int)s["id"];
-                    vault.ItemsOf((int)MFBuiltInValueList.MFBuiltInValueListStates).Add(new ValueListItem { ID = sid, Name = (string)s["name"], ValueListID = (int)MFBuiltInValueList.MFBuiltInValueListStates, OwnerID = id, DisplayID = sid.ToString() });
+                    vault.ItemsOf((int)MFBuiltInValueList.MFBuiltInValueListStates).Add(new ValueListItem { ID = sid, Name = (string)s["name"], ValueListID = (int)MFBuiltInValueList.MFBuiltInValueListStates, DisplayID = sid.ToString() });
                     vault.AddName(s, "state", sid, (string)s["name"]);
                 }
             }

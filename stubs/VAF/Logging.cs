@@ -32,7 +32,6 @@ namespace MFiles.VAF.Configuration.Logging
     public static class LogManager
     {
         public static ILogger GetLogger(Type type) => new NLogLogger(NLog.LogManager.GetLogger(type.FullName));
-        public static ILogger GetLogger<T>() => GetLogger(typeof(T));
 
         private sealed class Scope : ILoggingContext
         {
