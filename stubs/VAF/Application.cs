@@ -170,10 +170,10 @@ namespace MFiles.VAF.Extensions
                             result.Findings.Add(new ValidationFinding(ValidationFindingType.Error, memberPath, $"'{identifier}' is not a {metadata.Kind} in this vault."));
                 }
                 var requireWhen = member.GetCustomAttribute<RequireWhenAttribute>();
-                if (requireWhen != null && (value == null || value is string s && s.Length == 0 || value is MFIdentifier id && MFIdentifier.IsNullOrEmpty(id))
-                    && ((IConditionalRequirement)Activator.CreateInstance(requireWhen.Requirement, true)).IsRequired(item) is true)
-                    result.Findings.Add(new ValidationFinding(ValidationFindingType.Error, memberPath,
-                        $"A value is required when {((IConditionalRequirement)Activator.CreateInstance(requireWhen.Requirement, true)).Description}."));
+                var requirement = requireWhen == null ? null : (IConditionalRequirement)Activator.CreateInstance(requireWhen.Requirement, true);
+                if (requirement != null && (value == null || value is string s && s.Length == 0 || value is MFIdentifier id && MFIdentifier.IsNullOrEmpty(id))
+                    && requirement.IsRequired(item))
+                    result.Findings.Add(new ValidationFinding(ValidationFindingType.Error, memberPath, $"A value is required when {requirement.Description}."));
                 if (value != null && !(value is MFIdentifier) && !(value is string)) Walk(vault, memberPath, value, result, depth - 1, seen);
             }
         }
@@ -290,25 +290,26 @@ namespace MFiles.VAF.Extensions
 
         public virtual IEnumerable<CustomDomainCommand> GetCommands(IConfigurationRequestContext context) => RunNowCommands();
 
-        /// <summary>A "Run now" command (ID __RunNow_TASKTYPE) for each task processor shown on the dashboard with ShowRunCommand: it queues the task at once.</summary>
-        private IEnumerable<CustomDomainCommand> RunNowCommands() =>
+        /// <summary>The task processors shown on the dashboard.</summary>
+        private IEnumerable<(Dashboards.ShowOnDashboardAttribute Show, TaskProcessorAttribute Processor)> DashboardOperations() =>
             GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .Where(m => m.GetCustomAttribute<Dashboards.ShowOnDashboardAttribute>()?.ShowRunCommand == true)
-                .SelectMany(m => m.GetCustomAttributes<TaskProcessorAttribute>())
-                .Select(p => new CustomDomainCommand
+                .Select(m => (Show: m.GetCustomAttribute<Dashboards.ShowOnDashboardAttribute>(), Processor: m.GetCustomAttribute<TaskProcessorAttribute>()))
+                .Where(x => x.Show != null && x.Processor != null);
+
+        /// <summary>A "Run now" command (ID __RunNow_TASKTYPE) for each operation shown on the dashboard with ShowRunCommand: it queues the task at once.</summary>
+        private IEnumerable<CustomDomainCommand> RunNowCommands() =>
+            DashboardOperations().Where(x => x.Show.ShowRunCommand)
+                .Select(x => new CustomDomainCommand
                 {
-                    ID = "__RunNow_" + p.TaskType,
+                    ID = "__RunNow_" + x.Processor.TaskType,
                     DisplayName = "Run now",
-                    Execute = (context, clientOps) => TaskManager.AddTask(context.Vault, p.QueueId, p.TaskType, new TaskDirective())
+                    Execute = (context, clientOps) => TaskManager.AddTask(context.Vault, x.Processor.QueueId, x.Processor.TaskType, new TaskDirective())
                 }).ToList();
 
         /// <summary>A table of the application's background operations and their queues.</summary>
         public virtual string GetDashboardContent(IConfigurationRequestContext context)
         {
-            var rows = GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .Select(m => (Show: m.GetCustomAttribute<Dashboards.ShowOnDashboardAttribute>(), Processor: m.GetCustomAttribute<TaskProcessorAttribute>()))
-                .Where(x => x.Show != null && x.Processor != null)
-                .Select(x => $"<tr><td>{System.Net.WebUtility.HtmlEncode(x.Show.Title)}</td><td>{x.Processor.QueueId}</td><td>{TaskHelper.GetTaskIDs(context.Vault, x.Processor.QueueId, MFTaskState.MFTaskStateWaiting).Count}</td></tr>");
+            var rows = DashboardOperations().Select(x => $"<tr><td>{System.Net.WebUtility.HtmlEncode(x.Show.Title)}</td><td>{x.Processor.QueueId}</td><td>{TaskHelper.GetTaskIDs(context.Vault, x.Processor.QueueId, MFTaskState.MFTaskStateWaiting).Count}</td></tr>");
             return "<section class=\"mf-section\"><h2>Background operations</h2><table class=\"mf-table\"><tr><th>Operation</th><th>Queue</th><th>Waiting</th></tr>"
                 + string.Concat(rows) + "</table></section>";
         }
