@@ -16,13 +16,8 @@ namespace ConsultingPropertyCalculator.Tests
         private const string DeadLetter = "MFiles.ConsultingPropertyCalculator.DeadLetter";
 
         /// <summary>Runs a console command as a page does: the request follows the command ID in the input parameters.</summary>
-        private static ClientOperations Run(TestVault vault, string commandId, object request = null)
-        {
-            var context = vault.Context(commandId, request == null ? null : request as string ?? JObject.FromObject(request).ToString());
-            var ops = new ClientOperations();
-            vault.App.GetCommands(context).Single(c => c.ID == commandId).Execute(context, ops);
-            return ops;
-        }
+        private static ClientOperations Run(TestVault vault, string commandId, object request = null) =>
+            vault.Command(commandId, request == null ? null : request as string ?? JObject.FromObject(request).ToString());
 
         private static JToken Answer(TestVault vault, string commandId, object request = null) =>
             JToken.Parse(((dynamic)Run(vault, commandId, request).Directives.Single()).Content);

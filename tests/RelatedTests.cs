@@ -71,14 +71,6 @@ namespace ConsultingPropertyCalculator.Tests
         private static List<string> RunTasks(TestVault v, DateTime? now = null, int max = 1000) =>
             v.App.TaskManager.RunDueTasks(v.Vault, now, max).Select(o => $"{o.TaskType}: {o.Details}").ToList();
 
-        private static ClientOperations Command(TestVault v, string id, string input = null)
-        {
-            var context = input == null ? v.Context(id) : v.Context(id, input);
-            var ops = new ClientOperations();
-            v.App.GetCommands(context).Single(c => c.ID == id).Execute(context, ops);
-            return ops;
-        }
-
         private static string DirectiveContent(ClientOperations ops) => ((dynamic)ops.Directives.Single()).Content;
 
         private static ObjVerEx Latest(TestVault v, int type, int id) => new ObjVerEx(v.Vault, type, id);
@@ -131,7 +123,7 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(new[] { "102,2" }, deadLetters.Names.Cast<string>());
             Assert.Empty(Waiting(v));
 
-            var result = JObject.Parse(DirectiveContent(Command(v, RetryDeadLetterCommand.CommandId, "{\"keys\":[\"102,2\",\"not-a-key\",\"1,2,3\"]}")));
+            var result = JObject.Parse(DirectiveContent(v.Command(RetryDeadLetterCommand.CommandId, "{\"keys\":[\"102,2\",\"not-a-key\",\"1,2,3\"]}")));
             Assert.Equal((true, 1), ((bool)result["success"], (int)result["retriedCount"]));
             Assert.Empty(v.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFBackOfficeValue, DeadLetterNs).Names.Cast<string>());
             var requeued = Waiting(v).Single().Directive;
@@ -145,7 +137,7 @@ namespace ConsultingPropertyCalculator.Tests
         public void TheRetryCommandRejectsAMissingOrMalformedSelection(string input, string error)
         {
             var v = NewVault();
-            var result = JObject.Parse(DirectiveContent(Command(v, RetryDeadLetterCommand.CommandId, input)));
+            var result = JObject.Parse(DirectiveContent(input == null ? v.Command(RetryDeadLetterCommand.CommandId) : v.Command(RetryDeadLetterCommand.CommandId, input)));
             Assert.False((bool)result["success"]);
             if (error != null) Assert.Equal(error, (string)result["error"]);
             else Assert.False(string.IsNullOrEmpty((string)result["error"]));
@@ -173,16 +165,16 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(2000, Waiting(v).Count);
             Assert.Equal(100, OverflowStore.Fresh(v.Vault).CountEntries());
 
-            Assert.Equal("Cancelled 2000 waiting task(s) in the update queue.", Command(v, CancelWaitingTasksCommand.CommandId).Messages.Single());
+            Assert.Equal("Cancelled 2000 waiting task(s) in the update queue.", v.Command(CancelWaitingTasksCommand.CommandId).Messages.Single());
             Assert.Empty(Waiting(v));
 
-            Command(v, OverflowCommands.PauseCommandId);
-            Command(v, "__RunNow_" + VaultApplication.ProcessAutomaticUpdatesOperation);
+            v.Command(OverflowCommands.PauseCommandId);
+            v.Command("__RunNow_" + VaultApplication.ProcessAutomaticUpdatesOperation);
             Assert.Contains("UpdateObjectsRecurringBackgroundOperation: No changes [overflow: paused; 1 segment(s) remaining]", RunTasks(v));
             Assert.Equal(1, Latest(v, 101, 1).Version);
 
-            Command(v, OverflowCommands.ResumeCommandId);
-            Command(v, "__RunNow_" + VaultApplication.ProcessAutomaticUpdatesOperation);
+            v.Command(OverflowCommands.ResumeCommandId);
+            v.Command("__RunNow_" + VaultApplication.ProcessAutomaticUpdatesOperation);
             Assert.Contains("UpdateObjectsRecurringBackgroundOperation: No changes [overflow: 100 updated]", RunTasks(v));
             Assert.True(OverflowStore.Fresh(v.Vault).IsEmpty());
             // The oldest tasks (orders 1-100) were spilled and drained; the rest were cancelled.
@@ -208,7 +200,7 @@ namespace ConsultingPropertyCalculator.Tests
             var v = NewVault();
             v.Configure(new { Settings = new { RelobjSettings = new { OverflowFullBehavior = behavior } } });
             FillBufferAndQueue(v, 2100);
-            Command(v, OverflowCommands.PauseCommandId);
+            v.Command(OverflowCommands.PauseCommandId);
 
             Assert.EndsWith(note, RunTasks(v, max: 3).Last());
             Assert.Equal(stillWaiting, Waiting(v).Count);
@@ -249,17 +241,17 @@ namespace ConsultingPropertyCalculator.Tests
                 v.Edit(Latest(v, flag.ObjectTypeId, flag.ObjectId), Props(("0", "Edited")));
                 Assert.Empty(Waiting(v));
 
-                Command(v, VaultApplication.RefreshQueueCacheCommandId);
-                var details = ((dynamic)Command(v, ShowLoopDetailsCommand.CommandId).Directives.Single()).Content as string;
+                v.Command(VaultApplication.RefreshQueueCacheCommandId);
+                var details = ((dynamic)v.Command(ShowLoopDetailsCommand.CommandId).Directives.Single()).Content as string;
                 Assert.Contains($"({flag.ObjectTypeId}, {flag.ObjectId})", details);
 
-                Assert.Equal($"Loop flag '{key}' cleared.", Command(v, LoopCommands.ClearLoopFlagCommandId + "|" + key).Messages.Single());
+                Assert.Equal($"Loop flag '{key}' cleared.", v.Command(LoopCommands.ClearLoopFlagCommandId + "|" + key).Messages.Single());
                 Assert.Empty(LoopRegistry.GetAll(v.Vault));
                 v.Edit(Latest(v, flag.ObjectTypeId, flag.ObjectId), Props(("0", "Again")));
                 Assert.NotEmpty(Waiting(v));
 
                 LoopRegistry.Flag(v.Vault, 102, 907, "manual", "Manual", 0);
-                Assert.Equal("Cleared 1 loop flag(s).", Command(v, LoopCommands.ClearAllLoopFlagsCommandId).Messages.Single());
+                Assert.Equal("Cleared 1 loop flag(s).", v.Command(LoopCommands.ClearAllLoopFlagsCommandId).Messages.Single());
                 Assert.False(LoopRegistry.IsFlagged(v.Vault, 102, 907));
             }
             finally

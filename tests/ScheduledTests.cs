@@ -25,15 +25,6 @@ namespace ConsultingPropertyCalculator.Tests
         private static ObjVerEx Order(TestVault vault, string cls, int quantity) =>
             vault.Create("OT.Order", cls, new Dictionary<string, object> { ["0"] = "O" + quantity, ["PD.Quantity"] = quantity, ["PD.UnitPrice"] = 2.0 });
 
-        private static ClientOperations Command(TestVault vault, string id)
-        {
-            var context = vault.Context(id);
-            var command = vault.App.GetCommands(context).Single(c => c.ID == id);
-            var ops = new ClientOperations();
-            command.Execute(context, ops);
-            return ops;
-        }
-
         private static RuleExecutionState State(TestVault vault, string key) => new RuleExecutionManager(vault.Vault).GetState(key);
 
         private static object Total(TestVault vault, ObjVerEx obj) => new ObjVerEx(vault.Vault, obj.Type, obj.ID).GetProperty(1003)?.TypedValue.Value;
@@ -67,11 +58,11 @@ namespace ConsultingPropertyCalculator.Tests
                 Conditions = new object[] { new { Property = "100", Condition = "Equal", Value = 11 }, new { Property = "PD.Quantity", Condition = "GreaterThan", Value = 5 } }
             }));
 
-            var preview = Command(vault, "__UpdatePreview|Big_5Fsales_5Forders");
+            var preview = vault.Command("__UpdatePreview|Big_5Fsales_5Forders");
             Assert.Contains("Estimated objects: 2", preview.Messages.Single());
 
-            Command(vault, "__StartRule|Big_5Fsales_5Forders");
-            Assert.Contains("already running", Command(vault, "__StartRule|Big_5Fsales_5Forders").Messages.Single());
+            vault.Command("__StartRule|Big_5Fsales_5Forders");
+            Assert.Contains("already running", vault.Command("__StartRule|Big_5Fsales_5Forders").Messages.Single());
             var outcomes = vault.App.TaskManager.RunDueTasks(vault.Vault);
             Assert.Contains(outcomes, o => o.TaskType == VaultApplication.ProcessAutomaticUpdatesOperation && o.Details == "2 rule-updated");
 
@@ -83,7 +74,7 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(RuleExecutionStatus.Completed, state.Status);
             Assert.Equal((2, 2), (state.TotalSearched, state.TotalProcessed));
 
-            var status = Command(vault, "__GetRuleStatus").Directives.Single();
+            var status = vault.Command("__GetRuleStatus").Directives.Single();
             Assert.Contains("\"status\":\"Completed\"", (string)((dynamic)status).Content);
         }
 
@@ -94,10 +85,10 @@ namespace ConsultingPropertyCalculator.Tests
             Order(vault, "CL.SalesOrder", 3);
             Order(vault, "CL.SalesOrder", 4);
             vault.Configure(Config(new { Name = "Done rule", ObjectType = "OT.Order" }, new { Name = "Idle rule", ObjectType = "OT.Order", RecurringUpdate = true, ScheduleType = "Cron", CronExpression = "30 6 * * *" }));
-            Command(vault, "__StartRule|Done_5Frule");
+            vault.Command("__StartRule|Done_5Frule");
             vault.App.TaskManager.RunDueTasks(vault.Vault);
 
-            Command(vault, VaultApplication.RefreshQueueCacheCommandId);
+            vault.Command(VaultApplication.RefreshQueueCacheCommandId);
             string html = vault.App.GetDashboardContent(vault.Context());
             Assert.Contains("Automatic Object Update Rules", html);
             Assert.Contains("Completed</td>", html);
@@ -124,25 +115,25 @@ namespace ConsultingPropertyCalculator.Tests
             Order(vault, "CL.SalesOrder", 3);
             vault.Configure(Config(new { Name = "R", ObjectType = "OT.Order" }));
 
-            Assert.Contains("not paused (status: Stopped)", Command(vault, "__ResumeRule|R").Messages.Single());
-            Command(vault, "__StartRule|R");
-            Command(vault, "__PauseRule|R|24");
+            Assert.Contains("not paused (status: Stopped)", vault.Command("__ResumeRule|R").Messages.Single());
+            vault.Command("__StartRule|R");
+            vault.Command("__PauseRule|R|24");
             var paused = State(vault, "R");
             Assert.Equal(RuleExecutionStatus.Paused, paused.Status);
             Assert.InRange(paused.PausedUntilUtc.Value, DateTime.UtcNow.AddHours(23.9), DateTime.UtcNow.AddHours(24));
             vault.App.TaskManager.RunDueTasks(vault.Vault);
             Assert.Equal(RuleExecutionStatus.Paused, State(vault, "R").Status);
 
-            Command(vault, "__ResumeRule|R");
+            vault.Command("__ResumeRule|R");
             Assert.Equal(RuleExecutionStatus.InProgress, State(vault, "R").Status);
-            Command(vault, "__StopRule|R");
+            vault.Command("__StopRule|R");
             Assert.Equal(RuleExecutionStatus.Stopped, State(vault, "R").Status);
-            Assert.Contains("already stopped", Command(vault, "__StopRule|R").Messages.Single());
+            Assert.Contains("already stopped", vault.Command("__StopRule|R").Messages.Single());
             vault.App.TaskManager.RunDueTasks(vault.Vault, DateTime.UtcNow.AddMinutes(10));
             Assert.Equal(RuleExecutionStatus.Stopped, State(vault, "R").Status);
 
             // A pause that has run out lets the next pass resume the rule.
-            Command(vault, "__StartRule|R");
+            vault.Command("__StartRule|R");
             var manager = new RuleExecutionManager(vault.Vault);
             var expired = manager.GetState("R");
             expired.Pause(TimeSpan.FromMinutes(-1));
@@ -156,9 +147,9 @@ namespace ConsultingPropertyCalculator.Tests
         {
             var vault = new TestVault();
             vault.Configure(Config(new { Name = "Gone", ObjectType = "OT.Order" }, new { Name = "Kept", ObjectType = "OT.Order" }));
-            Command(vault, "__StartRule|Gone");
+            vault.Command("__StartRule|Gone");
             vault.Configure(Config(new { Name = "Kept", Key = "Kept", ObjectType = "OT.Order" }));
-            Assert.Contains("removed (was pending deletion)", Command(vault, "__StopRule|Gone").Messages.Single());
+            Assert.Contains("removed (was pending deletion)", vault.Command("__StopRule|Gone").Messages.Single());
             Assert.Null(State(vault, "Gone"));
         }
 
@@ -170,7 +161,7 @@ namespace ConsultingPropertyCalculator.Tests
             for (int i = 0; i < 500; i++) Order(vault, "CL.ReturnOrder", 1);
             var last = Order(vault, "CL.SalesOrder", 2);
             vault.Configure(Config(new { Name = "All", ObjectType = "OT.Order" }));
-            Command(vault, "__StartRule|All");
+            vault.Command("__StartRule|All");
 
             var passes = vault.App.TaskManager.RunDueTasks(vault.Vault).Where(o => o.TaskType == VaultApplication.ProcessAutomaticUpdatesOperation).ToList();
             Assert.Equal("1 rule-updated [1 rule(s) still in progress] (re-triggered: more work remains)", passes[0].Details);
@@ -194,7 +185,7 @@ namespace ConsultingPropertyCalculator.Tests
                 TriggerMode = true,
                 FilteringConditions = new[] { new { ConditionType = "Basic Conditions", BasicConditions = new[] { new { Property = "PD.Quantity", Condition = "LessThan", Value = 5 } } } }
             }));
-            Command(vault, "__StartRule|Touch");
+            vault.Command("__StartRule|Touch");
             vault.App.TaskManager.RunDueTasks(vault.Vault);
 
             Assert.Equal(2, new ObjVerEx(vault.Vault, kept.Type, kept.ID).Version);

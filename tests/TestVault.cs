@@ -33,6 +33,15 @@ namespace ConsultingPropertyCalculator.Tests
         public EventHandlerRequestContext Context(params string[] inputs) =>
             new EventHandlerRequestContext(Vault, 1, SecurityAttribute.UserLevel.SysAdmin, inputs);
 
+        /// <summary>Runs an admin command as the console does: its inputs follow the command ID.</summary>
+        public ClientOperations Command(string id, params string[] inputs)
+        {
+            var context = Context(new[] { id }.Concat(inputs).ToArray());
+            var ops = new ClientOperations();
+            App.GetCommands(context).Single(c => c.ID == id).Execute(context, ops);
+            return ops;
+        }
+
         /// <summary>Saves a configuration as an administrator does and returns its findings.</summary>
         public List<ValidationFinding> Configure(object configuration)
         {
