@@ -35,7 +35,7 @@ namespace ConsultingPropertyCalculator.Tests
 
             public AdminVault()
             {
-                var json = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-vault.json")));
+                var json = TestVault.SampleJson();
                 ((JArray)json["propertyDefs"]).Add(JObject.FromObject(new { id = 1101, name = "Has stuck", alias = "PD.HasStuck", dataType = "Boolean" }));
                 ((JArray)json["propertyDefs"]).Add(JObject.FromObject(new { id = 1102, name = "Has errors", alias = "PD.HasErrors", dataType = "Boolean" }));
                 ((JArray)json["classes"]).Add(JObject.FromObject(new { id = 1, name = "Admin document", alias = "CL.AdminDoc", objectType = 0, properties = new[] { 1101, 1102 } }));

@@ -29,7 +29,7 @@ namespace ConsultingPropertyCalculator.Tests
         /// <summary>The sample vault, its customers with a Summary, plus `orders` orders of customer 1.</summary>
         private static TestVault NewVault(int orders = 0, int extraCustomer = 0)
         {
-            var json = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-vault.json")));
+            var json = TestVault.SampleJson();
             json["classes"].First(c => (int)c["id"] == 21)["properties"] = new JArray(1007, 1009);
             var objects = (JArray)json["objects"];
             if (extraCustomer > 0)

@@ -20,7 +20,7 @@ namespace ConsultingPropertyCalculator.Tests
         /// <summary>The sample vault with e-mail addresses, files, one more customer and order, and one more value list.</summary>
         private static TestVault Start(string configuration = null)
         {
-            var json = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-vault.json")));
+            var json = TestVault.SampleJson();
             ((JArray)json["valueLists"]).Add(JObject.Parse("{id:151,name:'Priority',alias:'VL.Priority',items:[{id:1,name:'high'}]}"));
             var objects = (JArray)json["objects"];
             objects[0]["properties"]["PD.Email"] = "contoso@example.com";

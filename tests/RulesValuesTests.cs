@@ -20,7 +20,7 @@ namespace ConsultingPropertyCalculator.Tests
         // property definitions (which every vault in a process shares, as the rules cache them).
         private static Vault BuildVault()
         {
-            var json = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-vault.json")));
+            var json = TestVault.SampleJson();
             var regions = json["valueLists"][0]["items"];
             for (int i = 0; i < 3; i++) regions[i]["displayId"] = new[] { "R30", "R10", "R20" }[i];
             var order = (JArray)json["classes"][0]["properties"];

@@ -18,10 +18,13 @@ namespace ConsultingPropertyCalculator.Tests
     /// <summary>The sample vault with the plug-in started in it, as the example starts it.</summary>
     public class TestVault
     {
-        public Vault Vault { get; } = Vault.Load(Path.Combine(AppContext.BaseDirectory, "sample-vault.json"));
+        public Vault Vault { get; }
         public VaultApplication App { get; } = new VaultApplication();
 
-        public TestVault() => App.StartOperations(Vault);
+        public TestVault() : this(Vault.FromJson(SampleJson())) { }
+
+        /// <summary>The sample vault's JSON, for a test that adds to it before loading.</summary>
+        public static JObject SampleJson() => JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-vault.json")));
 
         /// <summary>The plug-in started in a vault the test built.</summary>
         public TestVault(Vault vault)

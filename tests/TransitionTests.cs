@@ -29,7 +29,7 @@ namespace ConsultingPropertyCalculator.Tests
 
             public Host()
             {
-                var json = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sample-vault.json")));
+                var json = TestVault.SampleJson();
                 ((JArray)json["workflows"]).Add(JObject.FromObject(new { id = 102, name = "Archive", alias = "WF.Archive", states = new[] { new { id = Archived, name = "Archived", alias = "WFS.Archive.Done" } } }));
                 Vault = Vault.FromJson(json);
                 App.StartOperations(Vault);
