@@ -39,7 +39,7 @@ namespace ConsultingPropertyCalculator
         /// Do not update immediately if the object has been modified (server version added) recently.
         /// 0 or negative disables throttling.
         /// </summary>
-        [DataMember(EmitDefaultValue = false)]
+        [DataMember]
         [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         [JsonConfEditor(Label = "Do not update immediately if modified in past (seconds)", DefaultValue = 300, HelpText = "Defer a background related-object update when the object was re-versioned by the M-Files server (a vault application) within this many seconds, to avoid piling up unnecessary server versions. User edits do not count. Set to 0 or negative to disable throttling.")]
         public int DisableImmediateUpdateIfModifiedIn { get; set; } = 300;
@@ -84,7 +84,7 @@ namespace ConsultingPropertyCalculator
         /// (immediate) state transitions are skipped; the recurring state-transition processor picks the
         /// objects up on its next scan. 0 disables the back-pressure (always launch).
         /// </summary>
-        [DataMember(EmitDefaultValue = false)]
+        [DataMember]
         [Security(ChangeBy = SecurityAttribute.UserLevel.SystemAdmin)]
         [JsonConfEditor(Label = "Max real-time state transitions in queue", DefaultValue = 300, HelpText = "When at least this many state-transition tasks are already waiting in the queue, real-time state transitions are no longer timely, so new ones are skipped and left for the recurring state-transition processor to handle on its next scan. Set to 0 to disable this back-pressure and always launch real-time transitions.")]
         public int MaxRealtimeTransitionQueueSize { get; set; } = 300;

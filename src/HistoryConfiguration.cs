@@ -65,7 +65,7 @@ namespace ConsultingPropertyCalculator
         /// <summary>
         /// Ignored for multi-line text references; applies only to lookup references.
         /// </summary>
-        [DataMember(EmitDefaultValue = false)]
+        [DataMember]
         [Security(ChangeBy = SecurityAttribute.UserLevel.VaultAdmin)]
         [JsonConfEditor(Label = "Source version reference is version-specific", HelpText = "If enabled (default), the reference added to 'Source version references' points to the exact source version found from history. If disabled, the reference follows the latest version of the source object. Applies only to lookup / multi-select lookup reference properties.", ShowWhen = ".parent._children{.key == 'SourceVersionReference' && .value }", DefaultValue = true)]
         public bool UseVersionSpecificReference { get; set; } = true;

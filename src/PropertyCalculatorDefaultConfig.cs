@@ -451,10 +451,7 @@ namespace ConsultingPropertyCalculator
 		[JsonConfEditor(Label = "State chain time window (seconds)", DefaultValue = 30, HelpText = "Time window for state chain detection. If the same state is reached twice within this window, it's considered a loop.")]
 		public int StateChainWindowSeconds { get; set; } = 30;
 
-		/// <summary>
-		/// The help text for this property also says a value of 0 disables the check.
-		/// </summary>
-		[DataMember(EmitDefaultValue = false)] // 0 means disable periodic full check.
+		[DataMember] // 0 means disable periodic full check.
 		[JsonConfEditor(Label = "Full loop check every N versions", DefaultValue = 100, HelpText = "Check version history for loop indicators every N versions. Set to 0 to disable.")]
 		public int CheckEveryNthVersion { get; set; } = 100;
 

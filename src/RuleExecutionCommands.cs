@@ -123,8 +123,9 @@ namespace ConsultingPropertyCalculator
 				yield return CreateUpdatePreviewCommandForRule(safeKey, ruleName);
 			}
 
-			// The GetRuleStatus command doesn't need a specific rule key
+			// The GetRuleStatus and CancelRule commands don't need a specific rule key
 			yield return CreateGetStatusCommand();
+			yield return CreateCommand(CancelRuleCommandId, "Cancel Rule", "Removes a rule's execution state; it starts fresh on its next run", CancelRule);
 		}
 
 		/// <summary>

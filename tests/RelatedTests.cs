@@ -341,6 +341,21 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.InRange(deferred.Task.ActivationTimeUtc, DateTime.UtcNow.AddSeconds(290), DateTime.UtcNow.AddSeconds(310));
         }
 
+        [Fact]
+        public void AZeroThrottleWindowIsSavedAndTheUpdateIsNotDeferred()
+        {
+            var v = NewVault();
+            v.Configure(new { Settings = new { RelobjSettings = new { DisableImmediateUpdateIfModifiedIn = 0 } }, Classes = new[] { Group("Orders", "CL.SalesOrder", new[] { Rule("Customer", "Direct", "PD.Customer", trigger: true) }) } });
+            Assert.Equal(0, (int)JObject.Parse(v.App.ConfManager.LoadText(v.Vault))["Settings"]["RelobjSettings"]["DisableImmediateUpdateIfModifiedIn"]);
+            v.Vault.ActingUserID = -1;
+            v.Edit(Latest(v, 102, 1), Props(("0", "Server-made")));
+            v.Vault.ActingUserID = 1;
+            v.Create("OT.Order", "CL.SalesOrder", Props(("0", "A"), ("PD.Customer", 1)));
+
+            Assert.Contains("UpdateRelatedObjectNow: Object (102, 1) updated successfully.", RunTasks(v));
+            Assert.Empty(Waiting(v));
+        }
+
         [Theory]
         // server-made saves, user saves after them, check every Nth, max per day, flagged
         [InlineData(3, 0, 4, 2, true)]

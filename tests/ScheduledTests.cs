@@ -154,6 +154,18 @@ namespace ConsultingPropertyCalculator.Tests
         }
 
         [Fact]
+        public void CancellingARuleRemovesItsState()
+        {
+            var vault = new TestVault();
+            vault.Configure(Config(new { Name = "R", ObjectType = "OT.Order" }, new { Name = "Kept", ObjectType = "OT.Order" }));
+            vault.Command("__StartRule|R");
+            Assert.Contains("cancelled", vault.Command("__CancelRule", "{\"key\":\"R\"}").Messages.Single());
+            Assert.Null(State(vault, "R"));
+            Assert.DoesNotContain("\"key\":\"R\"", (string)((dynamic)vault.Command("__GetRuleStatus").Directives.Single()).Content);
+            Assert.Equal("Rule 'R' not found or already cancelled.", vault.Command("__CancelRule", "{\"key\":\"R\"}").Messages.Single());
+        }
+
+        [Fact]
         public void ARuleWorksThroughMoreObjectsThanOneBatchInSeveralPasses()
         {
             var vault = new TestVault();
