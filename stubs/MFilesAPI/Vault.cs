@@ -68,6 +68,8 @@ namespace MFilesAPI
         private const int MaxNesting = 16;
         private long transactionCounter;
         private readonly Stack<long> transactions = new Stack<long>();
+        /// <summary>How to undo the nested actions that succeeded inside the actions still running, oldest first.</summary>
+        private readonly List<Action> nestedUndo = new List<Action>();
         internal readonly List<ApplicationTaskInfo> Tasks = new List<ApplicationTaskInfo>();
         internal int MetadataVersion = 1;
         private readonly string guid;
@@ -277,14 +279,27 @@ namespace MFilesAPI
             finally { ApplicationActing--; }
         }
 
-        /// <summary>Runs an action in a transaction of its own; when it throws, the undo runs and the exception goes on to the caller.</summary>
+        /// <summary>Runs an action in a transaction of its own; when it throws, what was done inside it is undone, newest first, then the undo runs and the exception goes on to the caller.</summary>
         private T Guarded<T>(Func<T> action, Action undo)
         {
             // Like a server, the stand-in refuses an action that nests without end (handlers that keep saving).
             if (transactions.Count >= MaxNesting) throw new COMException($"Too many nested operations ({MaxNesting}).", unchecked((int)0x8004000F));
             transactions.Push(++transactionCounter);
-            try { return action(); }
-            catch { undo(); throw; }
+            int mark = nestedUndo.Count;
+            try
+            {
+                var result = action();
+                // A nested action stands only if the action around it does; the outermost one keeps all.
+                if (transactions.Count > 1) nestedUndo.Add(undo); else nestedUndo.Clear();
+                return result;
+            }
+            catch
+            {
+                for (int i = nestedUndo.Count - 1; i >= mark; i--) nestedUndo[i]();
+                nestedUndo.RemoveRange(mark, nestedUndo.Count - mark);
+                undo();
+                throw;
+            }
             finally { transactions.Pop(); }
         }
 
@@ -309,7 +324,6 @@ namespace MFilesAPI
                 var o = Find(objID.Type, objID.ID);
                 if (o.Latest.CheckedOut) throw new COMException($"The object ({o.Type}, {o.ID}) is already checked out.", unchecked((int)0x80040029));
                 if (o.Deleted) throw NotFound($"object ({o.Type}, {o.ID}) (deleted)");
-                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckOut, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); return 0; }, () => { });
                 var copy = new StoredVersion
                 {
                     Version = o.Latest.Version + 1,
@@ -318,7 +332,7 @@ namespace MFilesAPI
                     LastModifiedUtc = o.Latest.LastModifiedUtc,
                     CheckedOut = true
                 };
-                o.Versions.Add(copy);
+                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckOut, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); o.Versions.Add(copy); return 0; }, () => o.Versions.Remove(copy));
                 return new ObjVer { Type = o.Type, ID = o.ID, Version = copy.Version };
             }
         }
@@ -356,7 +370,7 @@ namespace MFilesAPI
         {
             var now = DateTime.UtcNow;
             v.LastModifiedUtc = now;
-            var user = new Lookup { Item = ActingUserID, ObjectType = (int)MFBuiltInValueList.MFBuiltInValueListUsers };
+            var user = new Lookup { Item = ApplicationActing > 0 ? ServerUserID : ActingUserID, ObjectType = (int)MFBuiltInValueList.MFBuiltInValueListUsers };
             var stamps = new List<(MFBuiltInPropertyDef, MFDataType, object)>
             {
                 (MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModified, MFDataType.MFDatatypeTimestamp, now),
@@ -404,8 +418,8 @@ namespace MFilesAPI
             lock (Sync)
             {
                 var o = Find(objID.Type, objID.ID);
-                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeDeleteObject, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); return 0; }, () => { });
-                o.Deleted = true;
+                bool wasDeleted = o.Deleted;
+                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeDeleteObject, new ObjVer { Type = o.Type, ID = o.ID, Version = o.Latest.Version }); o.Deleted = true; return 0; }, () => o.Deleted = wasDeleted);
             }
         }
 
@@ -440,9 +454,14 @@ namespace MFilesAPI
                     DisplayID = item.DisplayID
                 };
                 stored.DisplayID ??= stored.ID.ToString();
-                Guarded(() => { Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInValueListItem, null, stored); return 0; }, () => { });
-                items.RemoveAll(i => i.ID == stored.ID);
-                items.Add(stored);
+                var previous = items.FirstOrDefault(i => i.ID == stored.ID);
+                Guarded(() =>
+                {
+                    Raise(MFEventHandlerType.MFEventHandlerBeforeCheckInValueListItem, null, stored);
+                    items.RemoveAll(i => i.ID == stored.ID);
+                    items.Add(stored);
+                    return 0;
+                }, () => { if (items.Remove(stored) && previous != null) items.Add(previous); });
                 return stored;
             }
         }

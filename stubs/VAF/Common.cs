@@ -245,7 +245,7 @@ namespace MFiles.VAF.Common
     public static class UrlHelper
     {
         public static string GetMFilesLink(ObjVerEx obj, bool specificVersion) =>
-            $"m-files://show/{obj.Vault.GetGUID().Trim('{', '}')}/{obj.Type}-{obj.ID}" + (specificVersion ? $"-{obj.Version}" : "");
+            $"vault://show/{obj.Vault.GetGUID().Trim('{', '}')}/{obj.Type}-{obj.ID}" + (specificVersion ? $"-{obj.Version}" : "");
     }
 
     /// <summary>What the server tells an event handler: the event, the object or value-list item, the user and the transaction.</summary>
