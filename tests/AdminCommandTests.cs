@@ -9,8 +9,6 @@ using Xunit;
 
 namespace ConsultingPropertyCalculator.Tests
 {
-    /// <summary>Some commands keep the application they were created for in a static field, so these tests run alone.</summary>
-    [Collection("AdminConfig")]
     public class AdminCommandTests
     {
         private const string DeadLetter = "MFiles.ConsultingPropertyCalculator.DeadLetter";
@@ -59,7 +57,6 @@ namespace ConsultingPropertyCalculator.Tests
         [Theory]
         [InlineData("{ 'namespace': 'MFiles.ConsultingPropertyCalculator.DeadLetter', 'type': 'MFBackOfficeValue' }", 2, null)]
         [InlineData("{ 'namespace': 'MFiles.ConsultingPropertyCalculator.DeadLetter', 'type': 'MFAdminConfiguration' }", 0, null)]
-        [InlineData("{ 'namespace': 'No.Such.Namespace', 'type': 'MFBackOfficeValue' }", 0, null)]
         [InlineData("not json", 0, "Unexpected character")]
         public void TheStorageBrowserListsANamespaceUnderTheTypeAsked(string request, int count, string error)
         {

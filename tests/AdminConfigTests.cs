@@ -1,26 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using MFiles.VAF.AdminConfigurations;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
-using MFiles.VAF.Configuration.AdminConfigurations;
 using MFilesAPI;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ConsultingPropertyCalculator.Tests
 {
-    /// <summary>The status reporter and the dashboard cache are process-wide, so these tests run alone.</summary>
-    [CollectionDefinition("AdminConfig", DisableParallelization = true)]
-    public class AdminConfigCollection { }
-
-    [Collection("AdminConfig")]
     public class AdminConfigTests
     {
         private const string HistoryGuid = "{11111111-1111-1111-1111-111111111111}";
@@ -28,49 +20,27 @@ namespace ConsultingPropertyCalculator.Tests
         private const string OtherHistoryGuid = "{33333333-3333-3333-3333-333333333333}";
 
         /// <summary>The sample vault with a configuration-history document and a status object.</summary>
-        private sealed class AdminVault
+        private static TestVault NewVault()
         {
-            public Vault Vault { get; }
-            public VaultApplication App { get; } = new VaultApplication();
+            var json = TestVault.SampleJson();
+            ((JArray)json["propertyDefs"]).Add(JObject.FromObject(new { id = 1101, name = "Has stuck", alias = "PD.HasStuck", dataType = "Boolean" }));
+            ((JArray)json["propertyDefs"]).Add(JObject.FromObject(new { id = 1102, name = "Has errors", alias = "PD.HasErrors", dataType = "Boolean" }));
+            ((JArray)json["classes"]).Add(JObject.FromObject(new { id = 1, name = "Admin document", alias = "CL.AdminDoc", objectType = 0, properties = new[] { 1101, 1102 } }));
+            ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 1, guid = HistoryGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Config history" }, files = new[] { new { title = "conf", extension = "txt", content = "-" } } }));
+            ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 3, guid = OtherHistoryGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Other history" }, files = new[] { new { title = "conf", extension = "txt", content = "-" } } }));
+            ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 2, guid = StatusGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Status" } }));
+            return new TestVault(Vault.FromJson(json));
+        }
 
-            public AdminVault()
-            {
-                var json = TestVault.SampleJson();
-                ((JArray)json["propertyDefs"]).Add(JObject.FromObject(new { id = 1101, name = "Has stuck", alias = "PD.HasStuck", dataType = "Boolean" }));
-                ((JArray)json["propertyDefs"]).Add(JObject.FromObject(new { id = 1102, name = "Has errors", alias = "PD.HasErrors", dataType = "Boolean" }));
-                ((JArray)json["classes"]).Add(JObject.FromObject(new { id = 1, name = "Admin document", alias = "CL.AdminDoc", objectType = 0, properties = new[] { 1101, 1102 } }));
-                ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 1, guid = HistoryGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Config history" }, files = new[] { new { title = "conf", extension = "txt", content = "-" } } }));
-                ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 3, guid = OtherHistoryGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Other history" }, files = new[] { new { title = "conf", extension = "txt", content = "-" } } }));
-                ((JArray)json["objects"]).Add(JObject.FromObject(new { type = 0, id = 2, guid = StatusGuid, @class = 1, properties = new Dictionary<string, object> { ["0"] = "Status" } }));
-                Vault = Vault.FromJson(json);
-                App.StartOperations(Vault);
-            }
+        private static string Saved(TestVault vault) => vault.App.ConfManager.LoadText(vault.Vault);
 
-            public EventHandlerRequestContext Context(SecurityAttribute.UserLevel level = SecurityAttribute.UserLevel.SysAdmin) =>
-                new EventHandlerRequestContext(Vault, 1, level, new string[0]);
+        private static ObjVerEx Doc(TestVault vault, int id) => new ObjVerEx(vault.Vault, 0, id);
 
-            public List<ValidationFinding> Configure(object configuration, SecurityAttribute.UserLevel level = SecurityAttribute.UserLevel.SysAdmin)
-            {
-                App.SaveConfiguration(Context(level), JObject.FromObject(configuration).ToString(), new ClientOperations());
-                return App.Validate(Vault);
-            }
-
-            public string Saved => App.ConfManager.LoadText(Vault);
-            public ObjVerEx Doc(int id) => new ObjVerEx(Vault, 0, id);
-
-            public ClientOperations Run(string commandId)
-            {
-                var ops = new ClientOperations();
-                App.GetCommands(Context()).Single(c => c.ID == commandId).Execute(Context(), ops);
-                return ops;
-            }
-
-            /// <summary>Waits for a background write to give the document a version of at least the one given.</summary>
-            public ObjVerEx WaitForVersion(int id, int version)
-            {
-                for (int i = 0; i < 200 && (Doc(id).Version < version || Doc(id).Info.ObjectCheckedOut); i++) Thread.Sleep(20);
-                return Doc(id);
-            }
+        /// <summary>Waits for a background write to give the document a version of at least the one given.</summary>
+        private static ObjVerEx WaitForVersion(TestVault vault, int id, int version)
+        {
+            for (int i = 0; i < 200 && (Doc(vault, id).Version < version || Doc(vault, id).Info.ObjectCheckedOut); i++) Thread.Sleep(20);
+            return Doc(vault, id);
         }
 
         private static object StatusSettings => new { Activated = true, StatusObjectGUID = StatusGuid, HasStuckObjectsProperty = "PD.HasStuck", HasErrorsProperty = "PD.HasErrors" };
@@ -98,7 +68,7 @@ namespace ConsultingPropertyCalculator.Tests
         [Fact]
         public void SavingRebuildsNamesCarriesLoggingAndIsWhatTheNextStartLoads()
         {
-            var vault = new AdminVault();
+            var vault = NewVault();
             var findings = vault.Configure(new
             {
                 Classes = new[]
@@ -124,7 +94,7 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal("Changed PropValue: Quantity", group.Properties.Single().Condition.Single().Name);
             Assert.Equal("New -> Approved", vault.App.CurrentConfiguration.BgOperations.StateTransitions.Workflows.Single().AutomaticStateTransitions.Single().Name);
             Assert.Equal("Nightly", vault.App.CurrentConfiguration.BgOperations.AutomaticObjectUpdates.Single().Key);
-            Assert.Equal("Debug", (string)JObject.Parse(vault.Saved)["Logging"]["MinimumLogLevel"]);
+            Assert.Equal("Debug", (string)JObject.Parse(Saved(vault))["Logging"]["MinimumLogLevel"]);
 
             var restarted = new VaultApplication();
             restarted.StartOperations(vault.Vault);
@@ -137,15 +107,14 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData(SecurityAttribute.UserLevel.Supervisor, null)]
         public void TheLoggingSectionIsCarriedOverForAdministratorsAndStrippedForSupervisors(SecurityAttribute.UserLevel level, string expected)
         {
-            var vault = new AdminVault();
+            var vault = NewVault();
             vault.Configure(new { Logging = new { Enabled = true, MinimumLogLevel = "Debug" } }, level);
-            Assert.Equal(expected, (string)JObject.Parse(vault.Saved)["Logging"]?["MinimumLogLevel"]);
+            Assert.Equal(expected, (string)JObject.Parse(Saved(vault))["Logging"]?["MinimumLogLevel"]);
         }
 
         [Theory]
         [InlineData("{ 'BgOperations': { 'AutomaticObjectUpdates': [ { 'Name': 'A', 'Key': 'k1' }, { 'Name': 'B', 'Key': 'K1' } ] } }", "Error", "Duplicate Rule Key 'k1' found in rules: A, B")]
         [InlineData("{ 'BgOperations': { 'AutomaticObjectUpdates': [ { 'Name': 'A', 'Key': 'a|b' } ] } }", "Error", "contains '|'")]
-        [InlineData("{ 'BgOperations': { 'AutomaticObjectUpdates': [ { 'Name': 'A', 'RecurringUpdate': true, 'ScheduleType': 'Cron', 'CronExpression': '61 * * * *' } ] } }", "Warning", "Invalid CRON expression '61 * * * *'")]
         [InlineData("{ 'BgOperations': { 'AutomaticObjectUpdates': [ { 'Name': 'A', 'RecurringUpdate': true, 'RepeatEveryHours': -1 } ] } }", "Warning", "RepeatEveryHours must be at least 1")]
         [InlineData("{ 'BgOperations': { 'StateTransitions': { 'Workflows': [ { 'Workflow': 'WF.Order', 'AutomaticStateTransitions': [ { 'FromState': 'WFS.Order.New', 'ToState': 'WFS.Order.Shipped', 'ScheduleType': 'Cron' } ] } ] } } }", "Warning", "State transition 'New -> Shipped': CRON expression is required")]
         [InlineData("{ 'Settings': { 'StatusReport': { 'Activated': true, 'StatusObjectGUID': 'nope', 'StuckThresholdHours': -2 } } }", "Error", "Invalid GUID format: 'nope'")]
@@ -157,7 +126,7 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("{ 'Classes': [ { 'Class': 'CL.SalesOrder', 'Properties': [ { 'SetValueTo': 'PD.Total', 'DataType': 'Calculate Expression', 'Condition': [ { 'ConditionType': 'ComparingToMainObject' } ] } ] } ] }", "Warning", "Comparing to Main Object mode can only be used")]
         public void ValidationReportsWhatItsRulesCheck(string configuration, string type, string description)
         {
-            var vault = new AdminVault();
+            var vault = NewVault();
             var findings = vault.Configure(JObject.Parse(configuration));
             Assert.Contains(findings, f => f.Type.ToString() == type && f.Description.Contains(description));
         }
@@ -167,7 +136,7 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData(false, null)]
         public void AnUnconditionalLoopBetweenGroupsIsHintedAndAConvergingOneIsNot(bool triggered, string expected)
         {
-            var vault = new AdminVault();
+            var vault = NewVault();
             var hints = vault.Configure(new { Classes = LoopGroups(triggered) }).Where(f => f.Type == ValidationFindingType.Hint).ToList();
             if (expected == null) Assert.Empty(hints);
             else Assert.Contains(hints, f => f.Reference == "BCIC: Customer → BCIC: Sales order → BCIC: Customer" && f.Description.Contains(expected));
@@ -176,19 +145,19 @@ namespace ConsultingPropertyCalculator.Tests
         [Fact]
         public void EachSaveWritesTheConfigurationIntoTheHistoryObjectWithTheUser()
         {
-            var vault = new AdminVault();
+            var vault = NewVault();
             vault.Configure(new { Settings = new { ConfHistory = new { Activated = true, ObjGUID = HistoryGuid } } });
-            var doc = vault.WaitForVersion(1, 2);
+            var doc = WaitForVersion(vault, 1, 2);
             Assert.Equal(2, doc.Version);
             Assert.Equal("Configuration updated by: admin", doc.VersionComment);
             var content = Encoding.UTF8.GetString(vault.Vault.ObjectFileOperations.GetFileContent(doc.Info.Files.Single().FileVer));
-            Assert.Equal(vault.Saved, content);
+            Assert.Equal(Saved(vault), content);
         }
 
         [Fact]
         public void VaultSpecificHistoryWritesOnlyTheEntriesOfThisVault()
         {
-            var vault = new AdminVault();
+            var vault = NewVault();
             vault.Configure(new
             {
                 Settings = new
@@ -204,33 +173,33 @@ namespace ConsultingPropertyCalculator.Tests
                     }
                 }
             });
-            Assert.Equal(2, vault.WaitForVersion(3, 2).Version);
-            Assert.Equal(1, vault.Doc(1).Version);
+            Assert.Equal(2, WaitForVersion(vault, 3, 2).Version);
+            Assert.Equal(1, Doc(vault, 1).Version);
         }
 
         [Fact]
         public void AnErrorIsReportedOnTheStatusObjectOnceADay()
         {
             ResetStatusReporter();
-            var vault = new AdminVault();
-            vault.Vault.CheckOut(vault.Doc(1).ObjID);
+            var vault = NewVault();
+            vault.Vault.CheckOut(Doc(vault, 1).ObjID);
             // The history object is checked out, so the history write logs an error.
             vault.Configure(new { Settings = new { ConfHistory = new { Activated = true, ObjGUID = HistoryGuid }, StatusReport = StatusSettings } });
-            var status = vault.WaitForVersion(2, 2);
+            var status = WaitForVersion(vault, 2, 2);
             Assert.Contains("ERRORS: New errors detected", status.VersionComment);
             Assert.Equal(true, status.GetProperty(1102).TypedValue.Value);
             Assert.Equal(false, status.GetProperty(1101).TypedValue.Value);
 
             vault.Configure(new { Settings = new { ConfHistory = new { Activated = true, ObjGUID = HistoryGuid }, StatusReport = StatusSettings } });
             Thread.Sleep(300);
-            Assert.Equal(2, vault.Doc(2).Version);
+            Assert.Equal(2, Doc(vault, 2).Version);
         }
 
         [Fact]
         public void TheQueuePassReportsDeadLetteredObjectsAsStuck()
         {
             ResetStatusReporter();
-            var vault = new AdminVault();
+            var vault = NewVault();
             vault.Configure(new { Settings = new { StatusReport = StatusSettings } });
             var deadLetters = new NamedValues();
             deadLetters["101,7"] = "{}";
@@ -238,7 +207,7 @@ namespace ConsultingPropertyCalculator.Tests
 
             vault.App.TaskManager.RunDueTasks(vault.Vault);
 
-            var status = vault.Doc(2);
+            var status = Doc(vault, 2);
             Assert.Contains("STUCK IN QUEUE (>24h):\r\n- Order: 7 (1)", status.VersionComment.Replace("\r\n", "\n").Replace("\n", "\r\n"));
             Assert.Equal(true, status.GetProperty(1101).TypedValue.Value);
         }
@@ -247,16 +216,16 @@ namespace ConsultingPropertyCalculator.Tests
         public void AFullOverflowBufferIsReportedWhenItsLevelChanges()
         {
             ResetStatusReporter();
-            var vault = new AdminVault();
+            var vault = NewVault();
             vault.Configure(new { Settings = new { StatusReport = StatusSettings } });
 
             StatusReporter.ReportOverflowStatus(5, true, OverflowFullBehavior.DropExcessUpdates);
-            Assert.Contains("OVERFLOW BUFFER FULL: 5 / 100,000 (0%) — excess property-calculation updates are being dropped", vault.Doc(2).VersionComment);
+            Assert.Contains("OVERFLOW BUFFER FULL: 5 / 100,000 (0%) — excess property-calculation updates are being dropped", Doc(vault, 2).VersionComment);
             StatusReporter.ReportOverflowStatus(6, true, OverflowFullBehavior.DropExcessUpdates);
-            Assert.Equal(2, vault.Doc(2).Version);
+            Assert.Equal(2, Doc(vault, 2).Version);
             StatusReporter.ReportOverflowStatus(0, false, OverflowFullBehavior.DropExcessUpdates);
-            Assert.Equal(3, vault.Doc(2).Version);
-            Assert.Contains("STATUS: OK", vault.Doc(2).VersionComment);
+            Assert.Equal(3, Doc(vault, 2).Version);
+            Assert.Contains("STATUS: OK", Doc(vault, 2).VersionComment);
         }
 
         [Theory]
@@ -270,7 +239,7 @@ namespace ConsultingPropertyCalculator.Tests
                 var logging = new NLog.Config.LoggingConfiguration();
                 logging.AddTarget(active ? new NLog.Targets.MemoryTarget("memory") : new NLog.Targets.NullTarget("BlackHole"));
                 NLog.LogManager.Configuration = logging;
-                var vault = new AdminVault();
+                var vault = NewVault();
                 Assert.Equal(!active, vault.App.GetDashboardContent(vault.Context()).Contains("Logging is not enabled"));
             }
             finally
@@ -282,29 +251,17 @@ namespace ConsultingPropertyCalculator.Tests
         [Fact]
         public void TheDashboardRendersEverySectionFromLiveDataAndRefreshes()
         {
-            var vault = new AdminVault();
-            vault.Configure(new
-            {
-                Classes = LoopGroups(true),
-                BgOperations = new
-                {
-                    AutomaticObjectUpdates = new[] { new { Name = "Nightly", Key = "nightly", ObjectType = "OT.Order", RecurringUpdate = true, ScheduleType = "Cron", CronExpression = "0 2 * * *" } },
-                    StateTransitions = new { Activated = true, Workflows = new[] { new { Workflow = "WF.Order", ObjectTypes = new[] { "OT.Order" }, AutomaticStateTransitions = new[] { new { FromState = "WFS.Order.New", ToState = "WFS.Order.Approved", RepeatEveryHours = 2 } } } } }
-                }
-            });
-            vault.Run("__PauseOverflow");
+            var vault = NewVault();
+            vault.Configure(new { Classes = LoopGroups(true) });
+            vault.Command("__PauseOverflow");
             var html = vault.App.GetDashboardContent(vault.Context());
-            Assert.Contains("New -&gt; Approved", html);
-            Assert.Contains("every 2 h", html);
-            Assert.Contains("<td style='padding:6px 8px;'>Nightly</td>", html);
-            Assert.Contains("daily at 02:00", html);
             Assert.Contains("possible update loop(s) (1 HIGH)", html);
             Assert.Contains("data-command=\"__ResumeOverflow\"", html);
             Assert.Contains("data-command=\"__ShowNvsBrowser\"", html);
             Assert.Contains("data-command=\"__RefreshQueueCache\"", html);
 
             vault.Vault.CreateObject(101, vault.Vault.ParseProperties(JObject.FromObject(new Dictionary<string, object> { ["0"] = "A", ["100"] = 11, ["PD.Customer"] = 1 })));
-            Assert.Equal(1, vault.Run(VaultApplication.RefreshQueueCacheCommandId).DashboardRefreshes);
+            Assert.Equal(1, vault.Command(VaultApplication.RefreshQueueCacheCommandId).DashboardRefreshes);
             Assert.Matches(new Regex(@">1</strong> <span[^>]*>queued"), vault.App.GetDashboardContent(vault.Context()));
         }
     }

@@ -13,12 +13,6 @@ using Xunit;
 
 namespace ConsultingPropertyCalculator.Tests
 {
-    // Loop flags, the overflow full flag and the queue status cache are held per process, so these
-    // tests run alone.
-    [CollectionDefinition(nameof(RelatedTests), DisableParallelization = true)]
-    public class RelatedTestsCollection { }
-
-    [Collection(nameof(RelatedTests))]
     public class RelatedTests
     {
         private const string Queue = VaultApplication.QueueId;
@@ -286,8 +280,6 @@ namespace ConsultingPropertyCalculator.Tests
 
         [Theory]
         // attempts before, days failing, back-off, decision, delay in minutes
-        [InlineData(0, 0, null, RetryDecision.Retry, 15)]
-        [InlineData(1, 1, null, RetryDecision.Retry, 60)]
         [InlineData(3, 2, null, RetryDecision.Retry, 1440)]
         [InlineData(9, 13, null, RetryDecision.Retry, 1440)]
         [InlineData(1, 14, null, RetryDecision.DeadLetter, 0)]

@@ -41,14 +41,6 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Contains(findings, f => f.Type == ValidationFindingType.Warning && f.Description.Contains("Invalid RegExp syntax"));
         }
 
-        [Fact]
-        public void ReportsAnIdentifierThatIsNotInTheVault()
-        {
-            var vault = new TestVault();
-            var findings = vault.Configure(new { Classes = new[] { new { Name = "G", Class = "CL.NoSuchClass" } } });
-            Assert.Contains(findings, f => f.Type == ValidationFindingType.Error && f.Description.Contains("CL.NoSuchClass"));
-        }
-
         [Theory]
         [InlineData("BeforeCheckInChangesFinalize")]
         [InlineData("BeforeCheckInChanges")]

@@ -45,10 +45,10 @@ namespace ConsultingPropertyCalculator.Tests
             return ops;
         }
 
-        /// <summary>Saves a configuration as an administrator does and returns its findings.</summary>
-        public List<ValidationFinding> Configure(object configuration)
+        /// <summary>Saves a configuration as an administrator (or a user of the level given) does and returns its findings.</summary>
+        public List<ValidationFinding> Configure(object configuration, SecurityAttribute.UserLevel level = SecurityAttribute.UserLevel.SysAdmin)
         {
-            App.SaveConfiguration(Context(), JObject.FromObject(configuration).ToString(), new ClientOperations());
+            App.SaveConfiguration(new EventHandlerRequestContext(Vault, 1, level, new string[0]), JObject.FromObject(configuration).ToString(), new ClientOperations());
             return App.Validate(Vault);
         }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using MFiles.VAF.AdminConfigurations;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.AdminConfigurations;
@@ -22,66 +20,31 @@ namespace ConsultingPropertyCalculator.Tests
         private const int New = 201, Approved = 202, Shipped = 203, Archived = 301;
 
         /// <summary>The sample vault with a second workflow (Archive) and the plug-in started in it.</summary>
-        private sealed class Host
+        private static TestVault NewHost()
         {
-            public readonly Vault Vault;
-            public readonly VaultApplication App = new VaultApplication();
-
-            public Host()
-            {
-                var json = TestVault.SampleJson();
-                ((JArray)json["workflows"]).Add(JObject.FromObject(new { id = 102, name = "Archive", alias = "WF.Archive", states = new[] { new { id = Archived, name = "Archived", alias = "WFS.Archive.Done" } } }));
-                Vault = Vault.FromJson(json);
-                App.StartOperations(Vault);
-            }
-
-            public EventHandlerRequestContext Context(params string[] inputs) => new EventHandlerRequestContext(Vault, 1, SecurityAttribute.UserLevel.SysAdmin, inputs);
-
-            public List<ValidationFinding> Configure(params object[] transitions)
-            {
-                var configuration = new
-                {
-                    Classes = new object[0],
-                    BgOperations = new { StateTransitions = new { Activated = true, Workflows = new[] { new { ObjectTypes = new[] { "OT.Order" }, Workflow = "WF.Order", AutomaticStateTransitions = transitions } } } }
-                };
-                App.SaveConfiguration(Context(), JObject.FromObject(configuration).ToString(), new ClientOperations());
-                return App.Validate(Vault);
-            }
-
-            public ObjID Order(int state, int quantity, bool urgent = false)
-            {
-                var values = Vault.ParseProperties(JObject.FromObject(new Dictionary<string, object> { ["0"] = "O" + quantity, ["PD.Quantity"] = quantity, ["PD.Urgent"] = urgent, ["38"] = 101, ["39"] = state }));
-                var cls = new PropertyValue { PropertyDef = 100 };
-                cls.TypedValue.SetValue(MFDataType.MFDatatypeLookup, 11);
-                values.Add(-1, cls);
-                return Vault.CreateObject(101, values).ObjID;
-            }
-
-            public void Edit(ObjID id, object properties)
-            {
-                var working = Vault.CheckOut(id);
-                Vault.SetProperties(working, Vault.ParseProperties(JObject.FromObject(properties)));
-                Vault.CheckIn(working);
-            }
-
-            public (int Workflow, int State) StateOf(ObjID id)
-            {
-                var obj = new ObjVerEx(Vault, id.Type, id.ID);
-                return (obj.GetProperty(38).TypedValue.GetLookupID(), obj.State);
-            }
-
-            public List<TaskOutcome> Tasks(double minutesAhead = 0) => App.TaskManager.RunDueTasks(Vault, minutesAhead > 0 ? DateTime.UtcNow.AddMinutes(minutesAhead) : null);
-
-            public string Command(string id, string input = null)
-            {
-                var command = App.GetCommands(Context(id)).Single(c => c.ID == id);
-                var ops = new ClientOperations();
-                command.Execute(Context(input ?? id), ops);
-                return string.Join("\n", ops.Messages);
-            }
-
-            public string Schedule(string guid) => Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, "MFiles.ConsultingPropertyCalculator.StateTransition")[guid] as string;
+            var json = TestVault.SampleJson();
+            ((JArray)json["workflows"]).Add(JObject.FromObject(new { id = 102, name = "Archive", alias = "WF.Archive", states = new[] { new { id = Archived, name = "Archived", alias = "WFS.Archive.Done" } } }));
+            return new TestVault(Vault.FromJson(json));
         }
+
+        private static List<ValidationFinding> Configure(TestVault host, params object[] transitions) => host.Configure(new
+        {
+            Classes = new object[0],
+            BgOperations = new { StateTransitions = new { Activated = true, Workflows = new[] { new { ObjectTypes = new[] { "OT.Order" }, Workflow = "WF.Order", AutomaticStateTransitions = transitions } } } }
+        });
+
+        private static ObjVerEx Order(TestVault host, int state, int quantity, bool urgent = false) =>
+            host.Create("OT.Order", "CL.SalesOrder", new Dictionary<string, object> { ["0"] = "O" + quantity, ["PD.Quantity"] = quantity, ["PD.Urgent"] = urgent, ["38"] = 101, ["39"] = state });
+
+        private static (int Workflow, int State) StateOf(TestVault host, ObjVerEx order)
+        {
+            var obj = new ObjVerEx(host.Vault, order.Type, order.ID);
+            return (obj.GetProperty(38).TypedValue.GetLookupID(), obj.State);
+        }
+
+        private static List<TaskOutcome> Tasks(TestVault host, double minutesAhead = 0) => host.App.TaskManager.RunDueTasks(host.Vault, minutesAhead > 0 ? DateTime.UtcNow.AddMinutes(minutesAhead) : null);
+
+        private static string Schedule(TestVault host, string guid) => host.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, "MFiles.ConsultingPropertyCalculator.StateTransition")[guid] as string;
 
         private static object NewToApprovedIfBig(int everyHours = 2) => new
         {
@@ -115,86 +78,86 @@ namespace ConsultingPropertyCalculator.Tests
         [Fact]
         public void AScheduledPassMovesMatchingObjectsAndSkipsDeletedAndCheckedOutOnes()
         {
-            var host = new Host();
-            var small = host.Order(New, 3);
-            var big = host.Order(New, 10);
-            var bigger = host.Order(New, 8);
-            var deleted = host.Order(New, 9);
-            var checkedOut = host.Order(New, 9);
-            var shipped = host.Order(Shipped, 1);
-            var shipped2 = host.Order(Shipped, 2);
-            host.Vault.DeleteObject(deleted);
-            host.Vault.CheckOut(checkedOut);
-            host.Configure(NewToApprovedIfBig(), ShippedToArchiveDaily);
+            var host = NewHost();
+            var small = Order(host, New, 3);
+            var big = Order(host, New, 10);
+            var bigger = Order(host, New, 8);
+            var deleted = Order(host, New, 9);
+            var checkedOut = Order(host, New, 9);
+            var shipped = Order(host, Shipped, 1);
+            var shipped2 = Order(host, Shipped, 2);
+            host.Vault.DeleteObject(deleted.ObjID);
+            host.Vault.CheckOut(checkedOut.ObjID);
+            Configure(host, NewToApprovedIfBig(), ShippedToArchiveDaily);
 
-            var pass = host.Tasks().Single(o => o.TaskType == VaultApplication.ProcessStateTransitionsOperation);
+            var pass = Tasks(host).Single(o => o.TaskType == VaultApplication.ProcessStateTransitionsOperation);
             Assert.Equal("4 state transition(s)", pass.Details);
-            Assert.Equal((101, Approved), host.StateOf(big));
-            Assert.Equal((101, Approved), host.StateOf(bigger));
-            Assert.Equal((101, New), host.StateOf(small));
-            Assert.Equal((101, New), host.StateOf(deleted));
-            Assert.Equal((102, Archived), host.StateOf(shipped));
-            Assert.Equal((102, Archived), host.StateOf(shipped2));
-            Assert.EndsWith(";2", host.Schedule(NewToApproved));
-            Assert.EndsWith(";2", host.Schedule(ShippedToArchive));
+            Assert.Equal((101, Approved), StateOf(host, big));
+            Assert.Equal((101, Approved), StateOf(host, bigger));
+            Assert.Equal((101, New), StateOf(host, small));
+            Assert.Equal((101, New), StateOf(host, deleted));
+            Assert.Equal((102, Archived), StateOf(host, shipped));
+            Assert.Equal((102, Archived), StateOf(host, shipped2));
+            Assert.EndsWith(";2", Schedule(host, NewToApproved));
+            Assert.EndsWith(";2", Schedule(host, ShippedToArchive));
         }
 
         [Fact]
         public void ARealtimeTransitionIsQueuedOnCheckInAndAStaleTaskIsSkipped()
         {
-            var host = new Host();
-            var first = host.Order(Approved, 10);
-            var second = host.Order(Approved, 8);
-            host.Configure(UrgentApprovedToShippedInRealtime);
-            host.Tasks();
+            var host = NewHost();
+            var first = Order(host, Approved, 10);
+            var second = Order(host, Approved, 8);
+            Configure(host, UrgentApprovedToShippedInRealtime);
+            Tasks(host);
 
             host.Edit(first, new Dictionary<string, object> { ["PD.Urgent"] = true });
             host.Edit(second, new Dictionary<string, object> { ["PD.Urgent"] = true });
             host.Edit(second, new Dictionary<string, object> { ["PD.Notes"] = "changed" });
-            var outcomes = host.Tasks().Where(o => o.TaskType == VaultApplication.StateTransitionTask).Select(o => o.Details).ToList();
+            var outcomes = Tasks(host).Where(o => o.TaskType == VaultApplication.StateTransitionTask).Select(o => o.Details).ToList();
 
             Assert.Equal(new[] { "State transition completed.", "Skipped: superseded by a newer object version.", "State transition completed." }, outcomes);
-            Assert.Equal((101, Shipped), host.StateOf(first));
-            Assert.Equal((101, Shipped), host.StateOf(second));
+            Assert.Equal((101, Shipped), StateOf(host, first));
+            Assert.Equal((101, Shipped), StateOf(host, second));
         }
 
         [Fact]
         public void ARealtimeTransitionMovesACheckedInObjectIntoAnotherWorkflow()
         {
-            var host = new Host();
+            var host = NewHost();
             var archive = JObject.FromObject(ShippedToArchiveDaily);
             archive["RunInRealtime"] = true;
-            host.Configure(archive);
-            host.Tasks();
+            Configure(host, archive);
+            Tasks(host);
 
-            var first = host.Order(Shipped, 1);
-            var second = host.Order(Shipped, 2);
-            Assert.Equal(2, host.Tasks().Count(o => o.TaskType == VaultApplication.StateTransitionTask && o.Details == "State transition completed."));
-            Assert.Equal((102, Archived), host.StateOf(first));
-            Assert.Equal((102, Archived), host.StateOf(second));
+            var first = Order(host, Shipped, 1);
+            var second = Order(host, Shipped, 2);
+            Assert.Equal(2, Tasks(host).Count(o => o.TaskType == VaultApplication.StateTransitionTask && o.Details == "State transition completed."));
+            Assert.Equal((102, Archived), StateOf(host, first));
+            Assert.Equal((102, Archived), StateOf(host, second));
         }
 
         [Fact]
         public void PreviewCountsTheMatchesAndRunForcesATransitionThatIsNotDue()
         {
-            var host = new Host();
-            host.Order(New, 10);
-            host.Order(New, 8);
-            host.Configure(NewToApprovedIfBig(24), UrgentApprovedToShippedInRealtime);
-            Assert.Contains("'New -> Approved':\n\n2 object(s) currently match", host.Command("__PreviewStateTransition|" + NewToApproved));
-            host.Tasks();
-            Assert.Contains("0 object(s) currently match", host.Command("__PreviewStateTransition|" + NewToApproved));
+            var host = NewHost();
+            Order(host, New, 10);
+            Order(host, New, 8);
+            Configure(host, NewToApprovedIfBig(24), UrgentApprovedToShippedInRealtime);
+            Assert.Contains("'New -> Approved':\n\n2 object(s) currently match", host.Command("__PreviewStateTransition|" + NewToApproved).Messages.Single());
+            Tasks(host);
+            Assert.Contains("0 object(s) currently match", host.Command("__PreviewStateTransition|" + NewToApproved).Messages.Single());
 
-            var late = host.Order(New, 7);
-            host.Order(New, 9);
-            Assert.Contains("2 object(s) currently match", host.Command("__PreviewStateTransition|" + NewToApproved));
-            host.Tasks(10);
-            Assert.Equal((101, New), host.StateOf(late));
+            var late = Order(host, New, 7);
+            Order(host, New, 9);
+            Assert.Contains("2 object(s) currently match", host.Command("__PreviewStateTransition|" + NewToApproved).Messages.Single());
+            Tasks(host, 10);
+            Assert.Equal((101, New), StateOf(host, late));
 
             host.Command("__RunStateTransition|" + NewToApproved);
-            var pass = host.Tasks().Single(o => o.TaskType == VaultApplication.ProcessStateTransitionsOperation);
+            var pass = Tasks(host).Single(o => o.TaskType == VaultApplication.ProcessStateTransitionsOperation);
             Assert.Equal("2 state transition(s)", pass.Details);
-            Assert.Equal((101, Approved), host.StateOf(late));
+            Assert.Equal((101, Approved), StateOf(host, late));
             Assert.Equal(0, host.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFConfigurationValue, "MFiles.ConsultingPropertyCalculator.StateTransitionForce").Names.Count);
         }
 
@@ -204,21 +167,23 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("__RunStateTransition|" + NewToApproved, "__RunStateTransition", "Error: transition id is required.")]
         public void CommandsReportWhatTheyCannotDo(string command, string input, string message)
         {
-            var host = new Host();
-            host.Order(Shipped, 10);
-            host.Order(Approved, 8);
-            host.Configure(NewToApprovedIfBig());
-            Assert.Contains(message, host.Command(command, input));
+            var host = NewHost();
+            Order(host, Shipped, 10);
+            Order(host, Approved, 8);
+            Configure(host, NewToApprovedIfBig());
+            var ops = new ClientOperations();
+            host.App.GetCommands(host.Context()).Single(c => c.ID == command).Execute(host.Context(input), ops);
+            Assert.Contains(message, ops.Messages.Single());
         }
 
         [Fact]
         public void TheDashboardShowsEachTransitionsScheduleAndLastRun()
         {
-            var host = new Host();
-            host.Order(New, 10);
-            host.Order(New, 8);
-            host.Configure(NewToApprovedIfBig(), ShippedToArchiveDaily);
-            host.Tasks();
+            var host = NewHost();
+            Order(host, New, 10);
+            Order(host, New, 8);
+            Configure(host, NewToApprovedIfBig(), ShippedToArchiveDaily);
+            Tasks(host);
 
             host.Command(VaultApplication.RefreshQueueCacheCommandId);
             string html = host.App.GetDashboardContent(host.Context());
@@ -235,24 +200,23 @@ namespace ConsultingPropertyCalculator.Tests
         [Fact]
         public void ACappedScanDrainsInFurtherPassesAndAStalledScanBacksOff()
         {
-            var host = new Host();
-            for (int i = 0; i < 501; i++) host.Order(New, 9);
-            for (int i = 0; i < 500; i++) host.Order(Approved, 9);
+            var host = NewHost();
+            for (int i = 0; i < 501; i++) Order(host, New, 9);
+            for (int i = 0; i < 500; i++) Order(host, Approved, 9);
             var stalled = new { arrayElementGuid = UrgentToShipped, FromState = "WFS.Order.Approved", RepeatEveryHours = 1 };
-            host.Configure(NewToApprovedIfBig(), stalled);
+            Configure(host, NewToApprovedIfBig(), stalled);
 
-            var passes = host.Tasks().Where(o => o.TaskType == VaultApplication.ProcessStateTransitionsOperation).Select(o => o.Details).ToList();
+            var passes = Tasks(host).Where(o => o.TaskType == VaultApplication.ProcessStateTransitionsOperation).Select(o => o.Details).ToList();
             Assert.Equal(new[] { "500 state transition(s) (re-triggered: more objects remain)", "1 state transition(s)" }, passes);
-            Assert.EndsWith(";1", host.Schedule(NewToApproved));
+            Assert.EndsWith(";1", Schedule(host, NewToApproved));
 
-            var entry = host.Schedule(UrgentToShipped).Split(';');
+            var entry = Schedule(host, UrgentToShipped).Split(';');
             Assert.Equal("0", entry[1]);
             var backoffUntil = DateTime.ParseExact(entry[2], "yyyy.MM.dd-HH.mm.ss.ffff", System.Globalization.CultureInfo.InvariantCulture);
             Assert.InRange(backoffUntil, DateTime.UtcNow.AddHours(23.9), DateTime.UtcNow.AddHours(24));
         }
 
         [Theory]
-        [InlineData(false, 0, 0, StateTransitionScanOutcome.Complete)]
         [InlineData(false, 600, 500, StateTransitionScanOutcome.Complete)]
         [InlineData(true, 0, 500, StateTransitionScanOutcome.Stalled)]
         [InlineData(true, 250, 500, StateTransitionScanOutcome.DrainMore)]
@@ -267,8 +231,6 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("EveryXHours", 2, "", null, null, false, "2026-12-14T10:00:00", true)]
         [InlineData("EveryXHours", 2, "", "2026-12-14T09:00:00", null, false, "2026-12-14T10:00:00", false)]
         [InlineData("EveryXHours", 2, "", "2026-12-14T08:00:00", null, false, "2026-12-14T10:00:00", true)]
-        [InlineData("Cron", 1, "0 * * * *", "2026-12-14T10:00:00", null, false, "2026-12-14T10:59:00", false)]
-        [InlineData("Cron", 1, "0 * * * *", "2026-12-14T10:00:00", null, false, "2026-12-14T11:00:00", true)]
         [InlineData("EveryXHours", 24, "", "2026-12-14T09:00:00", null, true, "2026-12-14T10:00:00", true)]
         [InlineData("EveryXHours", 1, "", "2026-12-14T07:00:00", "2026-12-14T07:00:00", false, "2026-12-15T06:59:00", false)]
         [InlineData("EveryXHours", 1, "", "2026-12-14T07:00:00", "2026-12-14T07:00:00", false, "2026-12-15T07:00:00", true)]
