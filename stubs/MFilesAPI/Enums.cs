@@ -14,13 +14,13 @@ namespace MFilesAPI
     {
         MFConditionTypeEqual = 1, MFConditionTypeNotEqual = 2, MFConditionTypeGreaterThan = 3,
         MFConditionTypeLessThan = 4, MFConditionTypeGreaterThanOrEqual = 5, MFConditionTypeLessThanOrEqual = 6,
-        MFConditionTypeContains = 7, MFConditionTypeDoesNotContain = 8, MFConditionTypeStartsWith = 9,
+        MFConditionTypeContains = 7, MFConditionTypeDoesNotContain = 8,
         MFConditionTypeIn = 10, MFConditionTypeNotIn = 11
     }
 
     public enum MFExpressionType
     {
-        MFExpressionTypeNull = 0, MFExpressionTypePropertyValue = 1, MFExpressionTypeDataStatusValue = 2,
+        MFExpressionTypePropertyValue = 1, MFExpressionTypeDataStatusValue = 2,
         MFExpressionTypeStatusValue = 2, MFExpressionTypeValueListItem = 3
     }
 
@@ -30,7 +30,7 @@ namespace MFilesAPI
         MFStatusTypeDeleted = 3, MFStatusTypeCheckedOut = 4
     }
 
-    public enum MFValueListItemPropertyDef { MFValueListItemPropertyDefID = 1, MFValueListItemPropertyDefName = 2 }
+    public enum MFValueListItemPropertyDef { MFValueListItemPropertyDefName = 2 }
 
     public enum MFParentChildBehavior { MFParentChildBehaviorNone = 0 }
 
@@ -38,7 +38,7 @@ namespace MFilesAPI
 
     public enum MFNamedValueType
     {
-        MFUserDefinedValue = 0, MFSystemAdminConfiguration = 1, MFAdminConfiguration = 2,
+        MFSystemAdminConfiguration = 1, MFAdminConfiguration = 2,
         MFConfigurationValue = 3, MFConfigurationValues = 3, MFBackOfficeValue = 4
     }
 
@@ -56,7 +56,7 @@ namespace MFilesAPI
         MFBuiltInValueListClasses = 1
     }
 
-    public enum MFAutomaticValueType { MFAutomaticValueTypeNone = 0, MFAutomaticValueTypeCalculatedWithPlaceholders = 1 }
+    public enum MFAutomaticValueType { MFAutomaticValueTypeNone = 0 }
 
     public enum MFFileFormat { MFFileFormatNativeFormat = 0 }
 
@@ -66,11 +66,10 @@ namespace MFilesAPI
         MFTaskStateFailed = 3, MFTaskStateCanceled = 4
     }
 
-    public enum MFTaskQueueProcessingBehavior { MFTaskQueueProcessingBehaviorConcurrent = 0, MFTaskQueueProcessingBehaviorSequential = 1 }
+    public enum MFTaskQueueProcessingBehavior { MFTaskQueueProcessingBehaviorConcurrent = 0 }
 
     public enum MFEventHandlerType
     {
-        MFEventHandlerNullTypeBeforeCommand = 0,
         MFEventHandlerBeforeCheckInChanges = 1,
         MFEventHandlerBeforeCheckInChangesFinalize = 2,
         MFEventHandlerAfterCheckInChanges = 3,

@@ -19,7 +19,7 @@ namespace MFiles.VAF.AppTasks
         public int AttemptCount { get; set; }
     }
 
-    public enum TransactionMode { Decoupled, Required, Full, Unsafe }
+    public enum TransactionMode { Decoupled, Required }
 
     public class TaskProcessingJobStatus
     {
