@@ -67,7 +67,6 @@ namespace MFilesAPI
 
     public interface INamedValues
     {
-        object get_Value(string name);
         void set_Value(string name, object value);
     }
 

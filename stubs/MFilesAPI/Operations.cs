@@ -235,7 +235,6 @@ namespace MFilesAPI
     public interface IVaultNamedValueStorageOperations
     {
         NamedValues GetNamedValues(MFNamedValueType type, string ns);
-        void SetNamedValues(MFNamedValueType type, string ns, NamedValues values);
         void SetNamedValuesIfUnmodified(MFNamedValueType type, string ns, NamedValues values, NamedValues originals);
         void RemoveNamedValues(MFNamedValueType type, string ns, Strings names);
     }

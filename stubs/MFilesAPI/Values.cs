@@ -212,9 +212,7 @@ namespace MFilesAPI
 
     public interface IObjectVersion
     {
-        ObjVer ObjVer { get; }
         DateTime LastModifiedUtc { get; }
-        bool ObjectCheckedOut { get; }
     }
 
     public class ObjectVersion : IObjectVersion
