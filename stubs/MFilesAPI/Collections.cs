@@ -16,7 +16,6 @@ namespace MFilesAPI
         {
             if (index < 0 || index > Items.Count) Items.Add(item); else Items.Insert(index, item);
         }
-        public void Remove(int index) => Items.RemoveAt(index - 1);
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
     }

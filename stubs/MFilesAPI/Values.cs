@@ -171,7 +171,6 @@ namespace MFilesAPI
         public int Type { get; set; }
         public int ID { get; set; }
         public void SetIDs(int objType, int id) { Type = objType; ID = id; }
-        public ObjID Clone() => new ObjID { Type = Type, ID = ID };
     }
     public class ObjIDClass : ObjID { }
 
