@@ -97,7 +97,6 @@ namespace MFilesAPI
                 var file = Writable(objVer).Files.FirstOrDefault(f => f.ID == fileVer.ID) ?? throw Vault.NotFound($"file {fileVer.ID}");
                 file.Title = title;
                 file.Extension = extension;
-                file.Version++;
                 file.ChangeTimeUtc = DateTime.UtcNow;
             }
         }
@@ -115,7 +114,7 @@ namespace MFilesAPI
                 var bytes = new MemoryStream();
                 content.CopyTo(bytes);
                 int id = Vault.Objects.Values.SelectMany(o => o.Versions).SelectMany(x => x.Files).Select(f => f.ID).DefaultIfEmpty(0).Max() + 1;
-                var file = new ObjectFile { ID = id, Version = 1, Title = title, Extension = extension, Content = bytes.ToArray(), FileGUID = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ChangeTimeUtc = DateTime.UtcNow };
+                var file = new ObjectFile { ID = id, Title = title, Extension = extension, Content = bytes.ToArray(), FileGUID = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ChangeTimeUtc = DateTime.UtcNow };
                 v.Files.Add(file);
                 return file;
             }
@@ -129,7 +128,6 @@ namespace MFilesAPI
                 var bytes = new MemoryStream();
                 content.CopyTo(bytes);
                 file.Content = bytes.ToArray();
-                file.Version++;
                 file.ChangeTimeUtc = DateTime.UtcNow;
             }
         }

@@ -23,7 +23,6 @@ namespace MFilesAPI
         public string DisplayValue { get; set; }
         public string DisplayID { get => displayId ?? Item.ToString(CultureInfo.InvariantCulture); set => displayId = value; }
         private string displayId;
-        public bool Deleted { get; set; }
         public Lookup Clone() => (Lookup)MemberwiseClone();
     }
     public class LookupClass : Lookup { }
@@ -193,18 +192,16 @@ namespace MFilesAPI
     public class FileVer
     {
         public int ID { get; set; }
-        public int Version { get; set; }
     }
 
     public class ObjectFile
     {
         public int ID { get; set; }
-        public int Version { get; set; }
         public string Title { get; set; }
         public string Extension { get; set; }
         public string FileGUID { get; set; }
         public DateTime ChangeTimeUtc { get; set; }
-        public FileVer FileVer => new FileVer { ID = ID, Version = Version };
+        public FileVer FileVer => new FileVer { ID = ID };
         internal byte[] Content { get; set; } = Array.Empty<byte>();
         internal ObjectFile Clone() => (ObjectFile)MemberwiseClone();
     }
@@ -225,7 +222,6 @@ namespace MFilesAPI
         public ObjectFiles Files { get; internal set; } = new ObjectFiles();
         public int FilesCount => Files.Count;
         public bool SingleFile { get; internal set; }
-        public int Class { get; internal set; }
         public PropertyValues BaseProperties { get; internal set; } = new PropertyValues();
     }
 
@@ -240,7 +236,6 @@ namespace MFilesAPI
 
     public class ObjType
     {
-        public int ID { get; internal set; }
         public string NameSingular { get; internal set; }
         public string NamePlural { get; internal set; }
         public bool RealObjectType { get; internal set; }
@@ -258,7 +253,6 @@ namespace MFilesAPI
         public int ID { get; internal set; }
         public string Name { get; internal set; }
         public int ObjectType { get; internal set; }
-        public int Workflow { get; internal set; }
         public AssociatedPropertyDefs AssociatedPropertyDefs { get; internal set; } = new AssociatedPropertyDefs();
     }
 
@@ -283,7 +277,6 @@ namespace MFilesAPI
 
     public class UserAccount
     {
-        public int ID { get; internal set; }
         public string LoginName { get; internal set; }
     }
 

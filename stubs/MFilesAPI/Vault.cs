@@ -165,7 +165,6 @@ namespace MFilesAPI
                     {
                         if (list != 0 || lookup.ObjectType == 0) lookup.ObjectType = list;
                         lookup.DisplayValue = DisplayValueOf(lookup);
-                        if (Objects.TryGetValue((lookup.ObjectType, lookup.Item), out var o)) lookup.Deleted = o.Deleted;
                         if (ValueListItems.TryGetValue(lookup.ObjectType, out var listItems) && listItems.FirstOrDefault(i => i.ID == lookup.Item) is ValueListItem listItem) lookup.DisplayID = listItem.DisplayID;
                     }
                 }
@@ -195,7 +194,6 @@ namespace MFilesAPI
             lock (Sync)
             {
                 var props = Present(v.Properties);
-                var cls = props.FirstOrDefault(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass);
                 var single = props.FirstOrDefault(p => p.PropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefSingleFile);
                 var files = new ObjectFiles();
                 foreach (var f in v.Files) files.Add(-1, f.Clone());
@@ -208,7 +206,6 @@ namespace MFilesAPI
                     Deleted = o.Deleted,
                     Files = files,
                     SingleFile = single?.TypedValue.Value is bool b && b,
-                    Class = cls?.TypedValue.GetLookupID() ?? -1,
                     BaseProperties = props
                 };
             }

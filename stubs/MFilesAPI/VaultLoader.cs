@@ -6,7 +6,7 @@
 //   "valueLists": [{ "id", "name", "alias", "items": [{ "id", "name", "displayId" }] }],
 //   "propertyDefs": [{ "id", "name", "alias", "guid", "dataType": "Text|MultiLineText|Integer|Integer64|Floating|Date|Time|Timestamp|Boolean|Lookup|MultiSelectLookup", "valueList" }],
 //   "workflows": [{ "id", "name", "alias", "states": [{ "id", "name", "alias" }] }],
-//   "classes": [{ "id", "name", "alias", "objectType", "workflow", "properties": [ID, or { "id", "required" }] }],
+//   "classes": [{ "id", "name", "alias", "objectType", "properties": [ID, or { "id", "required" }] }],
 //   "objects": [{ "type", "id", "guid", "class", "properties": { "ID or alias": value }, "files": [{ "title", "extension", "content" }] }]
 // }
 // Built-in property definitions, the class, user, workflow and state lists are added by the loader.
@@ -31,20 +31,20 @@ namespace MFilesAPI
             foreach (var u in Each(json, "users"))
             {
                 int id = (int)u["id"];
-                vault.Users[id] = new UserAccount { ID = id, LoginName = (string)u["login"] };
+                vault.Users[id] = new UserAccount { LoginName = (string)u["login"] };
                 vault.AddName(u, "user", id, (string)u["login"]);
                 vault.ItemsOf((int)MFBuiltInValueList.MFBuiltInValueListUsers).Add(new ValueListItem { ID = id, Name = (string)u["login"], ValueListID = (int)MFBuiltInValueList.MFBuiltInValueListUsers });
             }
             foreach (var t in Each(json, "objectTypes"))
             {
                 int id = (int)t["id"];
-                vault.ObjTypes[id] = new ObjType { ID = id, NameSingular = (string)t["name"], NamePlural = (string)t["plural"] ?? (string)t["name"], RealObjectType = true, HasOwnerType = t["ownerType"] != null };
+                vault.ObjTypes[id] = new ObjType { NameSingular = (string)t["name"], NamePlural = (string)t["plural"] ?? (string)t["name"], RealObjectType = true, HasOwnerType = t["ownerType"] != null };
                 vault.AddName(t, "objtype", id, (string)t["name"]);
             }
             foreach (var l in Each(json, "valueLists"))
             {
                 int id = (int)l["id"];
-                vault.ObjTypes[id] = new ObjType { ID = id, NameSingular = (string)l["name"], NamePlural = (string)l["name"], RealObjectType = false };
+                vault.ObjTypes[id] = new ObjType { NameSingular = (string)l["name"], NamePlural = (string)l["name"], RealObjectType = false };
                 vault.AddName(l, "objtype", id, (string)l["name"]);
                 vault.ValueListItems[id] = Each(l, "items").Select(i => new ValueListItem { ID = (int)i["id"], Name = (string)i["name"], ValueListID = id, DisplayID = (string)i["displayId"] ?? ((int)i["id"]).ToString() }).ToList();
             }
@@ -74,7 +74,7 @@ namespace MFilesAPI
             foreach (var c in Each(json, "classes"))
             {
                 int id = (int)c["id"];
-                var cls = new ObjectClass { ID = id, Name = (string)c["name"], ObjectType = (int?)c["objectType"] ?? 0, Workflow = (int?)c["workflow"] ?? -1 };
+                var cls = new ObjectClass { ID = id, Name = (string)c["name"], ObjectType = (int?)c["objectType"] ?? 0 };
                 cls.AssociatedPropertyDefs.Add(-1, new AssociatedPropertyDef { PropertyDef = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle, Required = true });
                 foreach (var p in Each(c, "properties"))
                     cls.AssociatedPropertyDefs.Add(-1, p.Type == JTokenType.Object
@@ -91,7 +91,7 @@ namespace MFilesAPI
                 if (o["class"] != null) properties.Add(-1, vault.ClassValue((int)o["class"]));
                 var files = Each(o, "files").Select((f, i) => new ObjectFile
                 {
-                    Title = (string)f["title"], Extension = (string)f["extension"], Version = 1,
+                    Title = (string)f["title"], Extension = (string)f["extension"],
                     Content = Encoding.UTF8.GetBytes((string)f["content"] ?? ""), FileGUID = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}", ChangeTimeUtc = DateTime.UtcNow
                 }).ToList();
                 var stored = vault.AddObject(type, (int?)o["id"] ?? vault.NextObjectID(type), properties, files, DateTime.UtcNow);
@@ -110,11 +110,11 @@ namespace MFilesAPI
 
         private void AddBuiltIns()
         {
-            ObjTypes[0] = new ObjType { ID = 0, NameSingular = "Document", NamePlural = "Documents", RealObjectType = true };
+            ObjTypes[0] = new ObjType { NameSingular = "Document", NamePlural = "Documents", RealObjectType = true };
             Names.Add(new MetadataName { Kind = "objtype", ID = 0, Name = "Document" });
             foreach (var list in new[] { MFBuiltInValueList.MFBuiltInValueListClasses, MFBuiltInValueList.MFBuiltInValueListUsers, MFBuiltInValueList.MFBuiltInValueListWorkflows, MFBuiltInValueList.MFBuiltInValueListStates })
             {
-                ObjTypes[(int)list] = new ObjType { ID = (int)list, NameSingular = list.ToString().Substring("MFBuiltInValueList".Length), NamePlural = list.ToString().Substring("MFBuiltInValueList".Length), RealObjectType = false };
+                ObjTypes[(int)list] = new ObjType { NameSingular = list.ToString().Substring("MFBuiltInValueList".Length), NamePlural = list.ToString().Substring("MFBuiltInValueList".Length), RealObjectType = false };
                 ValueListItems[(int)list] = new List<ValueListItem>();
             }
             var builtIns = new (MFBuiltInPropertyDef, string, MFDataType, MFBuiltInValueList?)[]
