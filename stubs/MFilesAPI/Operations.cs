@@ -222,7 +222,6 @@ namespace MFilesAPI
         {
             Vault.Outbox.Add(new SentNotification
             {
-                Recipients = recipients?.ToList() ?? new List<int>(),
                 Addresses = emailAddresses?.ToList() ?? new List<string>(),
                 Subject = subject,
                 Body = body

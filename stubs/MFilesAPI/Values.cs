@@ -327,14 +327,12 @@ namespace MFilesAPI
         public MFTaskState State { get; set; }
         public DateTime ActivationTimeUtc { get; internal set; }
         public string DirectiveJson { get; internal set; }
-        public int PercentComplete { get; set; }
         public string Details { get; set; }
     }
 
     /// <summary>One notification the server would have sent; the stand-in keeps it in the vault's outbox.</summary>
     public class SentNotification
     {
-        public List<int> Recipients { get; internal set; }
         public List<string> Addresses { get; internal set; }
         public string Subject { get; internal set; }
         public string Body { get; internal set; }

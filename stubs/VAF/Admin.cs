@@ -113,7 +113,7 @@ namespace MFiles.VAF.AdminConfigurations
             UserLevel = level;
             var account = vault.Users.TryGetValue(userId, out var user) ? user.LoginName : userId.ToString();
             CurrentUserSessionInfo = new SessionInfo { UserID = userId, AccountName = account, VaultGUID = vault.SessionInfo.VaultGUID };
-            Environment = new EventHandlerEnvironment { Vault = vault, CurrentUserID = userId, InputParams = new List<string>(inputParams ?? new string[0]) };
+            Environment = new EventHandlerEnvironment { CurrentUserID = userId, InputParams = new List<string>(inputParams ?? new string[0]) };
         }
         public Vault Vault { get; }
         public int CurrentUserID { get; }

@@ -48,7 +48,6 @@ namespace MFiles.VAF.AppTasks
         public bool IsTaskCancellationRequested => task.State == MFTaskState.MFTaskStateCanceled;
         public void Update(int? progress = null, string statusText = null)
         {
-            if (progress.HasValue) task.PercentComplete = progress.Value;
             if (statusText != null) task.Details = statusText;
         }
     }
@@ -61,13 +60,11 @@ namespace MFiles.VAF.AppTasks
             TaskId = info.TaskID;
             TaskType = info.TaskType;
             ActivationTime = info.ActivationTimeUtc;
-            State = info.State;
             Directive = JsonConvert.DeserializeObject<TDirective>(info.DirectiveJson ?? "{}");
         }
         public string TaskId { get; }
         public string TaskType { get; }
         public DateTime ActivationTime { get; }
-        public MFTaskState State { get; }
         public TDirective Directive { get; }
     }
 
@@ -166,7 +163,6 @@ namespace MFiles.VAF.Extensions
                 foreach (var task in vault.Tasks.Where(t => taskIds.Contains(t.TaskID) && t.State == MFTaskState.MFTaskStateWaiting))
                 {
                     task.State = MFTaskState.MFTaskStateCanceled;
-                    task.PercentComplete = status?.PercentComplete ?? 100;
                     task.Details = status?.Details ?? "Cancelled.";
                     cancelled.Add(task.TaskID);
                 }

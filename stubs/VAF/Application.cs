@@ -224,7 +224,6 @@ namespace MFiles.VAF.Extensions
         {
             var env = new EventHandlerEnvironment
             {
-                Vault = PermanentVault,
                 EventType = args.EventType,
                 ValueListItem = args.ValueListItem,
                 CurrentUserID = args.CurrentUserID,

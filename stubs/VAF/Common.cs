@@ -251,7 +251,6 @@ namespace MFiles.VAF.Common
     /// <summary>What the server tells an event handler: the event, the object or value-list item, the user and the transaction.</summary>
     public class EventHandlerEnvironment
     {
-        public Vault Vault { get; set; }
         public MFEventHandlerType EventType { get; set; }
         public ObjVerEx ObjVerEx { get; set; }
         public ValueListItem ValueListItem { get; set; }
