@@ -16,7 +16,6 @@ namespace MFilesAPI
         {
             if (index < 0 || index > Items.Count) Items.Add(item); else Items.Insert(index, item);
         }
-        public void Remove(int index) => Items.RemoveAt(index - 1);
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
     }
@@ -67,7 +66,6 @@ namespace MFilesAPI
 
     public interface INamedValues
     {
-        object get_Value(string name);
         void set_Value(string name, object value);
     }
 
