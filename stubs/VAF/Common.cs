@@ -71,8 +71,12 @@ namespace MFiles.VAF.Common
 
         public void SetProperty(PropertyValue propertyValue)
         {
+            // The copy kept is presented by the vault, as a stored value is: a lookup gets its item's name.
+            var set = new PropertyValues();
+            set.Add(-1, propertyValue);
+            var presented = Vault.Present(set)[1];
             int i = Properties.IndexOf(propertyValue.PropertyDef);
-            if (i > 0) Properties[i] = propertyValue.Clone(); else Properties.Add(-1, propertyValue.Clone());
+            if (i > 0) Properties[i] = presented; else Properties.Add(-1, presented);
         }
         public void SetProperty(MFIdentifier property, MFDataType dataType, object value)
         {

@@ -105,15 +105,7 @@ namespace MFiles.VAF.Placeholders
             var tv = pv.TypedValue;
             if (tv.DataType == MFDataType.MFDatatypeLookup || tv.DataType == MFDataType.MFDatatypeMultiSelectLookup)
             {
-                var lookups = tv.GetValueAsLookups();
-                if (lookups.Any(l => l.DisplayValue == null))
-                {
-                    // A lookup set during this save carries no name yet: the vault gives it.
-                    var set = new PropertyValues();
-                    set.Add(-1, pv);
-                    lookups = obj.Vault.Present(set)[1].TypedValue.GetValueAsLookups();
-                }
-                foreach (var lookup in lookups) yield return (lookup, lookup.DisplayValue);
+                foreach (var lookup in tv.GetValueAsLookups()) yield return (lookup, lookup.DisplayValue);
                 yield break;
             }
             var one = new TypedValue();
