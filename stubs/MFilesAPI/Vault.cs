@@ -83,6 +83,8 @@ namespace MFilesAPI
         /// <summary>The user ID events carry while the application itself acts (in an event handler or a task): the server's, below zero.</summary>
         public const int ServerUserID = -1;
         internal int ApplicationActing;
+        /// <summary>Who an event or a save is made by: the server while the application acts, else the acting user.</summary>
+        private int EffectiveUserID => ApplicationActing > 0 ? ServerUserID : ActingUserID;
 
         public string Name { get; }
         public SessionInfo SessionInfo { get; }
@@ -267,7 +269,7 @@ namespace MFilesAPI
             if (!handlers.TryGetValue(type, out var list)) return;
             var args = new VaultEventArgs
             {
-                EventType = type, ObjVer = objVer?.Clone(), ValueListItem = item, CurrentUserID = ApplicationActing > 0 ? ServerUserID : ActingUserID,
+                EventType = type, ObjVer = objVer?.Clone(), ValueListItem = item, CurrentUserID = EffectiveUserID,
                 TransactionID = transactions.Count > 0 ? transactions.Peek() : ++transactionCounter,
                 MasterTransactionID = transactions.Count > 0 ? transactions.Last() : transactionCounter
             };
@@ -367,7 +369,7 @@ namespace MFilesAPI
         {
             var now = DateTime.UtcNow;
             v.LastModifiedUtc = now;
-            var user = new Lookup { Item = ApplicationActing > 0 ? ServerUserID : ActingUserID, ObjectType = (int)MFBuiltInValueList.MFBuiltInValueListUsers };
+            var user = new Lookup { Item = EffectiveUserID, ObjectType = (int)MFBuiltInValueList.MFBuiltInValueListUsers };
             var stamps = new List<(MFBuiltInPropertyDef, MFDataType, object)>
             {
                 (MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModified, MFDataType.MFDatatypeTimestamp, now),
