@@ -14,7 +14,7 @@ namespace MFilesAPI
     {
         MFConditionTypeEqual = 1, MFConditionTypeNotEqual = 2, MFConditionTypeGreaterThan = 3,
         MFConditionTypeLessThan = 4, MFConditionTypeGreaterThanOrEqual = 5, MFConditionTypeLessThanOrEqual = 6,
-        MFConditionTypeContains = 7, MFConditionTypeDoesNotContain = 8,
+        MFConditionTypeContains = 7, MFConditionTypeDoesNotContain = 8, MFConditionTypeStartsWith = 9,
         MFConditionTypeIn = 10, MFConditionTypeNotIn = 11
     }
 

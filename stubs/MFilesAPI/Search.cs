@@ -91,8 +91,11 @@ namespace MFilesAPI
             {
                 case MFConditionType.MFConditionTypeContains:
                 case MFConditionType.MFConditionTypeDoesNotContain:
+                case MFConditionType.MFConditionTypeStartsWith:
                     string l = Text(left), r = Text(right);
-                    bool hit = l.IndexOf(r, StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool hit = type == MFConditionType.MFConditionTypeStartsWith
+                        ? l.StartsWith(r, StringComparison.OrdinalIgnoreCase)
+                        : l.IndexOf(r, StringComparison.OrdinalIgnoreCase) >= 0;
                     return type == MFConditionType.MFConditionTypeDoesNotContain ? !hit : hit;
             }
             int? cmp = Order(left, right);
