@@ -1,7 +1,8 @@
 // Stand-in for the vault server (MFilesAPI.Vault): one vault held in memory, with its metadata,
 // objects and their versions, named-value storage and a notification outbox. The events that the
 // server raises when a user (or the application) acts reach the handlers registered with
-// RegisterEventHandler; an exception from a handler cancels the action.
+// RegisterEventHandler; an exception from a handler cancels the action. A Vault is also a session:
+// the application's own session (PermanentVault) shares the data and handlers, with transactions of its own.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +25,8 @@ namespace MFilesAPI
         public int CurrentUserID { get; internal set; }
         public long TransactionID { get; internal set; }
         public long MasterTransactionID { get; internal set; }
+        /// <summary>The session whose action raised the event.</summary>
+        internal Vault Vault { get; set; }
     }
 
     internal class StoredVersion
@@ -117,6 +120,14 @@ namespace MFilesAPI
             NamedValueStorageOperations = new VaultNamedValueStorageOperations(this);
             UserOperations = new VaultUserOperations(this);
             NotificationOperations = new VaultNotificationOperations(this);
+        }
+
+        /// <summary>A session of its own on the vault given, as the server's: it shares that vault's data, event
+        /// handlers and lock, and has its own transactions, so an action it takes is outermost and stands.</summary>
+        internal Vault(Vault shared) : this(shared.Name, shared.guid, ServerUserID)
+        {
+            (ObjTypes, Classes, PropertyDefs, ValueListItems, Users, Names) = (shared.ObjTypes, shared.Classes, shared.PropertyDefs, shared.ValueListItems, shared.Users, shared.Names);
+            (Objects, NamedValueStore, handlers, Sync, Tasks, Outbox) = (shared.Objects, shared.NamedValueStore, shared.handlers, shared.Sync, shared.Tasks, shared.Outbox);
         }
 
         public string GetGUID() => guid;
@@ -269,7 +280,7 @@ namespace MFilesAPI
             if (!handlers.TryGetValue(type, out var list)) return;
             var args = new VaultEventArgs
             {
-                EventType = type, ObjVer = objVer?.Clone(), ValueListItem = item, CurrentUserID = EffectiveUserID,
+                EventType = type, ObjVer = objVer?.Clone(), ValueListItem = item, CurrentUserID = EffectiveUserID, Vault = this,
                 TransactionID = transactions.Count > 0 ? transactions.Peek() : ++transactionCounter,
                 MasterTransactionID = transactions.Count > 0 ? transactions.Last() : transactionCounter
             };

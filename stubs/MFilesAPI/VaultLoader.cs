@@ -1,6 +1,6 @@
 // Stand-in for the vault server: reads a vault from the stand-in's own JSON file format.
 // {
-//   "name", "guid", "serverUser": user ID the application's session runs as,
+//   "name", "guid", "serverUser": user ID the loaded session acts as (PermanentVault, the application's, acts as -1),
 //   "users": [{ "id", "login", "alias" }],
 //   "objectTypes": [{ "id", "name", "plural", "alias", "guid" }],
 //   "valueLists": [{ "id", "name", "alias", "items": [{ "id", "name", "displayId" }] }],

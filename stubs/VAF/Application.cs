@@ -1,7 +1,8 @@
 // Stand-in for the application framework's application base (MFiles.VAF.Extensions and friends):
 // ConfigurableVaultApplicationBase starts the application in a vault, keeps its configuration
 // (JSON in named-value storage), validates it, hands the server's events to [EventHandler]
-// methods and runs [TaskProcessor] methods from the task queues.
+// methods (with the object on the session that raised the event) and runs [TaskProcessor] methods
+// from the task queues. PermanentVault is a session of its own on the vault, as the server's.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -199,7 +200,7 @@ namespace MFiles.VAF.Extensions
         /// <summary>What the server does when it loads the application into a vault.</summary>
         public void StartOperations(Vault vault)
         {
-            PermanentVault = vault;
+            PermanentVault = new Vault(vault);
             CreateMetadataStructureCacheEventSink(vault, new MetadataCache.MetadataStructureCache());
             TaskManager = new TaskManagerEx<TConfig>(this);
             LoadConfiguration(vault, ConfManager.LoadText(vault));
@@ -227,7 +228,7 @@ namespace MFiles.VAF.Extensions
                 EventType = args.EventType,
                 ValueListItem = args.ValueListItem,
                 CurrentUserID = args.CurrentUserID,
-                ObjVerEx = args.ObjVer != null && PermanentVault.Objects.ContainsKey((args.ObjVer.Type, args.ObjVer.ID)) ? new ObjVerEx(PermanentVault, args.ObjVer) : null
+                ObjVerEx = args.ObjVer != null && args.Vault.Objects.ContainsKey((args.ObjVer.Type, args.ObjVer.ID)) ? new ObjVerEx(args.Vault, args.ObjVer) : null
             };
             env.CurrentTransactionID.SetValue(MFDataType.MFDatatypeText, args.TransactionID.ToString());
             env.MasterTransactionID.SetValue(MFDataType.MFDatatypeText, args.MasterTransactionID.ToString());
