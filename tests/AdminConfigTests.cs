@@ -201,11 +201,14 @@ namespace ConsultingPropertyCalculator.Tests
             ResetStatusReporter();
             var vault = NewVault();
             // The second rule has no property for its value, so it logs an error; the error case then refuses the save.
-            vault.Configure(JObject.Parse(@"{ Settings: { StatusReport: { Activated: true, StatusObjectGUID: '" + StatusGuid + @"', HasStuckObjectsProperty: 'PD.HasStuck', HasErrorsProperty: 'PD.HasErrors' } },
-                Classes: [ { Class: 'CL.SalesOrder', Properties: [
+            vault.Configure(new
+            {
+                Settings = new { StatusReport = StatusSettings },
+                Classes = JArray.Parse(@"[ { Class: 'CL.SalesOrder', Properties: [
                     { SetValueTo: 'PD.Total', DataType: 'Calculate Expression', Expression: '%PROPERTY_{PD.Quantity}% * 10' },
                     { DataType: 'Calculate Expression', Expression: '1' } ],
-                  ErrorCases: [ { ErrorName: 'E', BlockModification: true, ErrorMessage: 'Too big', Condition: [ { ConditionType: 'BasicConditions', BasicConditions: [ { Property: 'PD.Total', Condition: 'GreaterThan', Value: 1000 } ] } ] } ] } ] }"));
+                  ErrorCases: [ { ErrorName: 'E', BlockModification: true, ErrorMessage: 'Too big', Condition: [ { ConditionType: 'BasicConditions', BasicConditions: [ { Property: 'PD.Total', Condition: 'GreaterThan', Value: 1000 } ] } ] } ] } ]")
+            });
 
             Assert.Contains("Too big", Assert.ThrowsAny<Exception>(() => vault.Create("OT.Order", "CL.SalesOrder", new Dictionary<string, object> { ["0"] = "Big", ["PD.Quantity"] = 300 })).Message);
             var status = WaitForVersion(vault, 2, 2);
