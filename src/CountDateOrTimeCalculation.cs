@@ -139,6 +139,12 @@ namespace ConsultingPropertyCalculator
                     break;
                 }
 
+                // An empty entry is skipped, as Validate skips it.
+                if (dateOrTime == null)
+                {
+                    continue;
+                }
+
                 int number = 0;
                 if (dateOrTime.DataType == "From Metadata")
                 {

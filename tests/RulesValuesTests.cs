@@ -199,11 +199,11 @@ namespace ConsultingPropertyCalculator.Tests
         {
             var vault = Start("""
                 [ { "Name": "Count", "SetValueTo": "PD.End", "DataType": "Count Date Or Time", "CountDate": { "BaseDateOrTime": "PD.Start", "DatesAndTimes": [
-                      { "Unit": "Month", "FixedValue": 1 },
+                      { "Unit": "Month", "FixedValue": 1 }, null,
                       { "Unit": "Day", "DataType": "From Metadata", "Property": "PD.Quantity", "IncreaseDecrease": "Decrease" },
                       { "Unit": "Business Days", "FixedValue": 1 } ] } } ]
                 """);
-            // 5 Jan + 1 month = 5 Feb, - 3 days = Mon 2 Feb, + 1 business day = Tue 3 Feb.
+            // The empty step is skipped. 5 Jan + 1 month = 5 Feb, - 3 days = Mon 2 Feb, + 1 business day = Tue 3 Feb.
             Assert.Equal(new DateTime(2026, 2, 3), Date(vault, Order(vault, "0=A;PD.Start=2026-01-05;PD.Quantity=3"), "PD.End"));
             // 5 Jan + 1 month - 6 days = Fri 30 Jan, + 1 business day = Mon 2 Feb.
             Assert.Equal(new DateTime(2026, 2, 2), Date(vault, Order(vault, "0=B;PD.Start=2026-01-05;PD.Quantity=6"), "PD.End"));
