@@ -49,7 +49,7 @@ namespace ConsultingPropertyCalculator
 
             var invalidTz = false;
             // The timezone is only checked when SetTimezone is on. An empty TextTimezone passes
-            // validation but will make FindSystemTimeZoneById throw during Calculate.
+            // validation, and Calculate then converts no timezone.
             if (dateConversion.SetTimezone && !string.IsNullOrEmpty(dateConversion.TextTimezone))
             {
                 try { TimeZoneInfo.FindSystemTimeZoneById(dateConversion.TextTimezone); }
@@ -112,7 +112,7 @@ namespace ConsultingPropertyCalculator
                             // Parsed text is taken as local time in TextTimezone and stored as
                             // UTC. For example, 12:00 in "FLE Standard Time" during winter (UTC+2)
                             // is stored as 10:00.
-                            if (dateConversion.SetTimezone)
+                            if (dateConversion.SetTimezone && !string.IsNullOrEmpty(dateConversion.TextTimezone))
                                 parsed = TimeZoneInfo.ConvertTime(parsed,
                                     TimeZoneInfo.FindSystemTimeZoneById(dateConversion.TextTimezone),
                                     TimeZoneInfo.Utc);
@@ -151,7 +151,7 @@ namespace ConsultingPropertyCalculator
                             var v = (DateTime)dateValue;
                             // This is the reverse of the String to Date step: the stored value is
                             // treated as UTC and shifted into TextTimezone before formatting.
-                            if (dateConversion.SetTimezone)
+                            if (dateConversion.SetTimezone && !string.IsNullOrEmpty(dateConversion.TextTimezone))
                                 v = TimeZoneInfo.ConvertTime(v,
                                     TimeZoneInfo.Utc,
                                     TimeZoneInfo.FindSystemTimeZoneById(dateConversion.TextTimezone));

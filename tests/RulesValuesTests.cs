@@ -181,12 +181,13 @@ namespace ConsultingPropertyCalculator.Tests
         public void ConvertDateTurnsDatesToTextAndTextToDates()
         {
             var vault = Start("""
-                [ { "Name": "ToText", "SetValueTo": "PD.Summary", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.Start", "ConversionType": "Date to String", "StringFormat": "yyyy/MM/dd ddd", "Language": "en-US" } },
-                  { "Name": "ToDate", "SetValueTo": "PD.Due", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.DateText", "ConversionType": "String to Date", "StringFormat": "dd.MM.yyyy" } } ]
+                [ { "Name": "ToText", "SetValueTo": "PD.Summary", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.Start", "ConversionType": "Date to String", "StringFormat": "yyyy/MM/dd ddd", "Language": "en-US", "SetTimezone": true, "TextTimezone": "" } },
+                  { "Name": "ToDate", "SetValueTo": "PD.Due", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.DateText", "ConversionType": "String to Date", "StringFormat": "dd.MM.yyyy", "SetTimezone": true, "TextTimezone": "" } } ]
                 """);
             var a = Order(vault, "0=A;PD.Start=2026-01-05;PD.DateText=24.12.2026");
             var b = Order(vault, "0=B;PD.Summary=old;PD.DateText=not a date;PD.Due=2026-03-01");
 
+            // An empty timezone converts no timezone.
             Assert.Equal("2026/01/05 Mon", Text(vault, a, "PD.Summary"));
             Assert.Equal(new DateTime(2026, 12, 24), Date(vault, a, "PD.Due"));
             // An empty date empties the text; text that does not parse empties the date.
