@@ -81,7 +81,7 @@ namespace ConsultingPropertyCalculator
                             {
                                 string singleText = typedValue.DisplayValue;
                                 string curText = "";
-                                if (obj.GetProperty(SetValueTo) != null)
+                                if (obj.HasValue(SetValueTo))
                                 {
                                     curText = obj.GetPropertyText(SetValueTo) + System.Environment.NewLine;
                                 }

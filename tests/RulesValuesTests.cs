@@ -117,13 +117,13 @@ namespace ConsultingPropertyCalculator.Tests
                   { "Name": "Quantity", "SetValueTo": "PD.Quantity", "DataType": "Set Static Values", "StaticLookupValue": { "Value": { "Mode": "ConstantValue", "TypedValue": { "DataType": "MFDatatypeInteger", "Value": 42 } } } } ]
                 """);
             var a = Order(vault, "0=A;PD.Regions=1;PD.Notes=first");
-            var b = Order(vault, "0=B;PD.Quantity=1");
+            var b = Order(vault, "0=B;PD.Quantity=1;PD.Notes=");
 
             Assert.Equal(new[] { 1, 3 }, Items(vault, a, "PD.Regions"));
             Assert.Equal(new[] { 2 }, Items(vault, a, "PD.Region"));
             Assert.Equal("first" + Environment.NewLine + "checked", Text(vault, a, "PD.Notes"));
             Assert.Equal(42, Value(vault, a, "PD.Quantity"));
-            // With no old lookups and no old text, only the configured values are there.
+            // With no old lookups and empty old text, only the configured values are there.
             Assert.Equal(new[] { 3 }, Items(vault, b, "PD.Regions"));
             Assert.Equal("checked", Text(vault, b, "PD.Notes"));
             Assert.Equal(42, Value(vault, b, "PD.Quantity"));
