@@ -70,7 +70,7 @@ namespace ConsultingPropertyCalculator
 
             if (sortThis.Count < 1) // Nothing to order -> Set empty value for target
             {
-                obj.SetProperty(this.SetValueTo, MFDataType.MFDatatypeMultiSelectLookup, null);
+                obj.SetProperty(this.SetValueTo, this.PropertyDefCache.GetPropertyDef((int)this.SetValueTo).DataType, null);
                 return;
             }
 
