@@ -263,7 +263,7 @@ namespace ConsultingPropertyCalculator
 
         /// <summary>
         /// The RequireWhen attribute is checked against DelimiterRequirement, so validation fails
-        /// when splitting is on and this field is empty.
+        /// when splitting is on for a Dynamic value and this field is empty.
         /// </summary>
         [DataMember, Security(ChangeBy = SecurityAttribute.UserLevel.SysAdmin),
             MFiles.VAF.Configuration.Validation.RequireWhen(typeof(DelimiterRequirement)),
@@ -273,8 +273,7 @@ namespace ConsultingPropertyCalculator
 
         /// <summary>
         /// Makes the editor demand a Delimiter only while the split option is in use. IsRequired
-        /// only checks SplitIntoMultipleValues, while JsPath also requires ValueType to be Dynamic,
-        /// so the server check and the editor check can disagree when the type is Constant.
+        /// and JsPath both require ValueType to be Dynamic, as splitting does.
         /// </summary>
         private class DelimiterRequirement : MFiles.VAF.Configuration.Validation.IConditionalRequirement
         {
@@ -287,10 +286,10 @@ namespace ConsultingPropertyCalculator
             public string JsPath => @".parent._children{.key == 'ValueType' && .value == 'Dynamic'}.parent._children{.key == 'SplitIntoMultipleValues' && .value == true}";
 
             /// <summary>
-            /// Anything other than a PropertyCondition, including null, yields false through the
-            /// null-conditional, so no requirement is imposed on it.
+            /// Anything other than a PropertyCondition, including null, yields false, so no
+            /// requirement is imposed on it.
             /// </summary>
-            public bool IsRequired(object conf) => (conf as PropertyCondition)?.SplitIntoMultipleValues ?? false;
+            public bool IsRequired(object conf) => conf is PropertyCondition condition && condition.SplitIntoMultipleValues && condition.ValueType == PropertyValueType.Dynamic;
         }
     }
 

@@ -49,8 +49,8 @@ namespace ConsultingPropertyCalculator
             if (obj is List<Lookup> rawList)
                 return CompareTo(new ComparableLookupList(rawList));
 
-            // For other types, compare string representations
-            return string.Compare(_sortedIds, obj?.ToString() ?? "", StringComparison.Ordinal);
+            // For other types, compare string representations. Null sorts as in the typed overload.
+            return obj == null ? 1 : string.Compare(_sortedIds, obj.ToString(), StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -77,8 +77,8 @@ namespace ConsultingPropertyCalculator
             if (obj is List<Lookup> rawList)
                 return _sortedIds == new ComparableLookupList(rawList)._sortedIds;
 
-            // Unlike CompareTo, a string or null is never equal, even when CompareTo would return
-            // zero for it.
+            // Unlike CompareTo, a string is never equal, even when CompareTo would return zero
+            // for it.
             return false;
         }
 

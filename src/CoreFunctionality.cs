@@ -606,6 +606,9 @@ namespace ConsultingPropertyCalculator
 
         private void PropertyConfigurationModification(MFilesAPI.Vault vault, AutomaticValueProperty prop)
         {
+            if (prop == null)
+                return;
+
             SetPropertyName(vault, prop);
 
             // Conditions are named for every mode; the switch then names extra condition lists
