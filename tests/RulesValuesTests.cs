@@ -117,13 +117,13 @@ namespace ConsultingPropertyCalculator.Tests
                   { "Name": "Quantity", "SetValueTo": "PD.Quantity", "DataType": "Set Static Values", "StaticLookupValue": { "Value": { "Mode": "ConstantValue", "TypedValue": { "DataType": "MFDatatypeInteger", "Value": 42 } } } } ]
                 """);
             var a = Order(vault, "0=A;PD.Regions=1;PD.Notes=first");
-            var b = Order(vault, "0=B;PD.Quantity=1");
+            var b = Order(vault, "0=B;PD.Quantity=1;PD.Notes=");
 
             Assert.Equal(new[] { 1, 3 }, Items(vault, a, "PD.Regions"));
             Assert.Equal(new[] { 2 }, Items(vault, a, "PD.Region"));
             Assert.Equal("first" + Environment.NewLine + "checked", Text(vault, a, "PD.Notes"));
             Assert.Equal(42, Value(vault, a, "PD.Quantity"));
-            // With no old lookups and no old text, only the configured values are there.
+            // With no old lookups and empty old text, only the configured values are there.
             Assert.Equal(new[] { 3 }, Items(vault, b, "PD.Regions"));
             Assert.Equal("checked", Text(vault, b, "PD.Notes"));
             Assert.Equal(42, Value(vault, b, "PD.Quantity"));
@@ -181,12 +181,13 @@ namespace ConsultingPropertyCalculator.Tests
         public void ConvertDateTurnsDatesToTextAndTextToDates()
         {
             var vault = Start("""
-                [ { "Name": "ToText", "SetValueTo": "PD.Summary", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.Start", "ConversionType": "Date to String", "StringFormat": "yyyy/MM/dd ddd", "Language": "en-US" } },
-                  { "Name": "ToDate", "SetValueTo": "PD.Due", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.DateText", "ConversionType": "String to Date", "StringFormat": "dd.MM.yyyy" } } ]
+                [ { "Name": "ToText", "SetValueTo": "PD.Summary", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.Start", "ConversionType": "Date to String", "StringFormat": "yyyy/MM/dd ddd", "Language": "en-US", "SetTimezone": true, "TextTimezone": "" } },
+                  { "Name": "ToDate", "SetValueTo": "PD.Due", "DataType": "Convert Date", "DateConversion": { "ValueFrom": "PD.DateText", "ConversionType": "String to Date", "StringFormat": "dd.MM.yyyy", "SetTimezone": true, "TextTimezone": "" } } ]
                 """);
             var a = Order(vault, "0=A;PD.Start=2026-01-05;PD.DateText=24.12.2026");
             var b = Order(vault, "0=B;PD.Summary=old;PD.DateText=not a date;PD.Due=2026-03-01");
 
+            // An empty timezone converts no timezone.
             Assert.Equal("2026/01/05 Mon", Text(vault, a, "PD.Summary"));
             Assert.Equal(new DateTime(2026, 12, 24), Date(vault, a, "PD.Due"));
             // An empty date empties the text; text that does not parse empties the date.
@@ -199,11 +200,11 @@ namespace ConsultingPropertyCalculator.Tests
         {
             var vault = Start("""
                 [ { "Name": "Count", "SetValueTo": "PD.End", "DataType": "Count Date Or Time", "CountDate": { "BaseDateOrTime": "PD.Start", "DatesAndTimes": [
-                      { "Unit": "Month", "FixedValue": 1 },
+                      { "Unit": "Month", "FixedValue": 1 }, null,
                       { "Unit": "Day", "DataType": "From Metadata", "Property": "PD.Quantity", "IncreaseDecrease": "Decrease" },
                       { "Unit": "Business Days", "FixedValue": 1 } ] } } ]
                 """);
-            // 5 Jan + 1 month = 5 Feb, - 3 days = Mon 2 Feb, + 1 business day = Tue 3 Feb.
+            // The empty step is skipped. 5 Jan + 1 month = 5 Feb, - 3 days = Mon 2 Feb, + 1 business day = Tue 3 Feb.
             Assert.Equal(new DateTime(2026, 2, 3), Date(vault, Order(vault, "0=A;PD.Start=2026-01-05;PD.Quantity=3"), "PD.End"));
             // 5 Jan + 1 month - 6 days = Fri 30 Jan, + 1 business day = Mon 2 Feb.
             Assert.Equal(new DateTime(2026, 2, 2), Date(vault, Order(vault, "0=B;PD.Start=2026-01-05;PD.Quantity=6"), "PD.End"));
