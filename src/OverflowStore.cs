@@ -181,8 +181,11 @@ namespace ConsultingPropertyCalculator
         /// control record so every later start is a single Get.
         ///
         /// Each legacy segment is copied into its ring slot (<c>index % RingSize</c>)
-        /// before its legacy namespace is cleared, and the flag is set last. A crash
-        /// mid-migration just re-copies on the next start.
+        /// before its legacy namespace is cleared, and the flag is set last. A chain
+        /// longer than the ring is folded into RingSize indexes. A crash mid-migration
+        /// just re-copies on the next start; only a crash between a fold's Tail write and
+        /// the removal of the folded legacy keys would copy the fold index's own segment
+        /// over the folded one.
         /// </summary>
         public static void MigrateToRingIfNeeded(Vault vault)
         {
@@ -199,14 +202,18 @@ namespace ConsultingPropertyCalculator
                 // stays unset and the next start repeats the whole migration.
                 int cleared = Fresh(vault).MigrateChainToRing() + Retry(vault).MigrateChainToRing();
 
-                // A plain overwrite is used here instead of the conditional write used elsewhere,
-                // so a concurrent change to the record between the read and this write is lost.
+                // The record is read again, as the migration may have moved a Tail, and written
+                // conditionally like elsewhere; a concurrent change makes it throw, and the next
+                // start repeats the migration.
+                control = vault.NamedValueStorageOperations
+                    .GetNamedValues(MFNamedValueType.MFSystemAdminConfiguration, "MFiles.ConsultingPropertyCalculator.OverflowControl");
                 var updated = control == null ? (NamedValues)new NamedValuesClass() : control.Clone();
                 updated.set_Value(RingMigratedKey, "1");
-                vault.NamedValueStorageOperations.SetNamedValues(
+                vault.NamedValueStorageOperations.SetNamedValuesIfUnmodified(
                     MFNamedValueType.MFSystemAdminConfiguration,
                     "MFiles.ConsultingPropertyCalculator.OverflowControl",
-                    updated);
+                    updated,
+                    control);
 
                 Logger.Info($"Overflow buffer migrated to the ring-buffer namespace scheme (reclaimed {cleared} orphaned segment namespace(s)).");
             }
@@ -223,31 +230,58 @@ namespace ConsultingPropertyCalculator
         /// </summary>
         private int MigrateChainToRing()
         {
-            // Head and Tail are read once and not written back; indexes stay as they were, and
-            // only their storage namespace changes.
+            // Head and Tail are read once and Head is not written back; indexes stay as they
+            // were, and only their storage namespace changes.
             var control = ReadControlNamedValues();
             OverflowControl c = ParseControl(control);
             long head = c.Head;
             long tail = c.Tail;
             int cleared = 0;
+            // More than RingSize live indexes would share ring slots, so such a chain's segments
+            // from the ring's last live index onward are folded, in order, into that index.
+            long last = head + RingSize - 1;
+            bool fold = tail - head > RingSize;
+            var folded = new List<OverflowEntry>();
 
             // 1. Copy every live legacy segment into its ring slot, in ascending order.
             for (long i = head; i < tail; i++)
             {
+                bool folding = fold && i >= last;
                 // Indexes below RingSize already map to the same namespace name in both schemes,
                 // so they need no copy or removal.
-                if (i % RingSize == i)
+                if (i % RingSize == i && !folding)
                     continue;
                 string legacyNs = segmentPrefix + i.ToString(CultureInfo.InvariantCulture);
                 // The legacy namespace is read by its full index, not through SegmentNamespace,
-                // which would wrap it.
-                var batch = ReadSegmentBlobNs(legacyNs);
-                if (batch.Count > 0)
-                    WriteSegmentBlob(i, batch);
+                // which would wrap it. A failed read or copy throws, so the legacy key stays and
+                // the next start repeats the migration.
+                var batch = ReadSegmentBlobNs(legacyNs, rethrow: true);
+                if (folding)
+                {
+                    folded.AddRange(batch);
+                    continue;
+                }
+                if (batch.Count > 0 && !WriteSegmentBlob(i, batch))
+                    throw new InvalidOperationException($"Failed to copy overflow segment '{legacyNs}' into its ring slot.");
                 // The legacy key is removed only after the ring copy is written, so a crash here
                 // leaves the data in at least one place.
                 RemoveSegmentKeyNs(legacyNs);
                 cleared++;
+            }
+
+            // The folded segments' legacy keys are removed only after their copy is written and
+            // Tail moved back behind it.
+            if (fold)
+            {
+                if (!WriteSegmentBlob(last, folded))
+                    throw new InvalidOperationException($"Failed to write the folded overflow segment {last} into its ring slot.");
+                c.Tail = last + 1;
+                WriteControl(control, c);
+                for (long i = Math.Max(last, RingSize); i < tail; i++)
+                {
+                    RemoveSegmentKeyNs(segmentPrefix + i.ToString(CultureInfo.InvariantCulture));
+                    cleared++;
+                }
             }
 
             // 2. Indexes below Head were already drained — reclaim them outright.
@@ -552,7 +586,7 @@ namespace ConsultingPropertyCalculator
             return ReadSegmentBlobNs(SegmentNamespace(index));
         }
 
-        private List<OverflowEntry> ReadSegmentBlobNs(string ns)
+        private List<OverflowEntry> ReadSegmentBlobNs(string ns, bool rethrow = false)
         {
             try
             {
@@ -572,8 +606,10 @@ namespace ConsultingPropertyCalculator
             catch (Exception ex)
             {
                 Logger.Error(ex, $"Failed to read overflow segment '{ns}': {ex.Message}");
-                // A read or parse failure also returns an empty list, so callers cannot tell an
-                // unreadable segment from an empty one.
+                // Unless the caller asks for the error, a read or parse failure also returns an
+                // empty list, so callers cannot tell an unreadable segment from an empty one.
+                if (rethrow)
+                    throw;
                 return new List<OverflowEntry>();
             }
         }

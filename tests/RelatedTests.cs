@@ -446,5 +446,26 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal((7, 1), (retry.ObjectId, retry.AttemptCount));
             Assert.Equal(2, Latest(v, 101, 600).Version);
         }
+
+        [Fact]
+        public void AStartMovesALegacyChainLongerThanTheRingIntoTheRingWithEveryEntry()
+        {
+            // The legacy scheme left segments 3 to 29 live, one namespace each, segment i holding object i.
+            const string ControlNs = "MFiles.ConsultingPropertyCalculator.OverflowControl";
+            var vault = Vault.FromJson(TestVault.SampleJson());
+            var control = new NamedValues();
+            control["fresh"] = new OverflowControl { Head = 3, Tail = 30 }.ToJson();
+            vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSystemAdminConfiguration, ControlNs, control);
+            for (int i = 3; i < 30; i++)
+            {
+                var segment = new NamedValues();
+                segment["batch"] = JsonConvert.SerializeObject(new[] { new OverflowEntry { TypeId = 101, ObjectId = i } });
+                vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFSystemAdminConfiguration, "MFiles.ConsultingPropertyCalculator.Overflow.Fresh." + i, segment);
+            }
+
+            var v = new TestVault(vault);
+            Assert.Equal(Enumerable.Range(3, 27), OverflowStore.Fresh(v.Vault).ReadAllEntries().Select(e => e.ObjectId));
+            Assert.Equal("1", v.Vault.NamedValueStorageOperations.GetNamedValues(MFNamedValueType.MFSystemAdminConfiguration, ControlNs)["ringv1"]);
+        }
     }
 }
