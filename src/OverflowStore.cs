@@ -351,8 +351,9 @@ namespace ConsultingPropertyCalculator
         /// Ordering: the control record is first extended to reserve the packed
         /// segments after the current Tail (Head and offset unchanged). The packed
         /// segments are then written and the control record switched over (Head moved
-        /// to the first packed segment, offset reset). If that switch loses its race,
-        /// the packed segments are cleared and the old chain stays authoritative. Old
+        /// to the first packed segment, offset reset). If a packed write fails or that
+        /// switch loses its race, the packed segments are cleared and the old chain stays
+        /// authoritative. Old
         /// segments are cleared only after the control record has switched over.
         /// </summary>
         /// <param name="minSegmentsToReclaim">
@@ -443,11 +444,12 @@ namespace ConsultingPropertyCalculator
             if (!TrySetControlIfUnmodified(control, updatedControl))
                 return false;
 
-            for (int s = 0; s < newSegments; s++)
+            bool written = true;
+            for (int s = 0; s < newSegments && written; s++)
             {
                 int start = s * MaxEntriesPerSegment;
                 int count = Math.Min(MaxEntriesPerSegment, all.Count - start);
-                WriteSegmentBlob(newHead + s, all.GetRange(start, count));
+                written = WriteSegmentBlob(newHead + s, all.GetRange(start, count));
             }
 
             // Switch the head over to the packed segments.
@@ -455,8 +457,8 @@ namespace ConsultingPropertyCalculator
             var updatedControl2 = updatedControl.Clone();
             updatedControl2.set_Value(controlKey, finalControl.ToJson());
             // The expected value is the reservation written above; any append or drain since then
-            // makes the switch fail.
-            if (!TrySetControlIfUnmodified(updatedControl, updatedControl2))
+            // makes the switch fail. A failed packed write skips the switch.
+            if (!written || !TrySetControlIfUnmodified(updatedControl, updatedControl2))
             {
                 for (int s = 0; s < newSegments; s++)
                     ClearSegmentBlob(newHead + s);
