@@ -60,7 +60,7 @@ namespace ConsultingPropertyCalculator
                 // through to chunks, and other errors propagate.
                 return new CancelResult(CancelOnce(ids, details), remaining: 0);
             }
-            catch (COMException ex) when (IsTransientLockConflict(ex))
+            catch (Exception ex) when (IsTransientLockConflict(ex))
             {
                 Logger.Warn($"Cancelling {ids.Count} task(s) hit a transient database lock conflict; retrying in chunks of {RetryChunkSize}.");
             }
@@ -102,13 +102,13 @@ namespace ConsultingPropertyCalculator
                     cancelled = CancelOnce(chunk, details);
                     return true;
                 }
-                catch (COMException ex) when (IsTransientLockConflict(ex) && attempt < MaxAttempts)
+                catch (Exception ex) when (IsTransientLockConflict(ex) && attempt < MaxAttempts)
                 {
                     // The random jitter keeps concurrent cancellers from retrying in lockstep.
                     int delayMs = 1000 + random.Next(0, 500);
                     System.Threading.Thread.Sleep(delayMs);
                 }
-                catch (COMException ex) when (IsTransientLockConflict(ex))
+                catch (Exception ex) when (IsTransientLockConflict(ex))
                 {
                     Logger.Warn($"A chunk of {chunk.Count} task(s) still hit a database lock conflict after {MaxAttempts} attempt(s) and were left uncancelled.");
                     cancelled = 0;
