@@ -64,9 +64,8 @@ namespace ConsultingPropertyCalculator
 			var result = new HotQueueTasks();
 			try
 			{
-				// The state array has one element left at its default value, so only tasks in that
-				// single state are listed and counted as waiting.
-				var taskIds = TaskHelper.GetTaskIDs(vault, queueId, new MFTaskState[1]);
+				// Only tasks in the waiting state are listed and counted as waiting.
+				var taskIds = TaskHelper.GetTaskIDs(vault, queueId, new[] { MFTaskState.MFTaskStateWaiting });
 				result.WaitingCount = taskIds == null ? 0 : taskIds.Count;
 				// With the default threshold of 0 this fetches whenever at least one task waits;
 				// with a threshold of 5, a queue of 5 returns only the count and no tasks.
