@@ -253,10 +253,10 @@ namespace ConsultingPropertyCalculator
 				summary.Gone += result.Gone;
 
 				// Only checked-out and errored objects appear here; a failed object whose key is
-				// missing is not rescheduled.
+				// missing, or was taken by its duplicate's failure, is not rescheduled.
 				foreach (ObjVerEx obj in result.FailedObjects)
 				{
-					if (byId.TryGetValue(Key(obj.ObjVer.Type, obj.ObjVer.ID), out OverflowEntry entry))
+					if (byId.Remove(Key(obj.ObjVer.Type, obj.ObjVer.ID), out OverflowEntry entry))
 						RegisterEntryFailure(entry, now, summary, reschedule);
 				}
 			}
