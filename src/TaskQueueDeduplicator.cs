@@ -56,9 +56,8 @@ namespace ConsultingPropertyCalculator
         /// </summary>
         public DeduplicationResult DeduplicateWaitingTasks()
         {
-            // Passing default(MFTaskState) applies no state filter the code chooses itself; the
-            // result may include tasks in any state the helper returns.
-            var taskIds = TaskHelper.GetTaskIDs(this.vault, this.queueId, default(MFTaskState));
+            // Only waiting tasks are listed; a task in progress is never cancelled as a duplicate.
+            var taskIds = TaskHelper.GetTaskIDs(this.vault, this.queueId, MFTaskState.MFTaskStateWaiting);
 
             // Zero or one task cannot contain a duplicate, so the scan is skipped and a zero
             // result is returned.
