@@ -264,6 +264,11 @@ namespace ConsultingPropertyCalculator
 				if (placeholderToParam.TryGetValue(placeholder, out var alreadyParamRef))
 					return alreadyParamRef;
 
+				// A FOREACH opener still here belongs to a block whose source could not be
+				// resolved; it stays as written so that the expression is not evaluated.
+				if (ForeachOpenPattern.IsMatch(placeholder))
+					return placeholder;
+
 				// Step 3: Try to resolve typed value from M-Files
 				var typedValue = ResolveTypedValue(resolutionObj, placeholder);
 
@@ -389,8 +394,8 @@ namespace ConsultingPropertyCalculator
 				{
 					// Could not resolve source - leave the block untouched to avoid silent wrong results
 					Logger.Warn($"[FOREACH] Source '{sourceExpr}' could not be resolved to an object list; block left unresolved so the result is not evaluated unsafely.");
-					// The whole block is kept in the text unchanged, and the placeholders in it
-					// are then resolved against the outer object.
+					// The whole block is kept in the text unchanged; its opener is left as written
+					// by the placeholder pass, so the expression is not evaluated.
 					sb.Append(text, blockStart, afterBlock - blockStart);
 				}
 				else

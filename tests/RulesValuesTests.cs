@@ -395,6 +395,8 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("%PROPERTY_{PD.Customer}.PROPERTY_{PD.Quantity}% + 1", "6")]
         [InlineData("sum(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%) + listmax(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%)", "19")]
         [InlineData("%PROPERTY_{PD.Customers}.FOREACH%%PROPERTY_{PD.Code}% + '/' + %NEXT%'end'", "C-1/F-2/end")]
+        // A FOREACH over a property that is no lookup leaves the expression unevaluated and the notes empty.
+        [InlineData("%PROPERTY_{PD.Quantity}.FOREACH%%PROPERTY_0% + '/' + %NEXT%'end'", "")]
         // Inside a quoted literal a placeholder is text; an empty one is an empty text.
         [InlineData("'%PROPERTY_{PD.Customer}.PROPERTY_{PD.Regions}%' + '|' + ifnull('%PROPERTY_{PD.Summary}%', 'none')", "North; East|none")]
         // The lookup functions.
