@@ -272,12 +272,14 @@ namespace ConsultingPropertyCalculator
 				// Step 3: Try to resolve typed value from M-Files
 				var typedValue = ResolveTypedValue(resolutionObj, placeholder);
 
-				// Unresolvable placeholder: replaced with an empty string.
+				// Unresolvable placeholder, such as a property without a value: it becomes a
+				// parameter holding null, so the surrounding operator keeps its operand.
 				if (typedValue == null)
 				{
-					// An unresolvable placeholder leaves nothing in the expression, so the
-					// surrounding operator may be left without an operand.
-					return "";
+					var emptyPropName = $"{prefix}{localIndex++}";
+					parameters[emptyPropName] = null;
+					placeholderToParam[placeholder] = $"[{emptyPropName}]";
+					return $"[{emptyPropName}]";
 				}
 
 				// Step 4: Handle list / array values (multi-value MSLU properties)

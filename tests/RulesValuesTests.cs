@@ -103,7 +103,7 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(40.0, Value(vault, b, "PD.Total"));
             Assert.Equal("Order B for Fabrikam (F-2)", Text(vault, b, "PD.Summary"));
             Assert.Equal(true, Value(vault, b, "PD.Urgent"));
-            // An empty start date leaves the expression without an operand: the date is cleared.
+            // An empty start date gives dateadd no date to add to: the date is cleared.
             Assert.Null(Date(vault, b, "PD.Due"));
             Assert.Equal(new[] { 2 }, Items(vault, b, "PD.Region"));
         }
@@ -397,6 +397,8 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("%PROPERTY_{PD.Customers}.FOREACH%%PROPERTY_{PD.Code}% + '/' + %NEXT%'end'", "C-1/F-2/end")]
         // A FOREACH over a property that is no lookup leaves the expression unevaluated and the notes empty.
         [InlineData("%PROPERTY_{PD.Quantity}.FOREACH%%PROPERTY_0% + '/' + %NEXT%'end'", "")]
+        // An empty property is a null operand.
+        [InlineData("concat(iif(%PROPERTY_{PD.Total}% > 5, 'big', 'small'), ' ', ifnull(%PROPERTY_{PD.Total}% * 2, 'none'))", "small none")]
         // Inside a quoted literal a placeholder is text; an empty one is an empty text.
         [InlineData("'%PROPERTY_{PD.Customer}.PROPERTY_{PD.Regions}%' + '|' + ifnull('%PROPERTY_{PD.Summary}%', 'none')", "North; East|none")]
         // The lookup functions.
