@@ -694,7 +694,8 @@ namespace ConsultingPropertyCalculator
 					var element = new ObjVerEx(vault, mslu.ObjectType, mslu.Item, mslu.Version);
 
 					// Intermediate segments within MSLU element: navigate down
-					for (int i = 0; i < remainingSegments.Count - 1; i++)
+					int i = 0;
+					for (; i < remainingSegments.Count - 1; i++)
 					{
 						var segProp = remainingSegments[i];
 						int id = ResolvePropertyId(vault, segProp);
@@ -710,6 +711,9 @@ namespace ConsultingPropertyCalculator
 						var innerElem = innerLk[1];
 						element = new ObjVerEx(vault, innerElem.ObjectType, innerElem.Item, innerElem.Version);
 					}
+					// An element whose chain stops early adds nothing; its own value is not the
+					// one the last segment names.
+					if (i < remainingSegments.Count - 1) continue;
 
 					var lastSegment = remainingSegments[remainingSegments.Count - 1];
 					int propId = ResolvePropertyId(vault, lastSegment);

@@ -395,7 +395,9 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("%PROPERTY_{PD.Customer}.PROPERTY_{PD.Quantity}% + 1", "6")]
         [InlineData("sum(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%) + listmax(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%)", "19")]
         [InlineData("%PROPERTY_{PD.Customers}.FOREACH%%PROPERTY_{PD.Code}% + '/' + %NEXT%'end'", "C-1/F-2/end")]
-        // A FOREACH over a property that is no lookup leaves the expression unevaluated and the notes empty.
+        // A chain that stops at a customer without a customer of its own has no value; a FOREACH over a
+        // property that is no lookup leaves the expression unevaluated and the notes empty.
+        [InlineData("concat('(', %PROPERTY_{PD.Customers}.PROPERTY_{PD.Customer}.PROPERTY_{PD.Code}%, ')')", "()")]
         [InlineData("%PROPERTY_{PD.Quantity}.FOREACH%%PROPERTY_0% + '/' + %NEXT%'end'", "")]
         // An empty property is a null operand.
         [InlineData("concat(iif(%PROPERTY_{PD.Total}% > 5, 'big', 'small'), ' ', ifnull(%PROPERTY_{PD.Total}% * 2, 'none'))", "small none")]
