@@ -966,7 +966,8 @@ namespace ConsultingPropertyCalculator
 					}
 				}
 				catch { }
-				// On failure or no targets the original call text is kept unchanged.
+				// On failure the original call text is kept unchanged; an empty lookup gives an
+				// empty file list.
 				return match.Value;
 			});
 		}
@@ -983,7 +984,7 @@ namespace ConsultingPropertyCalculator
 				return null;
 
 			var targets = ResolveLookupTargets(obj, segments);
-			if (targets == null || targets.Count == 0)
+			if (targets == null)
 				return null;
 
 			var files = new List<FileInfo>();
@@ -1026,6 +1027,7 @@ namespace ConsultingPropertyCalculator
 
 		// Follows a property chain and returns the objects referenced by the last segment.
 		// Intermediate segments must be single-select lookups (first item is followed).
+		// A property without a value on the way gives an empty list, not a failure (null).
 		private static List<ObjVerEx> ResolveLookupTargets(ObjVerEx obj, List<string> segments)
 		{
 			try
@@ -1038,11 +1040,11 @@ namespace ConsultingPropertyCalculator
 						return null;
 
 					if (!current.HasProperty(propId))
-						return null;
+						return new List<ObjVerEx>();
 
 					var propValue = current.GetProperty(propId);
 					if (propValue == null || propValue.TypedValue.IsNULL() || propValue.TypedValue.IsUninitialized())
-						return null;
+						return new List<ObjVerEx>();
 
 					var dt = propValue.TypedValue.DataType;
 
@@ -1132,7 +1134,7 @@ namespace ConsultingPropertyCalculator
 						return match.Value;
 
 					var targets = ResolveLookupTargets(obj, segments);
-					if (targets != null && targets.Count > 0)
+					if (targets != null)
 					{
 						var guids = new List<string>();
 						foreach (var target in targets)
@@ -1192,7 +1194,7 @@ namespace ConsultingPropertyCalculator
 						return match.Value;
 
 					var targets = ResolveLookupTargets(obj, segments);
-					if (targets != null && targets.Count > 0)
+					if (targets != null)
 					{
 						var paramName = $"__OL{olIndex++}";
 						// The targets themselves are published, so the link function receives

@@ -399,8 +399,9 @@ namespace ConsultingPropertyCalculator.Tests
         // property that is no lookup leaves the expression unevaluated and the notes empty.
         [InlineData("concat('(', %PROPERTY_{PD.Customers}.PROPERTY_{PD.Customer}.PROPERTY_{PD.Code}%, ')')", "()")]
         [InlineData("%PROPERTY_{PD.Quantity}.FOREACH%%PROPERTY_0% + '/' + %NEXT%'end'", "")]
-        // An empty property is a null operand.
+        // An empty property is a null operand; an empty lookup has no object, not the order's own GUID.
         [InlineData("concat(iif(%PROPERTY_{PD.Total}% > 5, 'big', 'small'), ' ', ifnull(%PROPERTY_{PD.Total}% * 2, 'none'))", "small none")]
+        [InlineData("ifnull(objectguid(%PROPERTY_{PD.RelatedCustomers}%), 'none')", "none")]
         // Inside a quoted literal a placeholder is text; an empty one is an empty text.
         [InlineData("'%PROPERTY_{PD.Customer}.PROPERTY_{PD.Regions}%' + '|' + ifnull('%PROPERTY_{PD.Summary}%', 'none')", "North; East|none")]
         // The lookup functions.
