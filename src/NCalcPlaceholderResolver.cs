@@ -105,7 +105,8 @@ namespace ConsultingPropertyCalculator
 		}
 
 		// Marks every character that lies inside a single-quoted string literal.
-		// A doubled quote ('') is an escaped quote and keeps the current state.
+		// A doubled quote ('') is an escaped quote and keeps the current state, and so does a
+		// backslash escape (\' or \\) inside a literal.
 		private static bool[] BuildStringLiteralMap(string expression)
 		{
 			var map = new bool[expression.Length];
@@ -113,7 +114,13 @@ namespace ConsultingPropertyCalculator
 			var pos = 0;
 			while (pos < expression.Length)
 			{
-				if (expression[pos] == '\'')
+				if (inString && expression[pos] == '\\' && pos + 1 < expression.Length)
+				{
+					map[pos] = true;
+					map[pos + 1] = true;
+					pos += 2;
+				}
+				else if (expression[pos] == '\'')
 				{
 					// A doubled quote keeps the current state and marks both characters the same
 					// way, so '' inside a literal does not end it.

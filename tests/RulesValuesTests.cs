@@ -402,8 +402,9 @@ namespace ConsultingPropertyCalculator.Tests
         // An empty property is a null operand; an empty lookup has no object, not the order's own GUID.
         [InlineData("concat(iif(%PROPERTY_{PD.Total}% > 5, 'big', 'small'), ' ', ifnull(%PROPERTY_{PD.Total}% * 2, 'none'))", "small none")]
         [InlineData("ifnull(objectguid(%PROPERTY_{PD.RelatedCustomers}%), 'none')", "none")]
-        // Inside a quoted literal a placeholder is text; an empty one is an empty text.
+        // Inside a quoted literal a placeholder is text; an empty one is an empty text. An escaped quote does not end the literal.
         [InlineData("'%PROPERTY_{PD.Customer}.PROPERTY_{PD.Regions}%' + '|' + ifnull('%PROPERTY_{PD.Summary}%', 'none')", "North; East|none")]
+        [InlineData("'it\\'s ' + %PROPERTY_0%", "it's Order A")]
         // The lookup functions.
         [InlineData("concat(lookupnames(%PROPERTY_{PD.Customers}%), ' ', lookupcount(%PROPERTY_{PD.Customers}%), ' ', lookupcontains(%PROPERTY_{PD.Customers}%, 2))", "Contoso, Fabrikam 2 True")]
         [InlineData("lookupids(lookupexcept(lookupunion(%PROPERTY_{PD.Customers}%, 3), %PROPERTY_{PD.Customer}%))", "2, 3")]
