@@ -81,13 +81,14 @@ namespace ConsultingPropertyCalculator
 
             if (namesFound.Count > 0)
             {
-                // Returns the names only, not the surrounding text: "x PROPERTY_12 y
-                // PROPERTY_{Title}" gives "{NameOf12.Title}" when both resolve.
-                return "{" + string.Join(".", namesFound.ToArray()) + "}";
+                // Each placeholder is replaced in place by its name, in the order found: "x
+                // PROPERTY_12 y PROPERTY_{Title}" gives "x NameOf12 y Title" when both resolve.
+                int index = 0;
+                return Regex.Replace(textWithPlaceholders, placeholderPattern, match => namesFound[index++], RegexOptions.IgnoreCase);
             }
 
-            // Text with no placeholders yields an empty string, not the original text.
-            return string.Empty;
+            // Text with no placeholders comes back as it is.
+            return textWithPlaceholders;
         }
     }
 }

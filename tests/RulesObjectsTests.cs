@@ -159,6 +159,8 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal("contoso@example.com", copy.GetPropertyText(1014));
             Assert.False(copy.HasValue(Regions));
             Assert.Equal(new[] { "contract_O1.pdf" }, FileNames(copy));
+            // The rule is named with the source's placeholder, the property's name in place of its alias.
+            Assert.EndsWith("Copy of %Customer%", vault.App.CurrentConfiguration.Classes.Single().Properties.Single().Name);
         }
 
         [Theory]
