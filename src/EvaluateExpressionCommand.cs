@@ -317,7 +317,7 @@ namespace ConsultingPropertyCalculator
 
         /// <summary>
         /// Resolve actual property data type from the placeholder key.
-        /// Handles PROPERTY_{ID}, PROPERTY_{GUID}, PROPERTY_{Alias}, and chain formats.
+        /// Handles PROPERTY_{ID}, PROPERTY_{GUID}, PROPERTY_{Alias}, PROPERTY_Alias, and chain formats.
         /// </summary>
         private static MFDataType? ResolvePropertyDataType(string key, Vault vault)
         {
@@ -346,14 +346,14 @@ namespace ConsultingPropertyCalculator
                     return propertyDef.DataType;
                 }
 
-                // Try PROPERTY_{GUID}
-                var guidMatch = Regex.Match(propertyPart, @"^PROPERTY_\{(.+)\}$", RegexOptions.IgnoreCase);
+                // Try PROPERTY_{GUID}, PROPERTY_{Alias} and the unbraced PROPERTY_Alias
+                var guidMatch = Regex.Match(propertyPart, @"^PROPERTY_(?:\{(?<ref>.+)\}|(?<ref>[^{}]+))$", RegexOptions.IgnoreCase);
                 if (guidMatch.Success)
                 {
-                    var valueFromKey = guidMatch.Groups[1].Value;
+                    var valueFromKey = guidMatch.Groups["ref"].Value;
                     int guidBasedId;
                     
-                    // Braced content that is not a GUID is looked up as an alias.
+                    // Content that is not a GUID, braced or not, is looked up as an alias.
                     if (StringExtensions.IsGUID(valueFromKey))
                     {
                         guidBasedId = vault.PropertyDefOperations.GetPropertyDefIDByGUID(valueFromKey);
