@@ -105,7 +105,8 @@ namespace ConsultingPropertyCalculator
 		}
 
 		// Marks every character that lies inside a single-quoted string literal.
-		// A doubled quote ('') is an escaped quote and keeps the current state.
+		// A doubled quote ('') is an escaped quote and keeps the current state, and so does a
+		// backslash escape (\' or \\) inside a literal.
 		private static bool[] BuildStringLiteralMap(string expression)
 		{
 			var map = new bool[expression.Length];
@@ -113,7 +114,13 @@ namespace ConsultingPropertyCalculator
 			var pos = 0;
 			while (pos < expression.Length)
 			{
-				if (expression[pos] == '\'')
+				if (inString && expression[pos] == '\\' && pos + 1 < expression.Length)
+				{
+					map[pos] = true;
+					map[pos + 1] = true;
+					pos += 2;
+				}
+				else if (expression[pos] == '\'')
 				{
 					// A doubled quote keeps the current state and marks both characters the same
 					// way, so '' inside a literal does not end it.
@@ -264,15 +271,22 @@ namespace ConsultingPropertyCalculator
 				if (placeholderToParam.TryGetValue(placeholder, out var alreadyParamRef))
 					return alreadyParamRef;
 
+				// A FOREACH opener still here belongs to a block whose source could not be
+				// resolved; it stays as written so that the expression is not evaluated.
+				if (ForeachOpenPattern.IsMatch(placeholder))
+					return placeholder;
+
 				// Step 3: Try to resolve typed value from M-Files
 				var typedValue = ResolveTypedValue(resolutionObj, placeholder);
 
-				// Unresolvable placeholder: replaced with an empty string.
+				// Unresolvable placeholder, such as a property without a value: it becomes a
+				// parameter holding null, so the surrounding operator keeps its operand.
 				if (typedValue == null)
 				{
-					// An unresolvable placeholder leaves nothing in the expression, so the
-					// surrounding operator may be left without an operand.
-					return "";
+					var emptyPropName = $"{prefix}{localIndex++}";
+					parameters[emptyPropName] = null;
+					placeholderToParam[placeholder] = $"[{emptyPropName}]";
+					return $"[{emptyPropName}]";
 				}
 
 				// Step 4: Handle list / array values (multi-value MSLU properties)
@@ -389,8 +403,8 @@ namespace ConsultingPropertyCalculator
 				{
 					// Could not resolve source - leave the block untouched to avoid silent wrong results
 					Logger.Warn($"[FOREACH] Source '{sourceExpr}' could not be resolved to an object list; block left unresolved so the result is not evaluated unsafely.");
-					// The whole block is kept in the text unchanged, and the placeholders in it
-					// are then resolved against the outer object.
+					// The whole block is kept in the text unchanged; its opener is left as written
+					// by the placeholder pass, so the expression is not evaluated.
 					sb.Append(text, blockStart, afterBlock - blockStart);
 				}
 				else
@@ -687,7 +701,8 @@ namespace ConsultingPropertyCalculator
 					var element = new ObjVerEx(vault, mslu.ObjectType, mslu.Item, mslu.Version);
 
 					// Intermediate segments within MSLU element: navigate down
-					for (int i = 0; i < remainingSegments.Count - 1; i++)
+					int i = 0;
+					for (; i < remainingSegments.Count - 1; i++)
 					{
 						var segProp = remainingSegments[i];
 						int id = ResolvePropertyId(vault, segProp);
@@ -703,6 +718,9 @@ namespace ConsultingPropertyCalculator
 						var innerElem = innerLk[1];
 						element = new ObjVerEx(vault, innerElem.ObjectType, innerElem.Item, innerElem.Version);
 					}
+					// An element whose chain stops early adds nothing; its own value is not the
+					// one the last segment names.
+					if (i < remainingSegments.Count - 1) continue;
 
 					var lastSegment = remainingSegments[remainingSegments.Count - 1];
 					int propId = ResolvePropertyId(vault, lastSegment);
@@ -955,7 +973,8 @@ namespace ConsultingPropertyCalculator
 					}
 				}
 				catch { }
-				// On failure or no targets the original call text is kept unchanged.
+				// On failure the original call text is kept unchanged; an empty lookup gives an
+				// empty file list.
 				return match.Value;
 			});
 		}
@@ -972,7 +991,7 @@ namespace ConsultingPropertyCalculator
 				return null;
 
 			var targets = ResolveLookupTargets(obj, segments);
-			if (targets == null || targets.Count == 0)
+			if (targets == null)
 				return null;
 
 			var files = new List<FileInfo>();
@@ -1015,6 +1034,7 @@ namespace ConsultingPropertyCalculator
 
 		// Follows a property chain and returns the objects referenced by the last segment.
 		// Intermediate segments must be single-select lookups (first item is followed).
+		// A property without a value on the way gives an empty list, not a failure (null).
 		private static List<ObjVerEx> ResolveLookupTargets(ObjVerEx obj, List<string> segments)
 		{
 			try
@@ -1027,11 +1047,11 @@ namespace ConsultingPropertyCalculator
 						return null;
 
 					if (!current.HasProperty(propId))
-						return null;
+						return new List<ObjVerEx>();
 
 					var propValue = current.GetProperty(propId);
 					if (propValue == null || propValue.TypedValue.IsNULL() || propValue.TypedValue.IsUninitialized())
-						return null;
+						return new List<ObjVerEx>();
 
 					var dt = propValue.TypedValue.DataType;
 
@@ -1121,7 +1141,7 @@ namespace ConsultingPropertyCalculator
 						return match.Value;
 
 					var targets = ResolveLookupTargets(obj, segments);
-					if (targets != null && targets.Count > 0)
+					if (targets != null)
 					{
 						var guids = new List<string>();
 						foreach (var target in targets)
@@ -1181,7 +1201,7 @@ namespace ConsultingPropertyCalculator
 						return match.Value;
 
 					var targets = ResolveLookupTargets(obj, segments);
-					if (targets != null && targets.Count > 0)
+					if (targets != null)
 					{
 						var paramName = $"__OL{olIndex++}";
 						// The targets themselves are published, so the link function receives

@@ -103,7 +103,7 @@ namespace ConsultingPropertyCalculator.Tests
             Assert.Equal(40.0, Value(vault, b, "PD.Total"));
             Assert.Equal("Order B for Fabrikam (F-2)", Text(vault, b, "PD.Summary"));
             Assert.Equal(true, Value(vault, b, "PD.Urgent"));
-            // An empty start date leaves the expression without an operand: the date is cleared.
+            // An empty start date gives dateadd no date to add to: the date is cleared.
             Assert.Null(Date(vault, b, "PD.Due"));
             Assert.Equal(new[] { 2 }, Items(vault, b, "PD.Region"));
         }
@@ -396,8 +396,16 @@ namespace ConsultingPropertyCalculator.Tests
         [InlineData("%PROPERTY_{PD.Customer}.PROPERTY_{PD.Quantity}% + 1", "6")]
         [InlineData("sum(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%) + listmax(%PROPERTY_{PD.Customers}.PROPERTY_{PD.Quantity}%)", "19")]
         [InlineData("%PROPERTY_{PD.Customers}.FOREACH%%PROPERTY_{PD.Code}% + '/' + %NEXT%'end'", "C-1/F-2/end")]
-        // Inside a quoted literal a placeholder is text; an empty one is an empty text.
+        // A chain that stops at a customer without a customer of its own has no value; a FOREACH over a
+        // property that is no lookup leaves the expression unevaluated and the notes empty.
+        [InlineData("concat('(', %PROPERTY_{PD.Customers}.PROPERTY_{PD.Customer}.PROPERTY_{PD.Code}%, ')')", "()")]
+        [InlineData("%PROPERTY_{PD.Quantity}.FOREACH%%PROPERTY_0% + '/' + %NEXT%'end'", "")]
+        // An empty property is a null operand; an empty lookup has no object, not the order's own GUID.
+        [InlineData("concat(iif(%PROPERTY_{PD.Total}% > 5, 'big', 'small'), ' ', ifnull(%PROPERTY_{PD.Total}% * 2, 'none'))", "small none")]
+        [InlineData("ifnull(objectguid(%PROPERTY_{PD.RelatedCustomers}%), 'none')", "none")]
+        // Inside a quoted literal a placeholder is text; an empty one is an empty text. An escaped quote does not end the literal.
         [InlineData("'%PROPERTY_{PD.Customer}.PROPERTY_{PD.Regions}%' + '|' + ifnull('%PROPERTY_{PD.Summary}%', 'none')", "North; East|none")]
+        [InlineData("'it\\'s ' + %PROPERTY_0%", "it's Order A")]
         // The lookup functions.
         [InlineData("concat(lookupnames(%PROPERTY_{PD.Customers}%), ' ', lookupcount(%PROPERTY_{PD.Customers}%), ' ', lookupcontains(%PROPERTY_{PD.Customers}%, 2))", "Contoso, Fabrikam 2 True")]
         [InlineData("lookupids(lookupexcept(lookupunion(%PROPERTY_{PD.Customers}%, 3), %PROPERTY_{PD.Customer}%))", "2, 3")]
