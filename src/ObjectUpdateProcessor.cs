@@ -142,11 +142,10 @@ namespace ConsultingPropertyCalculator
 				return ObjectUpdateResult.Skipped;
 
 			// Property 33 is dropped from the set passed to the save call.
-			currentProperties.RemoveProperty(33);
+			obj.Properties.RemoveProperty(33);
 
-			// The set passed here is the snapshot taken before the rules ran, not the recalculated
-			// properties.
-			obj.SaveProperties(currentProperties);
+			// The set passed here holds the properties as the rules recalculated them.
+			obj.SaveProperties(obj.Properties);
 			return ObjectUpdateResult.Updated;
 		}
 

@@ -17,7 +17,8 @@ namespace ConsultingPropertyCalculator.Tests
             Name = "Order totals",
             Class = "CL.SalesOrder",
             EventHandlerForPropertyCalculation = "BeforeCheckInChangesFinalize",
-            Properties = new[] { new { Name = "Total", SetValueTo = "PD.Total", DataType = "Calculate Expression", Expression = "%PROPERTY_{PD.Quantity}% * %PROPERTY_{PD.UnitPrice}%" } }
+            // The rule runs when the quantity has changed (on a first version always), so the save that a background run makes does not calculate it again.
+            Properties = new[] { new { Name = "Total", SetValueTo = "PD.Total", DataType = "Calculate Expression", Expression = "%PROPERTY_{PD.Quantity}% * %PROPERTY_{PD.UnitPrice}%", Condition = new[] { new { ConditionType = "Changed Propertyvalues", PropertyValues = new[] { "PD.Quantity" } } } } }
         };
 
         private static object Config(params object[] rules) => new { Classes = new[] { TotalGroup }, BgOperations = new { AutomaticObjectUpdates = rules } };
