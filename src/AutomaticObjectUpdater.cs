@@ -95,8 +95,10 @@ namespace ConsultingPropertyCalculator
 				if (result.HasMore)
 				{
 					// The extra probe object is dropped here, so it is picked up as the first
-					// object of the next batch once the cursor has moved past the other 500.
-					batchObjVers = batchObjVers.Take(fetchSize).ToList();
+					// object of the next batch once the cursor has moved past the other 500. The
+					// results are put in ID order first, as the search does not promise that
+					// order, so the object dropped is the one with the highest ID.
+					batchObjVers = batchObjVers.OrderBy(o => o.ID).Take(fetchSize).ToList();
 				}
 
 				// An empty batch is the only path that marks the rule completed; a batch that was
