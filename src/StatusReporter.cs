@@ -376,31 +376,39 @@ namespace ConsultingPropertyCalculator
                 bool hasErrorsInComment = HasErrorsInComment(currentComment);
                 bool isAlreadyClean = currentComment.Contains(NoIssuesMarker);
 
-                // Update needed if:
-                // 1. Stuck objects exist now but comment doesn't mention stuck
-                // 2. No stuck objects but comment still mentions stuck
-                // 3. Comment still shows ERRORS marker (check if we should clear it)
-                // BUT: don't update if status is already "clean" (no issues)
-                if ((hasStuck || hasStuckMsg || hasErrorsInComment) && (hasStuck || !isAlreadyClean))
-                {
-                    UpdateStatusObject(vault, statusObject, false, stuckObjects, settings);
-                }
-
                 // Sync error flag from existing comment into StatusReporter state.
                 // This ensures that after an IIS restart, HasRecentErrors (used by
                 // BacklogHealthChecker) correctly reflects a previously reported VAF error.
                 lock (_lock)
                 {
-                    // The comment is read again because the write above may already have replaced
-                    // it. An old marker is restored into memory only when nothing has been
-                    // recorded in this process.
-                    if (!_hasErrorsReported && HasErrorsInComment(GetComment(statusObject)))
+                    // The comment is the one read before the write below replaces it. An old
+                    // marker is restored into memory only when nothing has been recorded in this
+                    // process.
+                    if (!_hasErrorsReported && hasErrorsInComment)
                     {
                         _hasErrorsReported = true;
                         // Use the object's last modified time as the error timestamp,
                         // since it was written when the error was originally reported.
                         _lastErrorTime = ((IObjectVersion)statusObject.Info).LastModifiedUtc;
                     }
+                }
+
+                // Update needed if:
+                // 1. Stuck objects exist now but comment doesn't mention stuck
+                // 2. No stuck objects but comment still mentions stuck
+                // 3. Comment still shows ERRORS marker (kept while an error is under 24h old,
+                //    cleared after that)
+                // BUT: don't update if status is already "clean" (no issues)
+                if ((hasStuck || hasStuckMsg || hasErrorsInComment) && (hasStuck || !isAlreadyClean))
+                {
+                    UpdateStatusObject(vault, statusObject, HasRecentErrors, stuckObjects, settings);
+                }
+
+                lock (_lock)
+                {
+                    // With no error in the last 24h nothing is left reported, so the next error is
+                    // written at once rather than after the 24h window that starts at this check.
+                    if (!HasRecentErrors) _hasErrorsReported = false;
                 }
             }
             catch (Exception ex)
@@ -593,9 +601,9 @@ namespace ConsultingPropertyCalculator
             }
             catch (Exception ex)
             {
-                // Failures are logged but not rethrown, so callers still update _lastCheck as if
-                // the write had succeeded.
+                // Failures are logged and rethrown, so callers do not take the write as done.
                 Logger.Error(ex, $"Failed to update status object: {ex.Message}");
+                throw;
             }
         }
 

@@ -193,6 +193,25 @@ namespace ConsultingPropertyCalculator.Tests
             vault.Configure(new { Settings = new { ConfHistory = new { Activated = true, ObjGUID = HistoryGuid }, StatusReport = StatusSettings } });
             Thread.Sleep(300);
             Assert.Equal(2, Doc(vault, 2).Version);
+
+            // The daily check keeps the marker while the last error is under a day old, also as the first check after a restart.
+            void Set(string name, DateTime value) => typeof(StatusReporter).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+            Set("_lastCheck", DateTime.UtcNow.AddHours(-25));
+            vault.App.TaskManager.RunDueTasks(vault.Vault);
+            Assert.Contains("ERRORS: New errors detected", Doc(vault, 2).VersionComment);
+            ResetStatusReporter();
+            vault.App.TaskManager.RunDueTasks(vault.Vault, DateTime.UtcNow.AddHours(1));
+            Assert.Contains("ERRORS: New errors detected", Doc(vault, 2).VersionComment);
+            Assert.True(StatusReporter.HasRecentErrors);
+
+            // Once the last error is a day old the check clears the marker, and the next error is written at once.
+            Set("_lastCheck", DateTime.UtcNow.AddHours(-25));
+            Set("_lastErrorTime", DateTime.UtcNow.AddHours(-25));
+            vault.App.TaskManager.RunDueTasks(vault.Vault, DateTime.UtcNow.AddHours(2));
+            Assert.Contains("STATUS: OK", Doc(vault, 2).VersionComment);
+            int cleared = Doc(vault, 2).Version;
+            vault.Configure(new { Settings = new { ConfHistory = new { Activated = true, ObjGUID = HistoryGuid }, StatusReport = StatusSettings } });
+            Assert.Contains("ERRORS: New errors detected", WaitForVersion(vault, 2, cleared + 1).VersionComment);
         }
 
         [Fact]
@@ -201,16 +220,19 @@ namespace ConsultingPropertyCalculator.Tests
             ResetStatusReporter();
             var vault = NewVault();
             // The second rule has no property for its value, so it logs an error; the error case then refuses the save.
-            vault.Configure(new
-            {
-                Settings = new { StatusReport = StatusSettings },
-                Classes = JArray.Parse(@"[ { Class: 'CL.SalesOrder', Properties: [
+            var orders = JArray.Parse(@"[ { Class: 'CL.SalesOrder', Properties: [
                     { SetValueTo: 'PD.Total', DataType: 'Calculate Expression', Expression: '%PROPERTY_{PD.Quantity}% * 10' },
                     { DataType: 'Calculate Expression', Expression: '1' } ],
-                  ErrorCases: [ { ErrorName: 'E', BlockModification: true, ErrorMessage: 'Too big', Condition: [ { ConditionType: 'BasicConditions', BasicConditions: [ { Property: 'PD.Total', Condition: 'GreaterThan', Value: 1000 } ] } ] } ] } ]")
-            });
+                  ErrorCases: [ { ErrorName: 'E', BlockModification: true, ErrorMessage: 'Too big', Condition: [ { ConditionType: 'BasicConditions', BasicConditions: [ { Property: 'PD.Total', Condition: 'GreaterThan', Value: 1000 } ] } ] } ] } ]");
+            void CreateRefused() => Assert.Contains("Too big", Assert.ThrowsAny<Exception>(() => vault.Create("OT.Order", "CL.SalesOrder", new Dictionary<string, object> { ["0"] = "Big", ["PD.Quantity"] = 300 })).Message);
 
-            Assert.Contains("Too big", Assert.ThrowsAny<Exception>(() => vault.Create("OT.Order", "CL.SalesOrder", new Dictionary<string, object> { ["0"] = "Big", ["PD.Quantity"] = 300 })).Message);
+            // While another group refuses every save of the status object, the status write fails; that is not taken as done.
+            vault.Configure(new { Settings = new { StatusReport = StatusSettings }, Classes = new JArray(orders[0], JObject.Parse("{ Class: 'CL.AdminDoc', ErrorCases: [ { ErrorName: 'Locked', BlockModification: true, ErrorMessage: 'Locked' } ] }")) });
+            CreateRefused();
+            Assert.Equal(1, Doc(vault, 2).Version);
+
+            vault.Configure(new { Settings = new { StatusReport = StatusSettings }, Classes = orders });
+            CreateRefused();
             var status = WaitForVersion(vault, 2, 2);
             Assert.Equal(true, status.GetProperty(1102).TypedValue.Value);
         }
