@@ -260,10 +260,11 @@ namespace ConsultingPropertyCalculator
 
 					foreach (var state in statesList)
 					{
-						// Keys are written exactly as given, with no lookup of a decoded form as
-						// SaveState does. All states go out in one conditional write, so either
-						// all of them are stored or none are.
-						current[state.Key] = state.ToJson();
+						// As in SaveState, a state already stored under its decoded key overwrites
+						// that entry. All states go out in one conditional write, so either all of
+						// them are stored or none are.
+						string nvsKey = current.Contains(state.Key) ? state.Key : FindOriginalNvsKey(current, state.Key) ?? state.Key;
+						current[nvsKey] = state.ToJson();
 					}
 
 					vault.NamedValueStorageOperations.SetNamedValuesIfUnmodified(
@@ -616,7 +617,8 @@ namespace ConsultingPropertyCalculator
 							return string.Format("Paused ({0}h {1}m remaining)", (int)remaining.TotalHours, remaining.Minutes);
 					}
 					return "Paused";
-				// Stopped has no case of its own, so it reaches this default.
+				case RuleExecutionStatus.Stopped:
+					return "Stopped";
 				default:
 					return "Unknown";
 			}

@@ -5,6 +5,7 @@ using MFiles.VAF.AdminConfigurations;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.AdminConfigurations;
 using MFiles.VAF.Common;
+using MFilesAPI;
 using Xunit;
 
 namespace ConsultingPropertyCalculator.Tests
@@ -42,6 +43,12 @@ namespace ConsultingPropertyCalculator.Tests
             vault.Configure(Config(new { Name = "Nightly - 2nd!", Key = "Nightly_2nd", ObjectType = "OT.Order" }));
             Assert.True(State(vault, "Recalc_orders").PendingDeletion);
             Assert.False(State(vault, "Nightly_2nd").PendingDeletion);
+
+            // A state stored under the decoded form of its key ("Floor_5F" decodes to "Floor_") is saved there again, not a second time.
+            var floor = RuleExecutionState.CreateStopped(new AutomaticObjectUpdate_Confs { Key = "Floor_5F", Name = "Floor 5F" });
+            vault.Vault.NamedValueStorageOperations.SetNamedValues(MFNamedValueType.MFConfigurationValues, "MFiles.ConsultingPropertyCalculator.RuleExecution", new NamedValues { ["Floor_"] = floor.ToJson() });
+            vault.Configure(Config(new { Name = "Nightly - 2nd!", Key = "Nightly_2nd", ObjectType = "OT.Order" }, new { Name = "Floor 5F", ObjectType = "OT.Order" }));
+            Assert.Single(new RuleExecutionManager(vault.Vault).GetAllStates(), s => s.Key == "Floor_5F");
         }
 
         [Fact]
