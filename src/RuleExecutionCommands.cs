@@ -642,7 +642,7 @@ namespace ConsultingPropertyCalculator
 			try
 			{
 				// The direct cast assumes every caller's context is an EventHandlerRequestContext.
-				// Any other context throws, which the catch turns into null.
+				// Any other context throws, and the handler shows the error.
 				var inputParams = ((MFiles.VAF.AdminConfigurations.EventHandlerRequestContext)context).Environment.InputParams;
 
 				// Known command IDs to look for
@@ -709,11 +709,11 @@ namespace ConsultingPropertyCalculator
 			}
 			catch (Exception)
 			{
-				// Silently fail
+				// A parse failure reaches the handler, which shows its message.
+				throw;
 			}
 
-			// Every parse failure and every unmatched input returns null. Callers treat null as
-			// "key required".
+			// Every unmatched input returns null. Callers treat null as "key required".
 			return null;
 		}
 
