@@ -73,8 +73,8 @@ namespace ConsultingPropertyCalculator
 
             // Find the next occurrence after the last run
             var nextOccurrence = GetNextOccurrence(cronExpression, lastRunUtc.Value);
-            // Null means no match within 366 days after the last run, as with "0 0 31 2 *"; such a
-            // schedule never runs again.
+            // Null means no match within four years after the last run, as with "0 0 31 2 *"; such
+            // a schedule never runs again.
             if (nextOccurrence == null)
                 return false;
 
@@ -96,10 +96,10 @@ namespace ConsultingPropertyCalculator
             var candidate = new DateTime(afterUtc.Year, afterUtc.Month, afterUtc.Day, afterUtc.Hour, afterUtc.Minute, 0, DateTimeKind.Utc)
                 .AddMinutes(1);
 
-            // Search within the next year to find the next match
-            var maxSearch = candidate.AddDays(366);
+            // Search within the next four years, so a schedule on 29 February finds its next leap day
+            var maxSearch = candidate.AddYears(4);
 
-            // This checks every minute, up to about 527,000 calls to Matches, and each call parses
+            // This checks every minute, up to about 2,100,000 calls to Matches, and each call parses
             // the expression again. Expressions that rarely match are costly.
             while (candidate < maxSearch)
             {
