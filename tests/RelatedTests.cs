@@ -337,8 +337,9 @@ namespace ConsultingPropertyCalculator.Tests
         public void AZeroThrottleWindowIsSavedAndTheUpdateIsNotDeferred()
         {
             var v = NewVault();
-            v.Configure(new { Settings = new { RelobjSettings = new { DisableImmediateUpdateIfModifiedIn = 0 } }, Classes = new[] { Group("Orders", "CL.SalesOrder", new[] { Rule("Customer", "Direct", "PD.Customer", trigger: true) }) } });
-            Assert.Equal(0, (int)JObject.Parse(v.App.ConfManager.LoadText(v.Vault))["Settings"]["RelobjSettings"]["DisableImmediateUpdateIfModifiedIn"]);
+            v.Configure(new { Settings = new { RelobjSettings = new { DisableImmediateUpdateIfModifiedIn = 0, MaxRealtimeTransitionQueueSize = 0 } }, Classes = new[] { Group("Orders", "CL.SalesOrder", new[] { Rule("Customer", "Direct", "PD.Customer", trigger: true) }) } });
+            var saved = JObject.Parse(v.App.ConfManager.LoadText(v.Vault))["Settings"]["RelobjSettings"];
+            Assert.Equal((0, 0), ((int)saved["DisableImmediateUpdateIfModifiedIn"], (int)saved["MaxRealtimeTransitionQueueSize"]));
             v.Vault.ActingUserID = -1;
             v.Edit(Latest(v, 102, 1), Props(("0", "Server-made")));
             v.Vault.ActingUserID = 1;
