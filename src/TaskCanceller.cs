@@ -121,7 +121,7 @@ namespace ConsultingPropertyCalculator
         {
             var jobStatus = new TaskProcessingJobStatus
             {
-                PercentComplete = RetryChunkSize,
+                PercentComplete = 100,
                 Details = details
             };
 
