@@ -217,7 +217,7 @@ namespace ConsultingPropertyCalculator
 		{
 			try
 			{
-				var existing = (NamedValues)vault.NamedValueStorageOperations.GetNamedValues(
+				var existing = vault.NamedValueStorageOperations.GetNamedValues(
 					MFNamedValueType.MFBackOfficeValue, "MFiles.ConsultingPropertyCalculator.DeadLetter");
 				// Each name in the archive is one object key, so the name count equals the number
 				// of archived objects.
@@ -231,7 +231,7 @@ namespace ConsultingPropertyCalculator
 			var ids = new List<(int, int)>();
 			try
 			{
-				var existing = (NamedValues)vault.NamedValueStorageOperations.GetNamedValues(
+				var existing = vault.NamedValueStorageOperations.GetNamedValues(
 					MFNamedValueType.MFBackOfficeValue, "MFiles.ConsultingPropertyCalculator.DeadLetter");
 				foreach (string name in existing.Names)
 				{

@@ -80,7 +80,7 @@ namespace ConsultingPropertyCalculator
 			{
 				try
 				{
-					var existing = (NamedValues)vault.NamedValueStorageOperations.GetNamedValues(
+					var existing = vault.NamedValueStorageOperations.GetNamedValues(
 						MFNamedValueType.MFBackOfficeValue, "MFiles.ConsultingPropertyCalculator.DeadLetter");
 					// The clone keeps the state as read, so the conditional write fails if another
 					// worker changed the archive in between, and the loop then reads again.
