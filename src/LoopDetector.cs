@@ -99,7 +99,7 @@ namespace ConsultingPropertyCalculator {
                 var cutoffUtc = DateTime.UtcNow.AddDays(-1);
                 var recentVersions = GetVersionsModifiedAfter(vault, obj.ObjID, cutoffUtc);
                 // 23 is the built-in "Last modified by (user)" property.
-                const int lastModifiedByPropId = 23;
+                const int lastModifiedByPropId = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy;
 
                 // Versions without a typed "Last modified by (user)" are resolved in one batched call below.
                 var makers = new List<(int? UserId, DateTime LastModifiedUtc)>(recentVersions.Count);
@@ -217,7 +217,7 @@ namespace ConsultingPropertyCalculator {
             // An empty history yields an empty array with no vault call.
             if (versions.Count == 0) return serverMade;
 
-            const int lastModifiedByPropId = 23;
+            const int lastModifiedByPropId = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy;
             var fallbackIndex = new List<int>();
             var fallbackVersions = new List<ObjectVersion>();
 

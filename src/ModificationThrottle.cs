@@ -64,7 +64,7 @@ namespace ConsultingPropertyCalculator {
             userId = 0;
             if (obj == null) return false;
 
-            const int lastModifiedByPropId = 23;
+            const int lastModifiedByPropId = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefLastModifiedBy;
             try {
                 // The version's base properties are tried before the current properties, which may
                 // hold a different value.
