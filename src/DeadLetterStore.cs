@@ -124,10 +124,10 @@ namespace ConsultingPropertyCalculator
 						break;
 					}
 					// Random 0-500 ms jitter so retrying workers stop hammering in lockstep.
-					var jitter = new Random().Next(0, 500);
+					var jitter = new Random().Next(0, Constants.NvsRetry.JitterMs);
 					// Each retry waits 1.0 to 1.5 seconds, so ten failed attempts block the caller
 					// for up to about 15 seconds before giving up.
-					Thread.Sleep(1000 + jitter);
+					Thread.Sleep(Constants.NvsRetry.RetryDelayMs + jitter);
 				}
 			}
 		}
