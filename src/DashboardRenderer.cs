@@ -391,7 +391,7 @@ namespace ConsultingPropertyCalculator
           {
             // Estimates of 100,000 or more are shown as "100,000+". The estimator is treated as
             // capped at that size.
-            string estimate = state.EstimatedObjectCount.Value >= 100000 ? "100,000+" : state.EstimatedObjectCount.Value.ToString("N0");
+            string estimate = state.EstimatedObjectCount.Value >= Constants.MaxSearchResults ? "100,000+" : state.EstimatedObjectCount.Value.ToString("N0");
             string estimatedAt = state.EstimatedAtUtc.HasValue ? ", updated " + FormatTimeAgo(DateTime.UtcNow - state.EstimatedAtUtc.Value) : "";
             details = "<span style='color:#666;font-size:11px;'> (~" + estimate + " objects" + estimatedAt + ")</span>";
           }
