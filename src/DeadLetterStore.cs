@@ -80,7 +80,7 @@ namespace ConsultingPropertyCalculator
 			{
 				try
 				{
-					var existing = (NamedValues)vault.NamedValueStorageOperations.GetNamedValues(
+					var existing = vault.NamedValueStorageOperations.GetNamedValues(
 						MFNamedValueType.MFBackOfficeValue, "MFiles.ConsultingPropertyCalculator.DeadLetter");
 					// The clone keeps the state as read, so the conditional write fails if another
 					// worker changed the archive in between, and the loop then reads again.
@@ -124,10 +124,10 @@ namespace ConsultingPropertyCalculator
 						break;
 					}
 					// Random 0-500 ms jitter so retrying workers stop hammering in lockstep.
-					var jitter = new Random().Next(0, 500);
+					var jitter = new Random().Next(0, Constants.NvsRetry.JitterMs);
 					// Each retry waits 1.0 to 1.5 seconds, so ten failed attempts block the caller
 					// for up to about 15 seconds before giving up.
-					Thread.Sleep(1000 + jitter);
+					Thread.Sleep(Constants.NvsRetry.RetryDelayMs + jitter);
 				}
 			}
 		}
