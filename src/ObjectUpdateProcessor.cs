@@ -142,7 +142,7 @@ namespace ConsultingPropertyCalculator
 				return ObjectUpdateResult.Skipped;
 
 			// Property 33 is dropped from the set passed to the save call.
-			obj.Properties.RemoveProperty(33);
+			obj.Properties.RemoveProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefComment);
 
 			// The set passed here holds the properties as the rules recalculated them.
 			obj.SaveProperties(obj.Properties);
