@@ -138,7 +138,7 @@ namespace ConsultingPropertyCalculator
             // Warning starts at 80,000 objects while not full; bufferFull overrides the count, so
             // a full buffer always reports Full whatever the count is.
             var level = !bufferFull
-                ? (coldObjectCount >= 80000 ? OverflowAlertLevel.Warning : OverflowAlertLevel.None)
+                ? (coldObjectCount >= Constants.OverflowWarnThreshold ? OverflowAlertLevel.Warning : OverflowAlertLevel.None)
                 : OverflowAlertLevel.Full;
 
             bool shouldUpdate;
@@ -478,7 +478,7 @@ namespace ConsultingPropertyCalculator
         {
             // Percent uses long multiplication to avoid int overflow for large counts; for example
             // 85,000 * 100 / 100,000 gives 85%.
-            int maxOverflowObjects = 100000;
+            int maxOverflowObjects = Constants.MaxOverflowObjects;
             var pct = maxOverflowObjects > 0
                 ? (int)(count * 100L / maxOverflowObjects)
                 : 0;

@@ -56,10 +56,9 @@ namespace ConsultingPropertyCalculator
             // StateTransition keep flowing (the buffer can still drain while those proceed).
             if (taskType == TaskType.UpdateRelatedObject && IsBufferFullCached())
             {
-                // The 100,000 in this message matches the cap used in the status report text, so
-                // both must be changed together.
+                // The cap in this message is the one the status report text shows.
                 throw new InvalidOperationException(
-                    $"Property calculation overflow buffer is full ({100000:N0} objects). " +
+                    $"Property calculation overflow buffer is full ({Constants.MaxOverflowObjects:N0} objects). " +
                     "The operation was blocked to keep vault performance stable — please retry once the calculation backlog has drained.");
             }
 
