@@ -399,7 +399,7 @@ namespace ConsultingPropertyCalculator
 			=> CountMatchingObjects(config, out _);
 
 		public int CountMatchingObjects(AutomaticObjectUpdate_Confs config, out string error)
-			=> CountMatchingObjects(config, 100000, out error, out _);
+			=> CountMatchingObjects(config, Constants.MaxSearchResults, out error, out _);
 
 		/// <summary>
 		/// Count matching objects, stopping once more than <paramref name="maxCount"/> is found.
@@ -417,7 +417,7 @@ namespace ConsultingPropertyCalculator
 			// A maxCount of zero or below counts without a cap, and fetchLimit 0 is passed to the
 			// search for that case.
 			bool limited = maxCount > 0;
-			int cap = limited ? maxCount : 100000;
+			int cap = limited ? maxCount : Constants.MaxSearchResults;
 
 			try
 			{
