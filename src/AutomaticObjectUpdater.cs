@@ -363,11 +363,11 @@ namespace ConsultingPropertyCalculator
 			}
 
 			// Base search conditions
-			SearchCondition sconClass = new SearchConditionClass();
-			sconClass.Expression.SetStatusValueExpression(MFStatusType.MFStatusTypeObjectTypeID, null);
-			sconClass.ConditionType = MFConditionType.MFConditionTypeEqual;
-			sconClass.TypedValue.SetValue(MFDataType.MFDatatypeLookup, config.ObjectType.ID);
-			searchConditions.Add(-1, sconClass);
+			SearchCondition sconObjType = new SearchConditionClass();
+			sconObjType.Expression.SetStatusValueExpression(MFStatusType.MFStatusTypeObjectTypeID, null);
+			sconObjType.ConditionType = MFConditionType.MFConditionTypeEqual;
+			sconObjType.TypedValue.SetValue(MFDataType.MFDatatypeLookup, config.ObjectType.ID);
+			searchConditions.Add(-1, sconObjType);
 
 			SearchCondition sconDel = new SearchConditionClass();
 			sconDel.Expression.SetStatusValueExpression(MFStatusType.MFStatusTypeDeleted, null);
@@ -453,9 +453,9 @@ namespace ConsultingPropertyCalculator
 				}
 
 				// Clamps the one-over count from the early exit back down to the cap.
-				int matchingCounting = limited ? Math.Min(matchingCount, cap) : matchingCount;
-				logger.Debug($"Rule '{config.Key}' has {matchingCounting} matching objects (after filtering from {objectSearchResults.Count} search results).");
-				return matchingCounting;
+				int clampedCount = limited ? Math.Min(matchingCount, cap) : matchingCount;
+				logger.Debug($"Rule '{config.Key}' has {clampedCount} matching objects (after filtering from {objectSearchResults.Count} search results).");
+				return clampedCount;
 			}
 			catch (Exception ex)
 			{
