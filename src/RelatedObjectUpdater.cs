@@ -92,7 +92,7 @@ namespace ConsultingPropertyCalculator
             var current = env.ObjVerEx;
 
             // Check if the main condition is met
-            if (!ConditionFunctionality.CheckConditions(out bool noExceptions, current, conf.Condition))
+            if (!ConditionFunctionality.CheckConditions(out _, current, conf.Condition))
                 return;
 
             // Get related objects
@@ -137,7 +137,7 @@ namespace ConsultingPropertyCalculator
             {
                 // The triggering object is passed in as context, so related-object conditions can
                 // refer to it.
-                if (ConditionFunctionality.CheckConditions(out bool noExceptions2, rel, conf.RelatedObject.Condition, current))
+                if (ConditionFunctionality.CheckConditions(out _, rel, conf.RelatedObject.Condition, current))
                 {
                     toUpdate.Add(rel);
                 }
