@@ -868,7 +868,7 @@ namespace ConsultingPropertyCalculator
                 }
                 if (cond.StaticValue != null && cond.StaticValue.TypedValue != null && cond.StaticValue.TypedValue.Value != null)
                 {
-                    return ((MFilesAPI.TypedValue)cond.StaticValue.TypedValue.ToApiObject(this.Vault)).GetValueAsLookup().Item;
+                    return cond.StaticValue.TypedValue.ToApiObject(this.Vault).GetValueAsLookup().Item;
                 }
             }
             return -1;

@@ -126,8 +126,8 @@ namespace ConsultingPropertyCalculator
             {
                 // A property with no value fails this unboxing cast and lands in the catch block
                 // below, which clears the target.
-                var startDate = (DateTime)((TypedValue)((PropertyValue)obj.GetProperty(periodLength.StartDate)).Value).Value;
-                var endDate = (DateTime)((TypedValue)((PropertyValue)obj.GetProperty(periodLength.EndDate)).Value).Value;
+                var startDate = (DateTime)obj.GetProperty(periodLength.StartDate).Value.Value;
+                var endDate = (DateTime)obj.GetProperty(periodLength.EndDate).Value.Value;
 
                 // The result is negative when the end date lies before the start date; nothing
                 // clamps it.
