@@ -68,9 +68,7 @@ namespace ConsultingPropertyCalculator
                             {
                                 // Prefixes the reference so step findings can be told apart from
                                 // top-level ones.
-                                ValidationFinding newFinding = new ValidationFinding(finding.Type, "AddeDateOrTime." + finding.Reference, finding.Description);
-
-                                yield return newFinding;
+                                yield return new ValidationFinding(finding.Type, "AddeDateOrTime." + finding.Reference, finding.Description);
                             }
                         }
                     }

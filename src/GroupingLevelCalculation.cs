@@ -69,8 +69,7 @@ namespace ConsultingPropertyCalculator
                         {
                             foreach (var f in calc.Validate())
                             {
-                                var findingToYield = new ValidationFinding(f.Type, $"{prop.Name}.{f.Reference}", f.Description);
-                                yield return findingToYield;
+                                yield return new ValidationFinding(f.Type, $"{prop.Name}.{f.Reference}", f.Description);
                             }
                         }
                     }

@@ -159,8 +159,7 @@ namespace ConsultingPropertyCalculator
                             this.textValue = this.obj.DisplayID;
                             break;
                         case "%INTERNALID%":
-                            int intId = this.obj.Item;
-                            this.textValue = intId.ToString();
+                            this.textValue = this.obj.Item.ToString();
                             break;
                         default:
                             this.textValue = this.obj.DisplayValue;
