@@ -819,16 +819,16 @@ namespace ConsultingPropertyCalculator
         /// The first class found wins. Duplicate-detection conditions are searched before
         /// OtherPropertyValues, matching the order values are added in CreateObjects.
         /// </summary>
-        private int FindObjectClass(CreateObjectsCalculationConfig calculatedProperty)
+        private int FindObjectClass(CreateObjectsCalculationConfig createObjectConfs)
         {
             var id = -1;
-            if (calculatedProperty.CreateOnlyIfDoesNotExist &&
-                calculatedProperty.ConditionsForDuplicateDetection != null &&
-                calculatedProperty.ConditionsForDuplicateDetection.Count > 0)
+            if (createObjectConfs.CreateOnlyIfDoesNotExist &&
+                createObjectConfs.ConditionsForDuplicateDetection != null &&
+                createObjectConfs.ConditionsForDuplicateDetection.Count > 0)
             {
-                foreach (var cond in calculatedProperty.ConditionsForDuplicateDetection)
+                foreach (var cond in createObjectConfs.ConditionsForDuplicateDetection)
                 {
-                    id = IsObjectClass(cond);
+                    id = GetObjectClassId(cond);
                     if (id != -1)
                     {
                         return id;
@@ -836,11 +836,11 @@ namespace ConsultingPropertyCalculator
                 }
             }
 
-            if (calculatedProperty.OtherPropertyValues != null && calculatedProperty.OtherPropertyValues.Count > 0)
+            if (createObjectConfs.OtherPropertyValues != null && createObjectConfs.OtherPropertyValues.Count > 0)
             {
-                foreach (var cond in calculatedProperty.OtherPropertyValues)
+                foreach (var cond in createObjectConfs.OtherPropertyValues)
                 {
-                    id = IsObjectClass(cond);
+                    id = GetObjectClassId(cond);
                     if (id != -1)
                     {
                         return id;
@@ -854,7 +854,7 @@ namespace ConsultingPropertyCalculator
         /// Returns the static class ID, -2 for a class set by a non-static value, or -1 when the
         /// condition does not set the class or has no value.
         /// </summary>
-        private int IsObjectClass(PropertyCondition cond)
+        private int GetObjectClassId(PropertyCondition cond)
         {
             if (cond?.SetValueTo == null)
             {
@@ -876,27 +876,27 @@ namespace ConsultingPropertyCalculator
 
         private static List<AssociatedPropertyDef> NotDefinedProperties(
             List<AssociatedPropertyDef> requiredProperties, 
-            CreateObjectsCalculationConfig calculatedProperty)
+            CreateObjectsCalculationConfig createObjectConfs)
         {
-            if (calculatedProperty.SeparateObjectForEachValueCombination &&
-                calculatedProperty.ValueCombinationsForSeparateObjects != null &&
-                calculatedProperty.ValueCombinationsForSeparateObjects.Count > 0)
+            if (createObjectConfs.SeparateObjectForEachValueCombination &&
+                createObjectConfs.ValueCombinationsForSeparateObjects != null &&
+                createObjectConfs.ValueCombinationsForSeparateObjects.Count > 0)
             {
-                var definedProperties = calculatedProperty.ValueCombinationsForSeparateObjects.Select(x => x.PropertyValueTo.ID).ToList();
+                var definedProperties = createObjectConfs.ValueCombinationsForSeparateObjects.Select(x => x.PropertyValueTo.ID).ToList();
                 requiredProperties = requiredProperties.Where(x => definedProperties.All(y => y != x.PropertyDef)).ToList();
             }
 
-            if (calculatedProperty.CreateOnlyIfDoesNotExist &&
-                calculatedProperty.ConditionsForDuplicateDetection != null &&
-                calculatedProperty.ConditionsForDuplicateDetection.Count > 0)
+            if (createObjectConfs.CreateOnlyIfDoesNotExist &&
+                createObjectConfs.ConditionsForDuplicateDetection != null &&
+                createObjectConfs.ConditionsForDuplicateDetection.Count > 0)
             {
-                var definedProperties = PropertyDefinedAndNotEmpty(calculatedProperty.ConditionsForDuplicateDetection);
+                var definedProperties = PropertyDefinedAndNotEmpty(createObjectConfs.ConditionsForDuplicateDetection);
                 requiredProperties = requiredProperties.Where(x => definedProperties.All(y => y != x.PropertyDef)).ToList();
             }
 
-            if (calculatedProperty.OtherPropertyValues != null && calculatedProperty.OtherPropertyValues.Count > 0)
+            if (createObjectConfs.OtherPropertyValues != null && createObjectConfs.OtherPropertyValues.Count > 0)
             {
-                var definedProperties = PropertyDefinedAndNotEmpty(calculatedProperty.OtherPropertyValues);
+                var definedProperties = PropertyDefinedAndNotEmpty(createObjectConfs.OtherPropertyValues);
                 requiredProperties = requiredProperties.Where(x => definedProperties.All(y => y != x.PropertyDef)).ToList();
             }
 
@@ -983,9 +983,9 @@ namespace ConsultingPropertyCalculator
             }
 
             // If there are no grouping levels at this depth, there is nothing nested to add.
-            var gives = possibleProperties.Where(x => x.DataType != null && x.DataType == CalculationMode.GroupingLevel).ToList();
+            var groupingLevels = possibleProperties.Where(x => x.DataType != null && x.DataType == CalculationMode.GroupingLevel).ToList();
 
-            if (gives == null || gives.Count < 1)
+            if (groupingLevels == null || groupingLevels.Count < 1)
             {
                 return new List<AutomaticValueProperty>();
             }
