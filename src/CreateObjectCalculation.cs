@@ -804,7 +804,7 @@ namespace ConsultingPropertyCalculator
 
                 // Built-in properties are dropped except ID 0, and so are properties with vault
                 // automatic values. The vault fills those itself.
-                propertyDefs = propertyDefs.Where(x => x.Predefined == false || x.ID == 0)
+                propertyDefs = propertyDefs.Where(x => x.Predefined == false || x.ID == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle)
                     .Where(x => x.AutomaticValueType == MFAutomaticValueType.MFAutomaticValueTypeNone).ToList();
 
                 if (propertyDefs != null && propertyDefs.Count > 0)
