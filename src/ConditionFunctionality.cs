@@ -524,7 +524,7 @@ namespace ConsultingPropertyCalculator
             }
 
             // Standard comparison for all other types
-            bool hasChanged = !curVal.IsEqual(oldVal, (MFiles.VAF.Common.EqualityCompareOptions)EqualityCompareOptions.OnlyNonUserSpecificProps);
+            bool hasChanged = !curVal.IsEqual(oldVal, EqualityCompareOptions.OnlyNonUserSpecificProps);
             return hasChanged;
         }
 

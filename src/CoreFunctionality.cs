@@ -780,7 +780,7 @@ namespace ConsultingPropertyCalculator
                             {
                                 // Not guarded; an object type that cannot be read raises out of
                                 // naming.
-                                var t = vault.ObjectTypeOperations.GetObjectType((int)prop.CreateObject.ObjectType.ID);
+                                var t = vault.ObjectTypeOperations.GetObjectType(prop.CreateObject.ObjectType.ID);
                                 name += t.NamePlural;
                             }
                         }

@@ -144,7 +144,7 @@ namespace ConsultingPropertyCalculator
 
             foreach (ObjectFile item in sourceVersion.Info.Files)
             {
-                using (FileDownloadStream downloadStream = (FileDownloadStream)item.OpenRead(obj.Vault, MFFileFormat.MFFileFormatNativeFormat))
+                using (FileDownloadStream downloadStream = item.OpenRead(obj.Vault, MFFileFormat.MFFileFormatNativeFormat))
                 {
                     obj.Vault.ObjectFileOperations.AddFile(obj.ObjVer, obj.Vault, item.Title, item.Extension, downloadStream);
                 }
