@@ -202,8 +202,7 @@ namespace ConsultingPropertyCalculator
                                 itemNames = sc.TypedValue.DisplayValue;
                                 break;
                         }
-                        string pdname = pd.Name;
-                        txt += pdname + " " + condAsText + " " + itemNames + "; ";
+                        txt += pd.Name + " " + condAsText + " " + itemNames + "; ";
                     }
                     else if (sc.Expression.Type == MFExpressionType.MFExpressionTypeStatusValue && sc.Expression.DataStatusValueType == MFStatusType.MFStatusTypeObjectTypeID)
                     {
@@ -524,8 +523,7 @@ namespace ConsultingPropertyCalculator
             }
 
             // Standard comparison for all other types
-            bool hasChanged = !curVal.IsEqual(oldVal, EqualityCompareOptions.OnlyNonUserSpecificProps);
-            return hasChanged;
+            return !curVal.IsEqual(oldVal, EqualityCompareOptions.OnlyNonUserSpecificProps);
         }
 
         /// <summary>
@@ -758,8 +756,7 @@ namespace ConsultingPropertyCalculator
                             // Reference paths are prefixed with the condition name.
                             // SetConditionNames should run first, or the name may be null and the
                             // path gets an empty segment.
-                            var newFinding = new ValidationFinding(finding.Type, "conditions." + cond.Name + "." + finding.Reference, finding.Description);
-                            yield return newFinding;
+                            yield return new ValidationFinding(finding.Type, "conditions." + cond.Name + "." + finding.Reference, finding.Description);
                         }
                     }
                 }

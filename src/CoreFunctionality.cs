@@ -1148,8 +1148,7 @@ namespace ConsultingPropertyCalculator
             // the group.
             if (!group.CustomGroup && group.Class is null)
             {
-                var finding = new ValidationFinding(ValidationFindingType.Warning, "Class", "Class cannot be empty.");
-                yield return finding;
+                yield return new ValidationFinding(ValidationFindingType.Warning, "Class", "Class cannot be empty.");
             }
 
             List<ObjectClass> possibleClasses = null;
@@ -1209,18 +1208,16 @@ namespace ConsultingPropertyCalculator
                         {
                             // The property name is prefixed to each reference so findings from
                             // different rules can be told apart.
-                            var finding = new ValidationFinding(f.Type,
+                            yield return new ValidationFinding(f.Type,
                                 calculatedProperty.Name + "." + f.Reference,
                                 f.Description);
-                            yield return finding;
                         }
                     }
                     else if (calculatedProperty.DataType.HasValue)
                     {
-                        var finding = new ValidationFinding(ValidationFindingType.Error,
+                        yield return new ValidationFinding(ValidationFindingType.Error,
                             calculatedProperty.Name + ".Mode",
                             $"Unknown calculation mode '{calculatedProperty.DataType}'.");
-                        yield return finding;
                     }
                 }
             }
@@ -1249,10 +1246,9 @@ namespace ConsultingPropertyCalculator
 
                     foreach (var f in findings)
                     {
-                        var finding = new ValidationFinding(f.Type,
+                        yield return new ValidationFinding(f.Type,
                             errorCase.ErrorName + "." + f.Reference,
                             f.Description);
-                        yield return finding;
                     }
                 }
             }
@@ -1281,10 +1277,9 @@ namespace ConsultingPropertyCalculator
 
                     foreach (var f in findings)
                     {
-                        var finding = new ValidationFinding(f.Type,
+                        yield return new ValidationFinding(f.Type,
                             objectToUpdate.Name + "." + f.Reference,
                             f.Description);
-                        yield return finding;
                     }
                 }
             }

@@ -284,8 +284,7 @@ namespace ConsultingPropertyCalculator
                         // As with dates, only the first boolean value is used.
                         foreach (var ress in ch)
                         {
-                            var resss = ress;
-                            return CreateSearchCondition(property.ID, property.DataType, resss);
+                            return CreateSearchCondition(property.ID, property.DataType, ress);
                         }
                     }
                     catch (System.Exception ex)
