@@ -75,26 +75,26 @@ namespace ConsultingPropertyCalculator
             var conditions = searchCond.ToApiObject(vault).Cast<SearchCondition>().ToList();
             // Only object-type status conditions are collected here, whatever their comparison,
             // and FilterByConditions later decides whether each one includes or excludes.
-            var notEqualConditionsObj = conditions
+            var objectTypeConditions = conditions
                 .Where(x => x.Expression.Type == MFExpressionType.MFExpressionTypeDataStatusValue)
                 .Where(y => y.Expression.DataStatusValueType == MFStatusType.MFStatusTypeObjectType)
                 .ToList();
 
             // Only conditions on the built-in Class property are collected here, so classes can
             // also be matched by their own ID.
-            var notEqualConditionsClass = conditions
+            var classConditions = conditions
                 .Where(x => x.Expression.Type == MFExpressionType.MFExpressionTypePropertyValue)
                 .Where(y => y.Expression.DataPropertyValuePropertyDef == (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefClass)
                 .ToList();
 
-            if (notEqualConditionsObj != null && notEqualConditionsObj.Count > 0)
+            if (objectTypeConditions != null && objectTypeConditions.Count > 0)
             {
-                classes = FilterByConditions(classes, notEqualConditionsObj, x => x.ObjectType);
+                classes = FilterByConditions(classes, objectTypeConditions, x => x.ObjectType);
             }
 
-            if (notEqualConditionsClass != null && notEqualConditionsClass.Count > 0)
+            if (classConditions != null && classConditions.Count > 0)
             {
-                classes = FilterByConditions(classes, notEqualConditionsClass, x => x.ID);
+                classes = FilterByConditions(classes, classConditions, x => x.ID);
             }
 
             return classes;
@@ -270,11 +270,11 @@ namespace ConsultingPropertyCalculator
                 case MFDataType.MFDatatypeBoolean:
                     try
                     {
-                        var ch = placeholder.GetExpandedValues<bool>().ToList();
+                        var booleans = placeholder.GetExpandedValues<bool>().ToList();
                         // If the expansion gives no boolean, the raw configured text is evaluated
                         // as an advanced condition instead. That result, true or false, becomes
                         // the value compared.
-                        if (ch.Count < 1)
+                        if (booleans.Count < 1)
                         {
                             bool conditionResult;
                             conditionResult = ConditionFunctionality.FulfillAdvancedConditionsSafe(out _, obj, null, value);
@@ -282,9 +282,9 @@ namespace ConsultingPropertyCalculator
                         }
                         
                         // As with dates, only the first boolean value is used.
-                        foreach (var ress in ch)
+                        foreach (var boolean in booleans)
                         {
-                            return CreateSearchCondition(property.ID, property.DataType, ress);
+                            return CreateSearchCondition(property.ID, property.DataType, boolean);
                         }
                     }
                     catch (System.Exception ex)
