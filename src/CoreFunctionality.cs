@@ -850,10 +850,10 @@ namespace ConsultingPropertyCalculator
             // matching rule only flags the object as needing a real save.
             if (HasSideEffects(prop.DataType))
             {
-                bool conditionsMet;
+                bool conditionErrors;
                 // The flag is raised only when the rule's conditions currently hold, so rules that
                 // would not fire do not block the update.
-                if (ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+                if (ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
                     skippedSideEffects = true;
                 return;
             }
@@ -894,9 +894,9 @@ namespace ConsultingPropertyCalculator
             if (obj == null || prop == null)
                 return;
 
-            bool conditionsMet;
+            bool conditionErrors;
             // A grouping level whose conditions fail skips all of its nested rules.
-            if (!ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+            if (!ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
                 return;
 
             if (prop.DataType == CalculationMode.GroupingLevel && prop.Properties != null)
@@ -920,8 +920,8 @@ namespace ConsultingPropertyCalculator
             if (HasSideEffects(prop.DataType))
                 return;
 
-            bool conditionsMet;
-            if (!ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+            bool conditionErrors;
+            if (!ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
                 return;
 
             try
@@ -960,18 +960,18 @@ namespace ConsultingPropertyCalculator
         /// </summary>
         public void ValueUpdateNeeded(EventHandlerEnvironment env)
         {
-            var cls = this.configuration;
+            var cfg = this.configuration;
 
             ObjectsToUpdate objsToUpdate = new ObjectsToUpdate();
             // Without classes nothing runs, including loop detection and realtime transitions.
-            if (cls.Classes == null)
+            if (cfg.Classes == null)
                 return;
 
             // Version History loop detection — inline so it always fires regardless of EventHandlerTiming
             // for other property calculation groups (defaults to disabled when settings are absent).
             if (env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize)
             {
-                var loopConfig = cls.Settings?.LoopDetection ?? new LoopDetectionConfig();
+                var loopConfig = cfg.Settings?.LoopDetection ?? new LoopDetectionConfig();
                 if (LoopDetector.CheckForLoop(vault, env.ObjVerEx, loopConfig, out int versionCount))
                 {
                     LoopRegistry.Flag(vault, env.ObjVerEx.ObjID.Type, env.ObjVerEx.ObjID.ID,
@@ -983,7 +983,7 @@ namespace ConsultingPropertyCalculator
             // Properties are copied before any calculation so a real change can be detected and an
             // unneeded save avoided.
             var propsCopy = env.ObjVerEx.Properties.Clone();
-            foreach (var cl in cls.Classes)
+            foreach (var cl in cfg.Classes)
             {
                 if (ShouldHandleGroup(env.ObjVerEx.Version, env.EventType, cl) && IsMatchForGroup(cl, env.ObjVerEx))
                 {
@@ -994,11 +994,11 @@ namespace ConsultingPropertyCalculator
             if (env.EventType == MFEventHandlerType.MFEventHandlerAfterCheckInChanges)
             {
                 // Check for alternative automatic state transitions
-                if (cls.BgOperations?.StateTransitions != null)
+                if (cfg.BgOperations?.StateTransitions != null)
                 {
                     // Realtime transitions are queued as tasks after the check-in, not applied
                     // inside the event.
-                    this.CheckRealtimeStateTransitions(cls.BgOperations.StateTransitions, env.ObjVerEx);
+                    this.CheckRealtimeStateTransitions(cfg.BgOperations.StateTransitions, env.ObjVerEx);
                 }
             }
 
@@ -1116,9 +1116,9 @@ namespace ConsultingPropertyCalculator
 
             var obj = env.ObjVerEx;
 
-            bool conditionsMet;
+            bool conditionErrors;
             // If condition is set and the object doesn't meet this condition, then don't do anything
-            if (!ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+            if (!ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
             {
                 return;
             }
