@@ -51,10 +51,10 @@ namespace ConsultingPropertyCalculator
                 return;
             }
 
-            var BasicConditions = errorCase.Condition;
+            var conditions = errorCase.Condition;
             // Fills in display names for the configured conditions using the vault's property
             // definitions.
-            new ConditionFunctionality(PropertyDefCache.GetCache(vault)).SetConditionNames(vault, BasicConditions);
+            new ConditionFunctionality(PropertyDefCache.GetCache(vault)).SetConditionNames(vault, conditions);
         }
 
         public void CollectErrors(EventHandlerEnvironment env, ClassWithCalculatedProperties cl)
@@ -147,9 +147,9 @@ namespace ConsultingPropertyCalculator
             var obj = env.ObjVerEx;
             var isError = false;
             // isError is filled in but not consulted here; only the boolean result decides.
-            var searchForConditions = ConditionFunctionality.CheckConditions(out  isError, obj, error.Condition);
+            var conditionsMatch = ConditionFunctionality.CheckConditions(out  isError, obj, error.Condition);
 
-            if (searchForConditions == false)
+            if (conditionsMatch == false)
             {
                 return "";
             }
