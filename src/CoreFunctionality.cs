@@ -780,7 +780,7 @@ namespace ConsultingPropertyCalculator
                             {
                                 // Not guarded; an object type that cannot be read raises out of
                                 // naming.
-                                var t = vault.ObjectTypeOperations.GetObjectType((int)prop.CreateObject.ObjectType.ID);
+                                var t = vault.ObjectTypeOperations.GetObjectType(prop.CreateObject.ObjectType.ID);
                                 name += t.NamePlural;
                             }
                         }
@@ -850,10 +850,10 @@ namespace ConsultingPropertyCalculator
             // matching rule only flags the object as needing a real save.
             if (HasSideEffects(prop.DataType))
             {
-                bool conditionsMet;
+                bool conditionErrors;
                 // The flag is raised only when the rule's conditions currently hold, so rules that
                 // would not fire do not block the update.
-                if (ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+                if (ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
                     skippedSideEffects = true;
                 return;
             }
@@ -894,9 +894,9 @@ namespace ConsultingPropertyCalculator
             if (obj == null || prop == null)
                 return;
 
-            bool conditionsMet;
+            bool conditionErrors;
             // A grouping level whose conditions fail skips all of its nested rules.
-            if (!ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+            if (!ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
                 return;
 
             if (prop.DataType == CalculationMode.GroupingLevel && prop.Properties != null)
@@ -920,8 +920,8 @@ namespace ConsultingPropertyCalculator
             if (HasSideEffects(prop.DataType))
                 return;
 
-            bool conditionsMet;
-            if (!ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+            bool conditionErrors;
+            if (!ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
                 return;
 
             try
@@ -960,18 +960,18 @@ namespace ConsultingPropertyCalculator
         /// </summary>
         public void ValueUpdateNeeded(EventHandlerEnvironment env)
         {
-            var cls = this.configuration;
+            var cfg = this.configuration;
 
             ObjectsToUpdate objsToUpdate = new ObjectsToUpdate();
             // Without classes nothing runs, including loop detection and realtime transitions.
-            if (cls.Classes == null)
+            if (cfg.Classes == null)
                 return;
 
             // Version History loop detection — inline so it always fires regardless of EventHandlerTiming
             // for other property calculation groups (defaults to disabled when settings are absent).
             if (env.EventType == MFEventHandlerType.MFEventHandlerBeforeCheckInChangesFinalize)
             {
-                var loopConfig = cls.Settings?.LoopDetection ?? new LoopDetectionConfig();
+                var loopConfig = cfg.Settings?.LoopDetection ?? new LoopDetectionConfig();
                 if (LoopDetector.CheckForLoop(vault, env.ObjVerEx, loopConfig, out int versionCount))
                 {
                     LoopRegistry.Flag(vault, env.ObjVerEx.ObjID.Type, env.ObjVerEx.ObjID.ID,
@@ -983,7 +983,7 @@ namespace ConsultingPropertyCalculator
             // Properties are copied before any calculation so a real change can be detected and an
             // unneeded save avoided.
             var propsCopy = env.ObjVerEx.Properties.Clone();
-            foreach (var cl in cls.Classes)
+            foreach (var cl in cfg.Classes)
             {
                 if (ShouldHandleGroup(env.ObjVerEx.Version, env.EventType, cl) && IsMatchForGroup(cl, env.ObjVerEx))
                 {
@@ -994,11 +994,11 @@ namespace ConsultingPropertyCalculator
             if (env.EventType == MFEventHandlerType.MFEventHandlerAfterCheckInChanges)
             {
                 // Check for alternative automatic state transitions
-                if (cls.BgOperations?.StateTransitions != null)
+                if (cfg.BgOperations?.StateTransitions != null)
                 {
                     // Realtime transitions are queued as tasks after the check-in, not applied
                     // inside the event.
-                    this.CheckRealtimeStateTransitions(cls.BgOperations.StateTransitions, env.ObjVerEx);
+                    this.CheckRealtimeStateTransitions(cfg.BgOperations.StateTransitions, env.ObjVerEx);
                 }
             }
 
@@ -1116,9 +1116,9 @@ namespace ConsultingPropertyCalculator
 
             var obj = env.ObjVerEx;
 
-            bool conditionsMet;
+            bool conditionErrors;
             // If condition is set and the object doesn't meet this condition, then don't do anything
-            if (!ConditionFunctionality.CheckConditions(out conditionsMet, obj, prop.Condition))
+            if (!ConditionFunctionality.CheckConditions(out conditionErrors, obj, prop.Condition))
             {
                 return;
             }
@@ -1148,8 +1148,7 @@ namespace ConsultingPropertyCalculator
             // the group.
             if (!group.CustomGroup && group.Class is null)
             {
-                var finding = new ValidationFinding(ValidationFindingType.Warning, "Class", "Class cannot be empty.");
-                yield return finding;
+                yield return new ValidationFinding(ValidationFindingType.Warning, "Class", "Class cannot be empty.");
             }
 
             List<ObjectClass> possibleClasses = null;
@@ -1209,18 +1208,16 @@ namespace ConsultingPropertyCalculator
                         {
                             // The property name is prefixed to each reference so findings from
                             // different rules can be told apart.
-                            var finding = new ValidationFinding(f.Type,
+                            yield return new ValidationFinding(f.Type,
                                 calculatedProperty.Name + "." + f.Reference,
                                 f.Description);
-                            yield return finding;
                         }
                     }
                     else if (calculatedProperty.DataType.HasValue)
                     {
-                        var finding = new ValidationFinding(ValidationFindingType.Error,
+                        yield return new ValidationFinding(ValidationFindingType.Error,
                             calculatedProperty.Name + ".Mode",
                             $"Unknown calculation mode '{calculatedProperty.DataType}'.");
-                        yield return finding;
                     }
                 }
             }
@@ -1249,10 +1246,9 @@ namespace ConsultingPropertyCalculator
 
                     foreach (var f in findings)
                     {
-                        var finding = new ValidationFinding(f.Type,
+                        yield return new ValidationFinding(f.Type,
                             errorCase.ErrorName + "." + f.Reference,
                             f.Description);
-                        yield return finding;
                     }
                 }
             }
@@ -1281,10 +1277,9 @@ namespace ConsultingPropertyCalculator
 
                     foreach (var f in findings)
                     {
-                        var finding = new ValidationFinding(f.Type,
+                        yield return new ValidationFinding(f.Type,
                             objectToUpdate.Name + "." + f.Reference,
                             f.Description);
-                        yield return finding;
                     }
                 }
             }
