@@ -458,7 +458,7 @@ namespace ConsultingPropertyCalculator
                 {
                     // OrderBy is a stable sort, so groups with the same event handler keep their
                     // relative order.
-                    Configuration.Classes = (Configuration.Classes as List<ClassWithCalculatedProperties> ?? Configuration.Classes.ToList()).OrderBy(ClassWithCalculatedProperties => ClassWithCalculatedProperties.EventHandlerForPropertyCalculation).ToList();
+                    Configuration.Classes = (Configuration.Classes as List<ClassWithCalculatedProperties> ?? Configuration.Classes.ToList()).OrderBy(group => group.EventHandlerForPropertyCalculation).ToList();
                     foreach (ClassWithCalculatedProperties cwcp in Configuration.Classes)
                     {
                         automaticValueReset.GroupConfigurationModification(context.Vault, cwcp);
@@ -912,7 +912,7 @@ namespace ConsultingPropertyCalculator
 
         protected override void StartApplication()
         {
-            var __startSw = System.Diagnostics.Stopwatch.StartNew();
+            var startTotalSw = System.Diagnostics.Stopwatch.StartNew();
             var baseStartSw = System.Diagnostics.Stopwatch.StartNew();
             base.StartApplication();
             baseStartSw.Stop();
@@ -936,9 +936,9 @@ namespace ConsultingPropertyCalculator
             // needed.
             OverflowStore.MigrateToRingIfNeeded(PermanentVault);
             overflowMigrateSw.Stop();
-            __startSw.Stop();
+            startTotalSw.Stop();
             logger.Info($"ConsultingPropertyCalculator started. Process ID: {System.Diagnostics.Process.GetCurrentProcess().Id} Vault: {PermanentVault.Name}. "
-                , $"StartApplication timings: base={baseStartSw.ElapsedMilliseconds}ms nlogFilters={nlogFilterSw.ElapsedMilliseconds}ms statusReporter={statusReporterSw.ElapsedMilliseconds}ms overflowMigrate={overflowMigrateSw.ElapsedMilliseconds}ms total={__startSw.ElapsedMilliseconds}ms");
+                , $"StartApplication timings: base={baseStartSw.ElapsedMilliseconds}ms nlogFilters={nlogFilterSw.ElapsedMilliseconds}ms statusReporter={statusReporterSw.ElapsedMilliseconds}ms overflowMigrate={overflowMigrateSw.ElapsedMilliseconds}ms total={startTotalSw.ElapsedMilliseconds}ms");
         }
 
         private static void ConfigureNLogFilters()
@@ -1414,8 +1414,8 @@ namespace ConsultingPropertyCalculator
                 UpdateInternalClassesCacheIfNeeded();
 
                 job.Update(0, "Processing object update.");
-                UpdateObjectTaskDirective variables = job.Directive;
-                variables.TryGetObjID(out MFilesAPI.ObjID objectID);
+                UpdateObjectTaskDirective directive = job.Directive;
+                directive.TryGetObjID(out MFilesAPI.ObjID objectID);
                 var objectToModify = new MFiles.VAF.Common.ObjVerEx(job.Vault, objectID.Type, objectID.ID);
 
                 try
@@ -1469,8 +1469,8 @@ namespace ConsultingPropertyCalculator
                     var updateInfo = new LoopSuppression.UpdateTaskInfo(
                         objectToModify.Type,
                         objectToModify.ID,
-                        variables.TriggeringObjectTypeID,
-                        variables.TriggeringObjectID);
+                        directive.TriggeringObjectTypeID,
+                        directive.TriggeringObjectID);
                     // Objects flagged in the loop registry are skipped here and marked complete,
                     // with no retry and no dead-letter entry.
                     if (LoopSuppression.ShouldSkipUpdate(updateInfo, (t, i) => LoopRegistry.IsFlagged(job.Vault, t, i)))
@@ -1480,7 +1480,7 @@ namespace ConsultingPropertyCalculator
                     }
 
                     var updater = new ObjectUpdater(job.Vault, Configuration);
-                    var objectUpdateResult = updater.ApplyAndSave(objectToModify, variables.TriggerMode);
+                    var objectUpdateResult = updater.ApplyAndSave(objectToModify, directive.TriggerMode);
                     if (objectUpdateResult == ObjectUpdateResult.Skipped)
                     {
                         job.Update(100, $"Object ({objectToModify.Type}, {objectToModify.ID}) - no changes needed, skipping save.");
@@ -1504,7 +1504,7 @@ namespace ConsultingPropertyCalculator
                     try
                     {
                         var taskLauncher = new TaskLauncher(job.Vault, TaskManager, QueueId);
-                        taskLauncher.LaunchTask(variables, TaskLauncher.TaskType.UpdateRelatedObject, throttleUntilUtc);
+                        taskLauncher.LaunchTask(directive, TaskLauncher.TaskType.UpdateRelatedObject, throttleUntilUtc);
                         job.Update(100, $"Object ({objectToModify.Type}, {objectToModify.ID}) re-queued (modified too recently).");
                     }
                     catch (Exception ex)
@@ -1514,7 +1514,7 @@ namespace ConsultingPropertyCalculator
                 }
                 catch (Exception ex)
                 {
-                    HandleFailedUpdate(job, variables, objectToModify.Type, objectToModify.ID, ex);
+                    HandleFailedUpdate(job, directive, objectToModify.Type, objectToModify.ID, ex);
                 }
             }
             catch (Exception ex)
@@ -1533,28 +1533,28 @@ namespace ConsultingPropertyCalculator
             }
         }
 
-        private void HandleFailedUpdate(MFiles.VAF.AppTasks.ITaskProcessingJob<UpdateObjectTaskDirective> job, UpdateObjectTaskDirective variables, int objectTypeId, int objectId, Exception failure)
+        private void HandleFailedUpdate(MFiles.VAF.AppTasks.ITaskProcessingJob<UpdateObjectTaskDirective> job, UpdateObjectTaskDirective directive, int objectTypeId, int objectId, Exception failure)
         {
             var bgSettings = Configuration?.Settings?.BackgroundUpdate;
             // With no background settings, at most 10000 dead-letter entries are kept.
             int maxStore = bgSettings?.MaxDeadLetterEntries ?? 10000;
             var now = DateTime.UtcNow;
-            var outcome = RetryPolicy.RegisterFailure(variables.AttemptCount, variables.FirstFailureUtc, now, bgSettings);
+            var outcome = RetryPolicy.RegisterFailure(directive.AttemptCount, directive.FirstFailureUtc, now, bgSettings);
 
             // The updated counters are written back into the directive before relaunching, so the
             // next attempt continues the count rather than starting again at zero.
-            variables.FirstFailureUtc = outcome.FirstFailureUtc;
-            variables.AttemptCount = outcome.AttemptCount;
-            StatusReporter.LogError($"Background update failed (attempt {variables.AttemptCount}).", failure, $"ImmediateUpdate ({objectTypeId},{objectId})");
+            directive.FirstFailureUtc = outcome.FirstFailureUtc;
+            directive.AttemptCount = outcome.AttemptCount;
+            StatusReporter.LogError($"Background update failed (attempt {directive.AttemptCount}).", failure, $"ImmediateUpdate ({objectTypeId},{objectId})");
 
             // A dead-lettered object is not re-queued. It only comes back through
             // RequeueDeadLetterObjects.
             if (outcome.Decision == RetryDecision.DeadLetter)
             {
                 DeadLetterStore.Record(job.Vault, objectTypeId, objectId,
-                    $"Gave up after {variables.AttemptCount} attempts since {variables.FirstFailureUtc:u}. Last error: {failure.Message}",
+                    $"Gave up after {directive.AttemptCount} attempts since {directive.FirstFailureUtc:u}. Last error: {failure.Message}",
                     maxStore);
-                job.Update(100, $"Object ({objectTypeId}, {objectId}) moved to dead-letter after {variables.AttemptCount} attempts.");
+                job.Update(100, $"Object ({objectTypeId}, {objectId}) moved to dead-letter after {directive.AttemptCount} attempts.");
                 return;
             }
 
@@ -1563,8 +1563,8 @@ namespace ConsultingPropertyCalculator
             try
             {
                 var taskLauncher = new TaskLauncher(job.Vault, TaskManager, QueueId);
-                taskLauncher.LaunchTask(variables, TaskLauncher.TaskType.UpdateRelatedObject, nextRetryUtc);
-                job.Update(100, $"Object ({objectTypeId}, {objectId}) re-queued (attempt {variables.AttemptCount}, retry in {delay.TotalMinutes:0} min).");
+                taskLauncher.LaunchTask(directive, TaskLauncher.TaskType.UpdateRelatedObject, nextRetryUtc);
+                job.Update(100, $"Object ({objectTypeId}, {objectId}) re-queued (attempt {directive.AttemptCount}, retry in {delay.TotalMinutes:0} min).");
             }
             catch (Exception ex)
             {
@@ -1582,11 +1582,11 @@ namespace ConsultingPropertyCalculator
 
                 job.Update(0, "Starting object creation.");
                 logger?.Info($"Starting to create object in background...");
-                CreateObjectTaskDirective variables = job.Directive;
-                variables.TryGetObjID(out MFilesAPI.ObjID objectID);
+                CreateObjectTaskDirective directive = job.Directive;
+                directive.TryGetObjID(out MFilesAPI.ObjID objectID);
                 var objectToCreate = new MFiles.VAF.Common.ObjVerEx(job.Vault, objectID.Type, objectID.ID);
                 logger?.Debug($"ObjID successfully resolved.");
-                CreateObjectsCalculationConfig confs = variables.GetConfs();
+                CreateObjectsCalculationConfig confs = directive.GetConfs();
                 logger?.Debug($"CreateObjectsCalculationConfig successfully resolved.");
 
                 // Aliases are resolved against the job's vault before calculating. An unresolvable
