@@ -208,9 +208,9 @@ namespace ConsultingPropertyCalculator
 
                 // These counts are raw list lengths, including empty or duplicate keys, so they
                 // can differ from SavedCount.
-                var keyCount = request.OriginalEntries?.Count ?? 0;
+                var originalCount = request.OriginalEntries?.Count ?? 0;
                 var newCount = request.Entries?.Count ?? 0;
-                logger.Info($"NVS Browser: namespace '{request.Namespace}' modified by {user} ({userId}). {newCount} entries saved (was {keyCount}).");
+                logger.Info($"NVS Browser: namespace '{request.Namespace}' modified by {user} ({userId}). {newCount} entries saved (was {originalCount}).");
             }
             catch (Exception ex)
             {
