@@ -58,7 +58,7 @@ namespace ConsultingPropertyCalculator
                     var request = JsonConvert.DeserializeObject<NvsContentRequest>(eventHandlerContext.Environment.InputParams[paramIndex + 1] ?? "{}");
                     // With no namespace in the request, the application's rule execution namespace
                     // is listed.
-                    result.Namespace = request?.Namespace ?? "MFiles.ConsultingPropertyCalculator.RuleExecution";
+                    result.Namespace = request?.Namespace ?? Constants.NVS_namespace_ruleexecution;
 
                     // Map the requested type string onto the SDK enum. With neither namespace nor type,
                     // the rule execution namespace is read with the type RuleExecutionManager writes it

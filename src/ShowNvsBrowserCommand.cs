@@ -62,7 +62,7 @@ namespace ConsultingPropertyCalculator
                 .Replace("%SAVENVS_METHOD%", saveMethodSource)
                 .Replace("%RETRYDEADLETTER_METHOD%", retryMethodSource)
                 .Replace("%OVERFLOW_RING_SIZE%",
-                    20.ToString(CultureInfo.InvariantCulture));
+                    Constants.OverflowRingSize.ToString(CultureInfo.InvariantCulture));
 
             // Errors from missing resources are not caught here and propagate to the caller.
             clientOps.Directives.Add(new MFiles.VAF.Configuration.Domain.ClientDirective.ShowModalDashboard { Content = html });

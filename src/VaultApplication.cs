@@ -839,7 +839,7 @@ namespace ConsultingPropertyCalculator
             {
                 vault.NamedValueStorageOperations.RemoveNamedValues(
                     MFNamedValueType.MFBackOfficeValue,
-                    "MFiles.ConsultingPropertyCalculator.DeadLetter",
+                    Constants.NVS_namespace_deadletter,
                     keysToRemove);
             }
             return count;
@@ -1030,7 +1030,7 @@ namespace ConsultingPropertyCalculator
             // The class list is rebuilt when it is more than 2 minutes old. It is also rebuilt
             // when reading it throws, which covers a null AllClasses and a Lazy whose factory
             // failed. A Lazy that is not yet created is only replaced on age.
-            bool updateCache = _classesCacheUpdatedUtc.AddMinutes(2).CompareTo(DateTime.UtcNow) < 0;
+            bool updateCache = _classesCacheUpdatedUtc.AddMinutes(Constants.CacheExpiration.ClassCacheMinutes).CompareTo(DateTime.UtcNow) < 0;
             try
             {
                 if (AllClasses.IsValueCreated)
