@@ -58,11 +58,11 @@ namespace ConsultingPropertyCalculator
 
             // Prepare method references
             string evaluateExpressionMethodJson = JsonConvert.SerializeObject(
-                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, "__EvaluateExpression")
+                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, EvaluateExpressionCommand.CommandId)
             );
 
             string getPropertyDefsMethodJson = JsonConvert.SerializeObject(
-                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, "__GetPropertyDefs")
+                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, GetPropertyDefsCommand.CommandId)
             );
 
             // Replace all placeholders

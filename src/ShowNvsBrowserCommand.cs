@@ -49,11 +49,11 @@ namespace ConsultingPropertyCalculator
             // Each command method source is serialized to JSON so it can be injected into the
             // page's script in place of its token.
             var getContentsMethodSource = Newtonsoft.Json.JsonConvert.SerializeObject(
-                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, "__GetNvsContents"));
+                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, GetNvsContentsCommand.CommandId));
             var saveMethodSource = Newtonsoft.Json.JsonConvert.SerializeObject(
-                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, "__SaveNvsContents"));
+                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, SaveNvsContentsCommand.CommandId));
             var retryMethodSource = Newtonsoft.Json.JsonConvert.SerializeObject(
-                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, "__RetryDeadLetter"));
+                clientOps.Manager.CreateCommandMethodSource(clientOps.DefaultNodeLocation, RetryDeadLetterCommand.CommandId));
 
             // These tokens must match the placeholders in the embedded HTML exactly; a token that
             // does not match is left in the page unreplaced.
