@@ -458,7 +458,7 @@ namespace ConsultingPropertyCalculator
                 {
                     // OrderBy is a stable sort, so groups with the same event handler keep their
                     // relative order.
-                    Configuration.Classes = (Configuration.Classes as List<ClassWithCalculatedProperties> ?? Configuration.Classes.ToList()).OrderBy(group => group.EventHandlerForPropertyCalculation).ToList();
+                    Configuration.Classes = Configuration.Classes.OrderBy(group => group.EventHandlerForPropertyCalculation).ToList();
                     foreach (ClassWithCalculatedProperties cwcp in Configuration.Classes)
                     {
                         automaticValueReset.GroupConfigurationModification(context.Vault, cwcp);
