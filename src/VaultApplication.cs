@@ -1,4 +1,3 @@
-using conf = ConsultingPropertyCalculator;
 using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.AdminConfigurations;
