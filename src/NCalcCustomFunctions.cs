@@ -272,15 +272,15 @@ namespace ConsultingPropertyCalculator
             if (needle is int ni)
                 searchId = ni;
             else if (needle is MFilesAPI.Lookup nLk)
-                searchId = ((MFilesAPI.ILookup)nLk).Item;
+                searchId = nLk.Item;
             else
                 int.TryParse(needle?.ToString(), out searchId);
 
             args.Result = collection switch
             {
-                MFilesAPI.Lookup lk => ((MFilesAPI.ILookup)lk).Item == searchId,
-                ComparableLookupList clList => clList.Lookups.Any(l => ((MFilesAPI.ILookup)l).Item == searchId),
-                List<MFilesAPI.Lookup> list => list.Any(l => ((MFilesAPI.ILookup)l).Item == searchId),
+                MFilesAPI.Lookup lk => lk.Item == searchId,
+                ComparableLookupList clList => clList.Lookups.Any(l => l.Item == searchId),
+                List<MFilesAPI.Lookup> list => list.Any(l => l.Item == searchId),
                 _ => false
             };
         }
@@ -291,8 +291,8 @@ namespace ConsultingPropertyCalculator
             {
                 var combined = new Dictionary<int, MFilesAPI.Lookup>();
                 for (int i = 0; i < paramCount; i++)
-                    foreach (var lk in ExtractLookups(GetParam(i)).Where(l => !combined.ContainsKey(((MFilesAPI.ILookup)l).Item)))
-                        combined[((MFilesAPI.ILookup)lk).Item] = lk;
+                    foreach (var lk in ExtractLookups(GetParam(i)).Where(l => !combined.ContainsKey(l.Item)))
+                        combined[lk.Item] = lk;
                 args.Result = new ComparableLookupList(combined.Values.ToList());
             }
             else
@@ -302,8 +302,8 @@ namespace ConsultingPropertyCalculator
                     var all = ExtractLookups(GetParam(0));
                     // Exclusion is by item ID only. Object type and version are ignored, so a
                     // lookup is dropped whenever its ID appears in the second argument.
-                    var excludeIds = new HashSet<int>(ExtractLookups(GetParam(1)).Select(l => ((MFilesAPI.ILookup)l).Item));
-                    args.Result = new ComparableLookupList(all.Where(l => !excludeIds.Contains(((MFilesAPI.ILookup)l).Item)).ToList());
+                    var excludeIds = new HashSet<int>(ExtractLookups(GetParam(1)).Select(l => l.Item));
+                    args.Result = new ComparableLookupList(all.Where(l => !excludeIds.Contains(l.Item)).ToList());
                 }
                 else
                     args.Result = new ComparableLookupList(new List<MFilesAPI.Lookup>());
@@ -324,16 +324,16 @@ namespace ConsultingPropertyCalculator
             switch (name)
             {
                 case "lookupid":
-                    args.Result = lookups.Count > 0 ? (object)((MFilesAPI.ILookup)lookups[0]).Item : null;
+                    args.Result = lookups.Count > 0 ? (object)lookups[0].Item : null;
                     break;
                 case "lookupids":
-                    args.Result = string.Join(", ", lookups.Select(l => ((MFilesAPI.ILookup)l).Item));
+                    args.Result = string.Join(", ", lookups.Select(l => l.Item));
                     break;
                 case "lookupname":
-                    args.Result = lookups.Count > 0 ? ((MFilesAPI.ILookup)lookups[0]).DisplayValue : null;
+                    args.Result = lookups.Count > 0 ? lookups[0].DisplayValue : null;
                     break;
                 case "lookupnames":
-                    args.Result = string.Join(", ", lookups.Select(l => ((MFilesAPI.ILookup)l).DisplayValue));
+                    args.Result = string.Join(", ", lookups.Select(l => l.DisplayValue));
                     break;
                 case FuncLookupCount:
                     args.Result = lookups.Count;
@@ -356,7 +356,7 @@ namespace ConsultingPropertyCalculator
             {
                 // No object bound => null; otherwise a lookup pinned to the current object's version.
                 args.Result = objVer?.ObjVer != null
-                    ? MakeVersionSpecificLookup(((MFilesAPI.IObjVer)objVer.ObjVer).ID, ((MFilesAPI.IObjVer)objVer.ObjVer).Type, ((MFilesAPI.IObjVer)objVer.ObjVer).Version)
+                    ? MakeVersionSpecificLookup(objVer.ObjVer.ID, objVer.ObjVer.Type, objVer.ObjVer.Version)
                     : null;
                 return;
             }
@@ -379,7 +379,7 @@ namespace ConsultingPropertyCalculator
                 // Lookups whose version resolves to 0 or less are dropped, including plain int IDs
                 // from ExtractLookups, which carry version -1 when no vault is available.
                 if (ver > 0)
-                    resolved.Add(MakeVersionSpecificLookup(((MFilesAPI.ILookup)lk).Item, ((MFilesAPI.ILookup)lk).ObjectType, ver));
+                    resolved.Add(MakeVersionSpecificLookup(lk.Item, lk.ObjectType, ver));
             }
 
             // A single lookup for one result, a list for several.
@@ -399,19 +399,19 @@ namespace ConsultingPropertyCalculator
         private static int ResolveCurrentVersion(MFilesAPI.Vault vault, MFilesAPI.Lookup lookup)
         {
             if (vault == null)
-                return ((MFilesAPI.ILookup)lookup).Version;
+                return lookup.Version;
 
             try
             {
                 var objId = new MFilesAPI.ObjID();
-                objId.SetIDs(((MFilesAPI.ILookup)lookup).ObjectType, ((MFilesAPI.ILookup)lookup).Item);
-                var objVer = ((MFilesAPI.IVaultObjectOperations)((MFilesAPI.IVault)vault).ObjectOperations).GetLatestObjVer(objId, false, false);
-                return ((MFilesAPI.IObjVer)objVer).Version;
+                objId.SetIDs(lookup.ObjectType, lookup.Item);
+                var objVer = vault.ObjectOperations.GetLatestObjVer(objId, false, false);
+                return objVer.Version;
             }
             catch (Exception ex)
             {
-                Logger.Warn($"Failed to resolve current version for object {((MFilesAPI.ILookup)lookup).ObjectType}/{((MFilesAPI.ILookup)lookup).Item}: {ex.Message}");
-                return ((MFilesAPI.ILookup)lookup).Version;
+                Logger.Warn($"Failed to resolve current version for object {lookup.ObjectType}/{lookup.Item}: {ex.Message}");
+                return lookup.Version;
             }
         }
 
