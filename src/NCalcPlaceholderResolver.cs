@@ -55,7 +55,7 @@ namespace ConsultingPropertyCalculator
 			// file functions need the actual file list, so publish a real FileInfoList parameter and rewrite lookup placeholders to [__FL#]
 			if (ContainsFileFunction(expression))
 			{
-				result.Parameters["__files"] = BuildFileInfoList(obj);
+				result.Parameters[NCalcCustomFunctions.FileContextKey] = BuildFileInfoList(obj);
 				expression = PreProcessFileFunctionPlaceholders(expression, obj, result.Parameters);
 				result.Expression = expression;
 			}
@@ -65,7 +65,7 @@ namespace ConsultingPropertyCalculator
 			{
 				try
 				{
-					result.Parameters["__objguid"] = GetObjectGuid(obj);
+					result.Parameters[NCalcCustomFunctions.ObjectGuidContextKey] = GetObjectGuid(obj);
 				}
 				catch { }
 				expression = PreProcessObjectGuidPlaceholders(expression, obj, result.Parameters);
@@ -75,7 +75,7 @@ namespace ConsultingPropertyCalculator
 			// objectlink(...) needs vault context to build ObjVerLink, so publish __objctx parameter
 			if (ContainsObjectLinkFunction(expression))
 			{
-				result.Parameters["__objctx"] = obj;
+				result.Parameters[NCalcCustomFunctions.ObjectContextKey] = obj;
 				expression = PreProcessObjectLinkPlaceholders(expression, obj, result.Parameters);
 				result.Expression = expression;
 			}
