@@ -431,13 +431,13 @@ namespace ConsultingPropertyCalculator
 		{
 			try
 			{
-				var index = ResolvePropertyId(obj.Vault, source);
+				var propId = ResolvePropertyId(obj.Vault, source);
 				// A missing or non-lookup source yields null, which leaves the block unchanged; an
 				// empty value yields an empty list, which removes the block.
-				if (index <= 0 || !obj.HasProperty(index))
+				if (propId <= 0 || !obj.HasProperty(propId))
 					return null;
 
-				var pv = obj.GetProperty(index);
+				var pv = obj.GetProperty(propId);
 				if (pv == null || pv.TypedValue.IsNULL() || pv.TypedValue.IsUninitialized())
 					return new List<ObjVerEx>();
 
@@ -796,8 +796,8 @@ namespace ConsultingPropertyCalculator
 
 			// Pattern 3: Final segment as direct PROPERTY_XX (no braces)
 			var finalSegmentMatch = Regex.Match(placeholder, @"\.PROPERTY_(\d+)%$", RegexOptions.IgnoreCase);
-			if (finalSegmentMatch.Success && int.TryParse(finalSegmentMatch.Groups[1].Value, out int fInfoId))
-				return fInfoId;
+			if (finalSegmentMatch.Success && int.TryParse(finalSegmentMatch.Groups[1].Value, out int finalSegmentId))
+				return finalSegmentId;
 
 			return -1;
 		}
