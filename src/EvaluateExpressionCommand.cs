@@ -11,7 +11,6 @@ using MFiles.VAF.Configuration.Domain.ClientDirective;
 using MFiles.VAF.Configuration.Interfaces.Domain;
 using MFilesAPI;
 using Newtonsoft.Json;
-using ConsultingPropertyCalculator;
 
 namespace ConsultingPropertyCalculator
 {

@@ -7,8 +7,6 @@ using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFilesAPI;
 
-using PcLog = ConsultingPropertyCalculator.PcLog;
-
 namespace ConsultingPropertyCalculator
 {
 	// Resolves M-Files property placeholders before expression is handed to NCalc.
