@@ -7,8 +7,6 @@ using MFiles.VAF.Common;
 using MFiles.VAF.Configuration;
 using MFilesAPI;
 
-using PcLog = ConsultingPropertyCalculator.PcLog;
-
 namespace ConsultingPropertyCalculator
 {
 	// Resolves M-Files property placeholders before expression is handed to NCalc.
@@ -55,7 +53,7 @@ namespace ConsultingPropertyCalculator
 			// file functions need the actual file list, so publish a real FileInfoList parameter and rewrite lookup placeholders to [__FL#]
 			if (ContainsFileFunction(expression))
 			{
-				result.Parameters["__files"] = BuildFileInfoList(obj);
+				result.Parameters[NCalcCustomFunctions.FileContextKey] = BuildFileInfoList(obj);
 				expression = PreProcessFileFunctionPlaceholders(expression, obj, result.Parameters);
 				result.Expression = expression;
 			}
@@ -65,7 +63,7 @@ namespace ConsultingPropertyCalculator
 			{
 				try
 				{
-					result.Parameters["__objguid"] = GetObjectGuid(obj);
+					result.Parameters[NCalcCustomFunctions.ObjectGuidContextKey] = GetObjectGuid(obj);
 				}
 				catch { }
 				expression = PreProcessObjectGuidPlaceholders(expression, obj, result.Parameters);
@@ -75,7 +73,7 @@ namespace ConsultingPropertyCalculator
 			// objectlink(...) needs vault context to build ObjVerLink, so publish __objctx parameter
 			if (ContainsObjectLinkFunction(expression))
 			{
-				result.Parameters["__objctx"] = obj;
+				result.Parameters[NCalcCustomFunctions.ObjectContextKey] = obj;
 				expression = PreProcessObjectLinkPlaceholders(expression, obj, result.Parameters);
 				result.Expression = expression;
 			}
@@ -431,13 +429,13 @@ namespace ConsultingPropertyCalculator
 		{
 			try
 			{
-				var index = ResolvePropertyId(obj.Vault, source);
+				var propId = ResolvePropertyId(obj.Vault, source);
 				// A missing or non-lookup source yields null, which leaves the block unchanged; an
 				// empty value yields an empty list, which removes the block.
-				if (index <= 0 || !obj.HasProperty(index))
+				if (propId <= 0 || !obj.HasProperty(propId))
 					return null;
 
-				var pv = obj.GetProperty(index);
+				var pv = obj.GetProperty(propId);
 				if (pv == null || pv.TypedValue.IsNULL() || pv.TypedValue.IsUninitialized())
 					return new List<ObjVerEx>();
 
@@ -796,8 +794,8 @@ namespace ConsultingPropertyCalculator
 
 			// Pattern 3: Final segment as direct PROPERTY_XX (no braces)
 			var finalSegmentMatch = Regex.Match(placeholder, @"\.PROPERTY_(\d+)%$", RegexOptions.IgnoreCase);
-			if (finalSegmentMatch.Success && int.TryParse(finalSegmentMatch.Groups[1].Value, out int fInfoId))
-				return fInfoId;
+			if (finalSegmentMatch.Success && int.TryParse(finalSegmentMatch.Groups[1].Value, out int finalSegmentId))
+				return finalSegmentId;
 
 			return -1;
 		}
