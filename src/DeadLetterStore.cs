@@ -104,7 +104,7 @@ namespace ConsultingPropertyCalculator
 
 					var timestamp = DateTime.UtcNow.ToString("yyyy.MM.dd-HH.mm.ss.ffff");
 					var value = $"{timestamp};{reason}";
-					((INamedValues)existing).set_Value(key, value);
+					existing.set_Value(key, value);
 					// A concurrent change makes this call throw, which leads to the retry path
 					// below.
 					vault.NamedValueStorageOperations.SetNamedValuesIfUnmodified(

@@ -67,7 +67,7 @@ namespace ConsultingPropertyCalculator
 
                     // The type chooses the storage scope, so the same namespace name can hold
                     // different contents under each type.
-                    var namedValues = ((IVaultNamedValueStorageOperations)((IVault)context.Vault).NamedValueStorageOperations)
+                    var namedValues = context.Vault.NamedValueStorageOperations
                         .GetNamedValues(type, result.Namespace);
 
                     result.Count = namedValues.Names.Count;

@@ -135,7 +135,7 @@ namespace ConsultingPropertyCalculator
                         }
 
                         // Conditional save: only succeeds when the stored entries still match the originals.
-                        ((IVaultNamedValueStorageOperations)((IVault)context.Vault).NamedValueStorageOperations)
+                        context.Vault.NamedValueStorageOperations
                             .SetNamedValuesIfUnmodified(type, request.Namespace, entriesToSave, originalEntries);
 
                         // Remove keys that were deleted by the user
@@ -154,7 +154,7 @@ namespace ConsultingPropertyCalculator
 
                         if (keysToRemove.Count > 0)
                         {
-                            ((IVaultNamedValueStorageOperations)((IVault)context.Vault).NamedValueStorageOperations)
+                            context.Vault.NamedValueStorageOperations
                                 .RemoveNamedValues(type, request.Namespace, keysToRemove);
                         }
 

@@ -304,7 +304,7 @@ namespace ConsultingPropertyCalculator
                 {
                     // The last-modified time of the latest version stands in for the time the
                     // marker was written; any other edit to the object also moves it.
-                    var errorMarkerTime = ((IObjectVersion)statusObject.Info).LastModifiedUtc;
+                    var errorMarkerTime = statusObject.Info.LastModifiedUtc;
                     var hoursSinceMarker = (DateTime.UtcNow - errorMarkerTime).TotalHours;
                     if (hoursSinceMarker >= 24)
                         shouldUpdate = true;
@@ -389,7 +389,7 @@ namespace ConsultingPropertyCalculator
                         _hasErrorsReported = true;
                         // Use the object's last modified time as the error timestamp,
                         // since it was written when the error was originally reported.
-                        _lastErrorTime = ((IObjectVersion)statusObject.Info).LastModifiedUtc;
+                        _lastErrorTime = statusObject.Info.LastModifiedUtc;
                     }
                 }
 

@@ -64,13 +64,8 @@ namespace MFilesAPI
     public class SearchConditions : ApiCollection<SearchCondition> { }
     public class SearchConditionsClass : SearchConditions { }
 
-    public interface INamedValues
-    {
-        void set_Value(string name, object value);
-    }
-
     /// <summary>Named values as the storage keeps them: names are compared without regard to case.</summary>
-    public class NamedValues : INamedValues
+    public class NamedValues
     {
         internal readonly Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public Strings Names

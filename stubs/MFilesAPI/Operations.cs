@@ -13,12 +13,7 @@ namespace MFilesAPI
         internal VaultPart(Vault vault) { Vault = vault; }
     }
 
-    public interface IVaultObjectOperations
-    {
-        ObjVer GetLatestObjVer(ObjID objID, bool allowCheckedOut, bool updateFromServer);
-    }
-
-    public class VaultObjectOperations : VaultPart, IVaultObjectOperations
+    public class VaultObjectOperations : VaultPart
     {
         internal VaultObjectOperations(Vault vault) : base(vault) { }
 
@@ -229,15 +224,8 @@ namespace MFilesAPI
         }
     }
 
-    public interface IVaultNamedValueStorageOperations
-    {
-        NamedValues GetNamedValues(MFNamedValueType type, string ns);
-        void SetNamedValuesIfUnmodified(MFNamedValueType type, string ns, NamedValues values, NamedValues originals);
-        void RemoveNamedValues(MFNamedValueType type, string ns, Strings names);
-    }
-
     /// <summary>Named values by storage type and namespace; the values are kept as text.</summary>
-    public class VaultNamedValueStorageOperations : VaultPart, IVaultNamedValueStorageOperations
+    public class VaultNamedValueStorageOperations : VaultPart
     {
         internal VaultNamedValueStorageOperations(Vault vault) : base(vault) { }
 

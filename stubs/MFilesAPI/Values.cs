@@ -7,15 +7,7 @@ using System.Linq;
 
 namespace MFilesAPI
 {
-    public interface ILookup
-    {
-        int Item { get; }
-        int ObjectType { get; }
-        int Version { get; }
-        string DisplayValue { get; }
-    }
-
-    public class Lookup : ILookup
+    public class Lookup
     {
         public int Item { get; set; }
         public int ObjectType { get; set; }
@@ -130,7 +122,6 @@ namespace MFilesAPI
                     foreach (var item in Flatten(input))
                     {
                         if (item is Lookup l) lookups.Add(-1, l.Clone());
-                        else if (item is ILookup il) lookups.Add(-1, new Lookup { Item = il.Item, ObjectType = il.ObjectType, Version = il.Version, DisplayValue = il.DisplayValue });
                         else if (item is string s && s.Length == 0) continue;
                         else lookups.Add(-1, new Lookup { Item = Convert.ToInt32(item, inv) });
                     }
@@ -173,14 +164,7 @@ namespace MFilesAPI
     }
     public class ObjIDClass : ObjID { }
 
-    public interface IObjVer
-    {
-        int Type { get; }
-        int ID { get; }
-        int Version { get; }
-    }
-
-    public class ObjVer : IObjVer
+    public class ObjVer
     {
         public int Type { get; set; }
         public int ID { get; set; }
@@ -206,12 +190,7 @@ namespace MFilesAPI
         internal ObjectFile Clone() => (ObjectFile)MemberwiseClone();
     }
 
-    public interface IObjectVersion
-    {
-        DateTime LastModifiedUtc { get; }
-    }
-
-    public class ObjectVersion : IObjectVersion
+    public class ObjectVersion
     {
         public ObjVer ObjVer { get; internal set; }
         public string Title { get; internal set; }

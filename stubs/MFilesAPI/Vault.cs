@@ -10,12 +10,6 @@ using System.Runtime.InteropServices;
 
 namespace MFilesAPI
 {
-    public interface IVault
-    {
-        VaultObjectOperations ObjectOperations { get; }
-        VaultNamedValueStorageOperations NamedValueStorageOperations { get; }
-    }
-
     /// <summary>What the server tells an event handler about the action in progress.</summary>
     public class VaultEventArgs
     {
@@ -54,7 +48,7 @@ namespace MFilesAPI
         public int ID;
     }
 
-    public partial class Vault : IVault
+    public partial class Vault
     {
         internal const int ErrorNotFound = unchecked((int)0x8004000B);
         internal readonly Dictionary<int, ObjType> ObjTypes = new Dictionary<int, ObjType>();
