@@ -61,7 +61,7 @@ namespace ConsultingPropertyCalculator
 
             foreach (ObjVerEx refObj in lookups)
             {
-                if (refObj != null && ConditionFunctionality.CheckConditions(out var fullFill, refObj, filteringRules.Condition, obj))
+                if (refObj != null && ConditionFunctionality.CheckConditions(out _, refObj, filteringRules.Condition, obj))
                 {
                     Lookup l = new Lookup()
                     {

@@ -31,7 +31,7 @@ namespace ConsultingPropertyCalculator
                 {
                     // Sub-conditions are evaluated against the object itself, with no separate
                     // context object.
-                    if (ConditionFunctionality.CheckConditions(out var fullfills, obj, property.Condition, null))
+                    if (ConditionFunctionality.CheckConditions(out _, obj, property.Condition, null))
                     {
                         // The sub-calculation is built anew on every call, from the shared vault
                         // and settings but with the sub-rule as its own config and target.
