@@ -8,7 +8,7 @@ namespace ConsultingPropertyCalculator
     /// </summary>
     public readonly struct RetryOutcome
     {
-        /// <summary>Retry = stamp NextAttemptAtUtc, keep waiting. DeadLetter = enter dead letters.</summary>
+        /// <summary>Retry = stamp NextAttemptUtc, keep waiting. DeadLetter = enter dead letters.</summary>
         public RetryDecision Decision { get; }
         public int AttemptCount { get; }
         public DateTime FirstFailureUtc { get; }

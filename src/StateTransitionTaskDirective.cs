@@ -8,7 +8,7 @@ namespace ConsultingPropertyCalculator
 	/// <summary>
 	/// Durable directive for a single-object state transition.
 	/// Queued by the realtime state transition automation when an object enters
-	/// an eligible carrier state. Processed by StateTransitionTaskProcessor.
+	/// an eligible carrier state. Processed by VaultApplication.ProcessStateTransition.
 	///
 	/// Fields needed to identify the transition at drain time (from the array definition):
 	/// - TransitionName: the IDE-visible name of the transition
@@ -81,7 +81,7 @@ namespace ConsultingPropertyCalculator
 
 		/// <summary>
 		/// Server version at the time the directive was queued.
-		/// Drain processor records DurableHandoffLatencyMs from this value.
+		/// ProcessStateTransition skips the task when the object has a newer version.
 		/// </summary>
 		[DataMember]
 		public int CreatedAtVersion { get; set; }

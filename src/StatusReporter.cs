@@ -93,7 +93,7 @@ namespace ConsultingPropertyCalculator
         private static Func<StatusReportSettings> _settingsProvider;
 
         /// <summary>
-        /// Called by LoggerFactory.Log() when any error is logged.
+        /// Called by PcLog when any error is logged.
         /// Immediately updates the status object if errors haven't been reported recently.
         /// </summary>
         public static void NotifyErrorLogged()
@@ -114,7 +114,7 @@ namespace ConsultingPropertyCalculator
 
         /// <summary>
         /// Returns true if a VAF error occurred recently (within the reporting window).
-        /// Used by BacklogHealthChecker to avoid false-positive system problem reports.
+        /// Used by QueueStatusCache and the dashboard to avoid false-positive system problem reports.
         /// </summary>
         public static bool HasRecentErrors
         {
@@ -131,7 +131,7 @@ namespace ConsultingPropertyCalculator
         /// <summary>
         /// Report the current overflow buffer state. Updates the status object when the count
         /// crosses into a different alert level (None/Warning/Full).
-        /// Called by the OverflowProcessor on every poll (execute()).
+        /// Called by VaultApplication after each overflow spill and drain.
         /// </summary>
         public static void ReportOverflowStatus(int coldObjectCount, bool bufferFull, OverflowFullBehavior mode)
         {
@@ -335,7 +335,7 @@ namespace ConsultingPropertyCalculator
 
         /// <summary>
         /// Check status and update status object if needed.
-        /// Called from vfQueueExecute to piggyback on existing queue processing.
+        /// Called from VaultApplication.ReportStuckObjectStatus to piggyback on existing queue processing.
         /// </summary>
         /// <param name="vault">M-Files vault connection</param>
         /// <param name="settings">Status report settings</param>
@@ -378,7 +378,7 @@ namespace ConsultingPropertyCalculator
 
                 // Sync error flag from existing comment into StatusReporter state.
                 // This ensures that after an IIS restart, HasRecentErrors (used by
-                // BacklogHealthChecker) correctly reflects a previously reported VAF error.
+                // QueueStatusCache) correctly reflects a previously reported VAF error.
                 lock (_lock)
                 {
                     // The comment is the one read before the write below replaces it. An old
