@@ -437,11 +437,11 @@ namespace ConsultingPropertyCalculator
             long newHead = tail;
             // Reserve the packed segments' indexes after the current Tail.
             var proposedControl = new OverflowControl { Head = head, Tail = tail + newSegments, HeadOffset = drain };
-            var updatedControl = control.Clone();
-            updatedControl.set_Value(controlKey, proposedControl.ToJson());
+            var reservedControl = control.Clone();
+            reservedControl.set_Value(controlKey, proposedControl.ToJson());
             // Reserving the indexes first makes a concurrent AppendSegment land after the packed
             // range instead of on top of it.
-            if (!TrySetControlIfUnmodified(control, updatedControl))
+            if (!TrySetControlIfUnmodified(control, reservedControl))
                 return false;
 
             bool written = true;
@@ -454,11 +454,11 @@ namespace ConsultingPropertyCalculator
 
             // Switch the head over to the packed segments.
             var finalControl = new OverflowControl { Head = newHead, Tail = tail + newSegments, HeadOffset = 0 };
-            var updatedControl2 = updatedControl.Clone();
-            updatedControl2.set_Value(controlKey, finalControl.ToJson());
+            var switchedControl = reservedControl.Clone();
+            switchedControl.set_Value(controlKey, finalControl.ToJson());
             // The expected value is the reservation written above; any append or drain since then
             // makes the switch fail. A failed packed write skips the switch.
-            if (!written || !TrySetControlIfUnmodified(updatedControl, updatedControl2))
+            if (!written || !TrySetControlIfUnmodified(reservedControl, switchedControl))
             {
                 for (int s = 0; s < newSegments; s++)
                     ClearSegmentBlob(newHead + s);
