@@ -122,9 +122,9 @@ namespace ConsultingPropertyCalculator
             candidates.Sort((a, b) => a.ActivationTime.CompareTo(b.ActivationTime));
             var batch = candidates.GetRange(0, candidates.Count - HotQueueCap);
 
-            var fresh_ents = new List<OverflowEntry>();
-            var fresh_ids = new List<string>();
-            var retry_pairs = new List<(OverflowEntry Entry, string TaskId)>();
+            var freshEntries = new List<OverflowEntry>();
+            var freshTaskIds = new List<string>();
+            var retryPairs = new List<(OverflowEntry Entry, string TaskId)>();
 
             foreach (var c in batch)
             {
@@ -133,7 +133,7 @@ namespace ConsultingPropertyCalculator
                 // schedule; fresh jobs carry only the object and mode.
                 if (d.AttemptCount > 0)
                 {
-                    retry_pairs.Add((new OverflowEntry
+                    retryPairs.Add((new OverflowEntry
                     {
                         TypeId = d.ObjectTypeID,
                         ObjectId = d.ObjectID,
@@ -145,21 +145,21 @@ namespace ConsultingPropertyCalculator
                 }
                 else
                 {
-                    fresh_ents.Add(new OverflowEntry
+                    freshEntries.Add(new OverflowEntry
                     {
                         TypeId = d.ObjectTypeID,
                         ObjectId = d.ObjectID,
                         TriggerMode = d.TriggerMode
                     });
-                    fresh_ids.Add(c.TaskId);
+                    freshTaskIds.Add(c.TaskId);
                 }
             }
 
             // Retry entries are ordered by next attempt so that the earliest due jobs share the
             // oldest segments, and the ids are split out in the same order.
-            retry_pairs.Sort((a, b) => a.Entry.NextAttemptUtcTicks.CompareTo(b.Entry.NextAttemptUtcTicks));
-            var retry_ents = retry_pairs.Select(p => p.Entry).ToList();
-            var retry_ids = retry_pairs.Select(p => p.TaskId).ToList();
+            retryPairs.Sort((a, b) => a.Entry.NextAttemptUtcTicks.CompareTo(b.Entry.NextAttemptUtcTicks));
+            var retryEntries = retryPairs.Select(p => p.Entry).ToList();
+            var retryTaskIds = retryPairs.Select(p => p.TaskId).ToList();
 
             int segmentsRemaining = budget;
             var cancelIds = new List<string>();
@@ -168,8 +168,8 @@ namespace ConsultingPropertyCalculator
 
             // Fresh entries are written first and use the shared segment budget before retry
             // entries get any.
-            spilled += SpillChain(fresh, fresh_ents, fresh_ids, ref segmentsRemaining, cancelIds, ref duplicated);
-            spilled += SpillChain(retry, retry_ents, retry_ids, ref segmentsRemaining, cancelIds, ref duplicated);
+            spilled += SpillChain(fresh, freshEntries, freshTaskIds, ref segmentsRemaining, cancelIds, ref duplicated);
+            spilled += SpillChain(retry, retryEntries, retryTaskIds, ref segmentsRemaining, cancelIds, ref duplicated);
 
             // Ids left below the batch size inside SpillChain are cancelled here; the cancel
             // result counts tasks whose hot copy survived.
@@ -178,7 +178,7 @@ namespace ConsultingPropertyCalculator
             if (spilled > 0)
             {
                 string msg = $"Spilled {spilled} related-object update task(s) into the cold overflow buffer " +
-                             $"({fresh_ents.Count} fresh, {retry_ents.Count} retrying).";
+                             $"({freshEntries.Count} fresh, {retryEntries.Count} retrying).";
                 Logger.Info($"{msg}");
             }
             if (duplicated > 0)
