@@ -73,7 +73,7 @@ namespace ConsultingPropertyCalculator
 			// This key format is what BacklogHealthReader parses back; changing it stops those
 			// entries from being reported.
 			var key = $"{objectTypeId},{objectId}";
-			const int MaxAttempts = 10;
+			const int MaxAttempts = Constants.NvsRetry.MaxRetries;
 			int attempt = 0;
 
 			while (attempt < MaxAttempts)
